@@ -1,0 +1,39 @@
+using C = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+
+namespace ElmeVio.APIServices
+{
+    public class SugarConsumableRecord : ISugarConsumableRecord
+    {
+        /// <summary>
+        /// Every string defaults to empty, so fields missing from the JSON read as "" instead of
+        /// null.
+        /// </summary>
+        public SugarConsumableRecord() 
+        { 
+            Id = string.Empty;
+            Name = string.Empty;
+            ProductCode = string.Empty;
+            FilmType = string.Empty;
+            PartType = string.Empty;
+            ImageGUID = string.Empty;
+        }
+
+        [C("id")]
+        public string Id { get; set; }
+
+        [C("name")]
+        public string Name { get; set; }
+        [C("productcode")]
+        public string ProductCode { get; set; } 
+        [C("film_type_c")]
+        public string FilmType { get; set; }
+        [C("part_type_c")]
+        public string PartType { get; set; }
+        /// <summary>
+        /// Holds the image identifier as text, not the image itself.
+        /// </summary>
+        [C("product_image_c")]
+        public string ImageGUID { get; set; }
+
+    }
+}
