@@ -85,7 +85,7 @@ namespace ElmeVio
             toastMsg.ClickFunction = async () =>
             {
                 FirmwareUpdateNotifier.OpenStartWebsite();
-                await notificationService.DeleteNotification(updateNotification);
+                await notificationService.DeleteNotification<UpdateNotification>(updateNotification);
             };
             await InvokeAsync(() =>
             {

@@ -14,7 +14,6 @@ using ElmeVio.Notifications;
 using ElmeVio.Pages.Cards;
 using ElmeVio.Platforms.Windows;
 using ElmeVio.Printer;
-using MagSharp.Printing;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.Controls.Hosting;

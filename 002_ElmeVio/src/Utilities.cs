@@ -1,5 +1,4 @@
 using ElmeVio.APIServices;
-using ElmeVio.Models;
 using ElmeVio.Printer;
 using System.Globalization;
 using System.Resources;

@@ -63,7 +63,7 @@ namespace ElmeVio.APIServices
             /// The event is sent without waiting for it. Post failures are logged by PostDataAsync
             /// and are never passed back to the caller.
             /// </summary>
-            public void TrackEvent(string action, string value, Dictionary<string, string> parameters = null)
+            public void TrackEvent(string action, string value = "", Dictionary<string, string> parameters = null)
             {
                   var eventParams = BuildEventParams(action);
 

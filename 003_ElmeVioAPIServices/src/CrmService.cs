@@ -1,5 +1,6 @@
 using ElmeVio.APIServices.Interfaces;
 using RestSharp;
+using RestSharp.Interceptors;
 using ElmeVio.APIServices.Utilities;
 using System.Text;
 using System.Text.Json;
@@ -318,7 +319,7 @@ namespace ElmeVio.APIServices
         /// <summary>
         /// Returns a page of results.
         /// </summary>
-        public async Task<ISearchResponse> KeywordSearchRequest_KBase(string searchTerm, int offset)
+        public async Task<ISearchResponse> KeywordSearchRequest_KBase(string searchTerm, int offset = 0)
         {
             string term = JsonEscape(searchTerm);
             // Uses doubled quotes and doubled braces for the verbatim interpolated strings. A
@@ -352,7 +353,7 @@ namespace ElmeVio.APIServices
         /// <summary>
         /// Returns a page of results - KeywordSearchRequest_PEC
         /// </summary>
-        public async Task<ISearchResponse> KeywordSearchRequest_PEC(string searchTerm, int offset)
+        public async Task<ISearchResponse> KeywordSearchRequest_PEC(string searchTerm, int offset = 0)
         {
             string term = JsonEscape(searchTerm);
             // Restricts matches to approved, generation-2 records that are not deleted, and

@@ -66,7 +66,7 @@ namespace ElmeVio.APIServices
         /// <param name="searchTerm">The parameterless search term to keyword search upon</param>
         /// <param name="offset">The page offset.</param>
         /// <returns></returns>
-        Task<ISearchResponse?> KeywordSearchRequest_KBase(string searchTerm, int offset);
+        Task<ISearchResponse?> KeywordSearchRequest_KBase(string searchTerm, int offset = 0);
 
         /// <summary>
         /// Submits a keyword search request for the given search term against the PEC database
@@ -74,6 +74,6 @@ namespace ElmeVio.APIServices
         /// <param name="searchTerm">The parameterless search term to keyword search on</param>
         /// <param name="offset">The page offset.</param>
         /// <returns></returns>
-        Task<ISearchResponse?> KeywordSearchRequest_PEC(string searchTerm, int offset);
+        Task<ISearchResponse?> KeywordSearchRequest_PEC(string searchTerm, int offset = 0);
     }
 }

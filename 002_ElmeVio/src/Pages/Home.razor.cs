@@ -1,11 +1,9 @@
 using Microsoft.Maui.Graphics.Text;
 using ElmeVio.APIServices;
 using ElmeVio.Components;
-using ElmeVio.Core;
 using ElmeVio.Data;
 using ElmeVio.Data.Cards;
 using ElmeVio.Data.Spreadsheets;
-using ElmeVio.Extensions;
 using ElmeVio.Logging;
 using ElmeVio.Printer;
 using Microsoft.AspNetCore.Components;

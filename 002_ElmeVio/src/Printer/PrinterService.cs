@@ -1,5 +1,4 @@
 using log4net;
-using ElmeVio.APIServices.Devices.models;
 using MagSharp;
 using MagSharp.Connections;
 using MagSharp.Models.Responses;

@@ -97,9 +97,9 @@ namespace ElmeVio.APIServices.Utilities
             catch
             {
                 Token = string.Empty;
-                // An empty response object discards the refresh token, so the next call falls back
+                // Dropping the response discards the refresh token, so the next call falls back
                 // to password login.
-                _tokenResponse = new SugarTokenResponse();
+                _tokenResponse = null;
             }
 
             return string.Empty;

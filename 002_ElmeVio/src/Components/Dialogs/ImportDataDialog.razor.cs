@@ -2,6 +2,7 @@ using BlazorBootstrap;
 using ElmeVio.Data.Spreadsheets;
 using ElmeVio.FilePickers;
 using ElmeVio.Resources;
+using ProgressBar = BlazorBootstrap.ProgressBar;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

@@ -145,7 +145,7 @@ namespace ElmeVio.Components.Dialogs
             {
                 "Text" => Text,
                 "QRCode" => QRCode,
-                "PlaceholderImage" => Image,
+                "PlaceholderImage" => ElmeVio.Resources.Localizations.Image,
                 "code11" => Barcode,
                 "code39" => Barcode,
                 "code93" => Barcode,

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 using ElmeVio.Data.Settings;
 using ElmeVio.Data;
 using ElmeVio.Interfaces;
+using PointerEventArgs = Microsoft.AspNetCore.Components.Web.PointerEventArgs;
 
 namespace ElmeVio.Components.HUBColorPicker
 {

@@ -1,4 +1,5 @@
 using BlazorBootstrap;
+using ProgressBar = BlazorBootstrap.ProgressBar;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

@@ -1,5 +1,4 @@
 using BlazorBootstrap;
-using ElmeVio.Pages.Printer;
 
 namespace ElmeVio.Pages.Cards;
 

@@ -4,6 +4,7 @@ using ElmeVio.Components;
 using ElmeVio.Data.Cards;
 using ElmeVio.Data.Settings;
 using ElmeVio.Logging;
+using log4net;
 using ElmeVio.Printer;
 using ElmeVio.Resources;
 using MagSharp.Connections;

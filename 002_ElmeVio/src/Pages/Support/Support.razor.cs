@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using ElmeVio.Components;
 using ElmeVio.APIServices;
-using ElmeVio.Core;
 using ElmeVio.Resources;
 using static ElmeVio.Utilities;
 using Icon = BlazorBootstrap.Icon;

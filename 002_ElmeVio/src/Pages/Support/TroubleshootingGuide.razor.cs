@@ -1,6 +1,5 @@
 using BlazorBootstrap;
 using ElmeVio.APIServices;
-using ElmeVio.APIServices.AuthServices;
 using ElmeVio.Components;
 using ElmeVio.Notifications;
 using ElmeVio.Printer;

@@ -76,7 +76,7 @@ namespace ElmeVio.Pages.Printers.AddPrinter
             AnalyticsService?.TrackEvent("Add_Printer_Ethernet", printer.Model.Name.ToString());
             // Network printers are identified to quick start by IP address, not by printer id as
             // on the USB page.
-            Navigation.NavigateTo($"/printers/quickstart?{nameof(QuickStart.IpAddress)}={printer.Model.Ip}&{nameof(QuickStart.Step)}=NamePrinter");
+            Navigation.NavigateTo($"/printers/quickstart?{nameof(Quickstart.IpAddress)}={printer.Model.Ip}&{nameof(Quickstart.Step)}=NamePrinter");
         }
     }
 }

@@ -79,7 +79,7 @@ namespace ElmeVio.Pages.Printers.AddPrinter
         private void GoToQuickstart(PrinterInfo printer)
         {
             AnalyticsService?.TrackEvent("Add_Printer_USB", printer.Model.Name.ToString());
-            Navigation.NavigateTo($"/printers/quickstart?{nameof(QuickStart.PrinterId)}={printer.Id}&{nameof(QuickStart.Step)}=NamePrinter");
+            Navigation.NavigateTo($"/printers/quickstart?{nameof(Quickstart.PrinterId)}={printer.Id}&{nameof(Quickstart.Step)}=NamePrinter");
         }
     }
 }
