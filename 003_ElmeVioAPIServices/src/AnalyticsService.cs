@@ -222,6 +222,10 @@ namespace ElmeVio.APIServices
                   if (!string.IsNullOrWhiteSpace(_machineID))
                         return _machineID;
 
+                  // The registry exists on Windows only; other systems send an empty machine id.
+                  if (!OperatingSystem.IsWindows())
+                        return string.Empty;
+
                   RegistryKey regKey;
 
                   // We have to do this special verificaiton due to version and architecture

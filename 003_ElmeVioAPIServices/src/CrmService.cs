@@ -39,7 +39,7 @@ namespace ElmeVio.APIServices
         /// </summary>
         public CrmService()
         {
-            _baseUrl = "https://crm.example/rest/v11/";
+            _baseUrl = Environment.GetEnvironmentVariable("ELMEVIO_CRM_URL") ?? "https://crm.example/rest/v11/";
             _sugarAuthenticator = new SugarAuthenticator(_baseUrl,
                 _clientId,
                 _clientSecret);

@@ -16,7 +16,7 @@ namespace ElmeVio.APIServices
         public static readonly string API_SECRET = "";
 
         // Google Analytics URI
-        public const string BASE_URI = "https://www.google-analytics.com/mp/collect";
+        public static readonly string BASE_URI = Environment.GetEnvironmentVariable("ELMEVIO_ANALYTICS_URL") ?? "https://www.google-analytics.com/mp/collect";
 
         // Google Analytics URI Key parameters
         public const string MEASUREMENT_ID_LABEL = "measurement_id";

@@ -94,6 +94,41 @@ namespace ElmeVio.Components;
         }
 
     }
+
+    /// <summary>
+    /// Sends the launch events, each group under its super event: the machine (RAM, CPU, time
+    /// zone), the saved printers, and the settings the app started with.
+    /// </summary>
+    private void ReportInitialAnalytics()
+    {
+        using (AnalyticsService.StartSuperEvent(GoogleAnalyticsConstants.APP_LAUNCH_SE))
+        {
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.PC_RAM, $"{GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024.0 * 1024 * 1024):0.#} GB");
+            // PROCESSOR_IDENTIFIER is set by Windows; other systems report the architecture.
+            var cpu = Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? RuntimeInformation.ProcessArchitecture.ToString();
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.PC_CPU, $"{cpu}, {Environment.ProcessorCount} cores");
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.TIME_ZONE, TimeZoneInfo.Local.Id);
+        }
+
+        using (AnalyticsService.StartSuperEvent(GoogleAnalyticsConstants.PRINTERS_LAUNCH_SE))
+        {
+            var printers = PrinterService.AllPrinters;
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.PRINTERS_QTY, printers.Count.ToString());
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.PRINTERS_SNS, string.Join(", ", printers.Select(p => p.Model?.Serial)));
+        }
+
+        var settings = SettingsManager.Current;
+        using (AnalyticsService.StartSuperEvent(GoogleAnalyticsConstants.SETTINGS_ON_LAUNCH_SE))
+        {
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.INITIAL_LANGUAGE, settings.Language);
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.INITIAL_UNITS, settings.UnitsOfMeasurement);
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.INITIAL_SNAPPING, settings.Snapping ? "ON" : "OFF");
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.INITIAL_JPG_WARNING, settings.ShowJPEGWarning ? "ON" : "OFF");
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.INITIAL_XTENDED_WARNING, settings.ShowXtended140Warning ? "ON" : "OFF");
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.INITIAL_SHOW_SIZES, settings.ShowAllCardSizes ? "ON" : "OFF");
+            AnalyticsService.TrackEvent(GoogleAnalyticsConstants.INITIAL_DEFAULT_FOLDER, settings.DefaultCardFolder);
+        }
+    }
     #endregion
 
 

@@ -15,9 +15,9 @@ namespace ElmeVio.Migrations
         protected override void BuildModel(ModelBuilder modelBuilder)
         {
 #pragma warning disable 612, 618
-            modelBuilder.HasAnnotation("ProductVersion", "8.0.6");
+            modelBuilder.HasAnnotation("ProductVersion", "10.0.15");
 
-            modelBuilder.Entity("ElmeVio.Interfaces.NotificationBase", b =>
+            modelBuilder.Entity("ElmeVio.Notifications.NotificationBase", b =>
                 {
                     b.Property<Guid>("Id")
                         .ValueGeneratedOnAdd()
@@ -39,9 +39,11 @@ namespace ElmeVio.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("NotificationMessage")
+                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("NotificationTitle")
+                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("NotificationType")
@@ -56,16 +58,16 @@ namespace ElmeVio.Migrations
 
                     b.HasIndex("PrinterSerialNumber");
 
-                    b.ToTable("Notifications", (string)null);
+                    b.ToTable("Notifications");
 
                     b.HasDiscriminator<string>("NotificationType").HasValue("NotificationBase");
 
                     b.UseTphMappingStrategy();
                 });
 
-            modelBuilder.Entity("ElmeVio.Data.DbServices.Models.ErrorNotification", b =>
+            modelBuilder.Entity("ElmeVio.Notifications.ErrorNotification", b =>
                 {
-                    b.HasBaseType("ElmeVio.Interfaces.NotificationBase");
+                    b.HasBaseType("ElmeVio.Notifications.NotificationBase");
 
                     b.Property<string>("DeviceName")
                         .IsRequired()
@@ -80,35 +82,30 @@ namespace ElmeVio.Migrations
                     b.HasDiscriminator().HasValue("ErrorNotification");
                 });
 
-            modelBuilder.Entity("ElmeVio.Data.DbServices.Models.PromptNotification", b =>
+            modelBuilder.Entity("ElmeVio.Notifications.PromptNotification", b =>
                 {
-                    b.HasBaseType("ElmeVio.Interfaces.NotificationBase");
+                    b.HasBaseType("ElmeVio.Notifications.NotificationBase");
 
                     b.HasDiscriminator().HasValue("PromptNotification");
                 });
 
-            modelBuilder.Entity("ElmeVio.Data.DbServices.Models.UpdateNotification", b =>
+            modelBuilder.Entity("ElmeVio.Notifications.UpdateNotification", b =>
                 {
-                    b.HasBaseType("ElmeVio.Interfaces.NotificationBase");
+                    b.HasBaseType("ElmeVio.Notifications.NotificationBase");
 
                     b.Property<string>("Action")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Alternative")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ComponentName")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("NewVersion")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("OldVersion")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int>("UpdateType")

@@ -10,8 +10,8 @@ public abstract class NotificationBase : INotification
     public DateTime DeletionDateTime { get; set; }
     public string NotificationTitle { get; set; } = null!;
     public string NotificationMessage { get; set; } = null!;
-    public string PrinterSerialNumber { get; set; } = null!;
-    public string AccountEmail { get; set; } = null!;
+    public string? PrinterSerialNumber { get; set; }
+    public string? AccountEmail { get; set; }
     public bool IsTiedToAccount { get; set; }
     public bool IsDismissed { get; set; }
     

@@ -17,7 +17,7 @@ namespace ElmeVio.APIServices.Utilities
         /// </summary>
         // the shorter filepath is specifically to avoid a needlessly long filepath and console error message on 
         // windows 7 systems
-        private const string _file = "Constants\\constants.json";
+        private static readonly string _file = Path.Combine("Constants", "constants.json");
 
         #endregion
 
@@ -31,20 +31,22 @@ namespace ElmeVio.APIServices.Utilities
         public static string GetConstant(string key)
         {
             // The file is loaded lazily on the first call only; a file whose dictionary is empty
-            // is reread on every call. This check is not thread-safe.
+            // is reread on every call. Concurrent first calls may each load it; the dictionary is
+            // published only after the salt is set, so no caller decrypts with an empty salt.
             if(_values.Count == 0)
             {
                 // read the directory of the executing assembly, then append the path
                 // from there to the constant file.
-                _values = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty, _file)))
+                var values = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty, _file)))
                     ?? new Dictionary<string, string>();
 
                 // Entry "s" holds the salt for every other entry and is itself decrypted with a
                 // fixed salt, so it must be read before any other lookup.
-                if(_values.TryGetValue("s", out string? s) && !string.IsNullOrWhiteSpace(s))
+                if(values.TryGetValue("s", out string? s) && !string.IsNullOrWhiteSpace(s))
                 {
                     _s = Decrypt(s, "        ");
                 }
+                _values = values;
             }
 
             // Missing or blank keys return string.Empty instead of throwing; a present value that

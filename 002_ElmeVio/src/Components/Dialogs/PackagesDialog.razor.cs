@@ -36,9 +36,7 @@ public class PackagesDialog : ComponentBase
     {
         try
         {
-            // The path is built with a backslash separator, so it matches the Windows layout of
-            // the output folder.
-            var packagesFilePath = Path.Combine(AppContext.BaseDirectory, "Resources\\PackageInfo.xml");
+            var packagesFilePath = Path.Combine(AppContext.BaseDirectory, "Resources", "PackageInfo.xml");
 
             var document = XDocument.Load(packagesFilePath);
             var elements = document.Descendants("AuthorList");

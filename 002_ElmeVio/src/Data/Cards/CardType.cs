@@ -13,8 +13,8 @@ public class CardType
     /// List of all card types recognised by the designer, the target printer may limit this.
     /// </summary>
     public static readonly List<CardType> AllTypes = [
-        new() { namePrefix = "CR80", widthMM = 86.0f, heightMM = 54.0f, CardSize = CardSize.LargeCard },
-        new() { namePrefix = "CR79", widthMM = 83.9f, heightMM = 51.0f, CardSize = CardSize.MediumCard },
+        new() { namePrefix = "CR80", widthMM = 86.0f, heightMM = 54.0f, CardSize = CardSize.CR80 },
+        new() { namePrefix = "CR79", widthMM = 83.9f, heightMM = 51.0f, CardSize = CardSize.CR79 },
         new() { namePrefix = "Xtended", widthMM = 109.0f, heightMM = 54.0f, allowDoubleSided = false, CardSize = CardSize.Xtended, },
         new() { namePrefix = "Xtended (140mm)", widthMM = 140.0f, heightMM = 54.0f, allowDoubleSided = false, CardSize = CardSize.Xtended140 }
     ];
@@ -32,8 +32,8 @@ public class CardType
         List<CardSize> supportedSizes = [];
         // Order follows the model flags, but AllTypes.Where keeps the AllTypes order in the
         // result.
-        if (modelInfo.SupportsCR80) supportedSizes.Add(CardSize.LargeCard);
-        if (modelInfo.SupportsCR79) supportedSizes.Add(CardSize.MediumCard);
+        if (modelInfo.SupportsCR80) supportedSizes.Add(CardSize.CR80);
+        if (modelInfo.SupportsCR79) supportedSizes.Add(CardSize.CR79);
         if (modelInfo.SupportsXtended) supportedSizes.Add(CardSize.Xtended);
         if (modelInfo.SupportsXtended140) supportedSizes.Add(CardSize.Xtended140);
 

@@ -85,7 +85,7 @@ public static class SpreadsheetImporter
     {
         // ImportSpreadsheet can return null on cancellation, so the cancellation check below must
         // run before newSpreadsheet is dereferenced.
-        var newSpreadsheet = ImportSpreadsheet(pathToImport, firstRowAsHeaders, convertFilePathsToImages, progress, isCancelled);
+        using var newSpreadsheet = ImportSpreadsheet(pathToImport, firstRowAsHeaders, convertFilePathsToImages, progress, isCancelled);
         if (isCancelled())
             return null;
 

@@ -174,7 +174,7 @@ public class SpreadsheetService
     /// <returns>The parsed spreadsheet data model.</returns>
     public static async Task<SpreadsheetDataModel> LoadSpreadsheetAsync(string filePath)
     {
-        var spreadsheet = new Spreadsheet(filePath);
+        using var spreadsheet = new Spreadsheet(filePath);
         // Reading the JSON runs on a worker thread so a large sheet does not block the caller.
         return SpreadsheetDataModel.FromJson(await Task.Run(spreadsheet.GetJson));
     }

@@ -416,12 +416,12 @@ public partial class Quickstart : ComponentBase, IDisposable
         {
             Duplex = false,
             Copies = 1,
-            Size = CardSize.CR80BISO,
+            Size = CardSize.CR80,
             Front = new Side()
             {
                 HoloKote = 0,
                 Payload = ImageUtils.ImageToPayload("wwwroot\\testcardimage.png"),
-                Panels = PanelOptions.Off
+                Panels = PanelOptions.YMCKO
             }
         });
         

@@ -1,0 +1,99 @@
+using System.Globalization;
+using Bunit;
+using ElmeVio.APIServices;
+using ElmeVio.Components;
+using ElmeVio.Data;
+using ElmeVio.Notifications;
+using ElmeVio.Pages.Printers;
+using ElmeVio.Printer;
+using ElmeVio.Tests.Services;
+using MagSharp.Connections;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PrinterEmulator;
+
+namespace ElmeVio.Tests.Printers;
+
+/// <summary>
+/// The Manage printer page rendered with bUnit for a printer the emulator plays over TCP, with the header it sets
+/// its title on; the warranty lookup and analytics go to the web API stand-in.
+/// </summary>
+[Collection("WebApis")]
+public sealed class ManagePrinterTests : IAsyncLifetime
+{
+    private const string Address = "127.0.0.71";
+
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), $"elmevio-manageprinter-{Guid.NewGuid():N}");
+    private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
+    private readonly EmulatedPrinter _emulator = new(Address);
+    private readonly BunitContext _context = new();
+
+    public Task InitializeAsync()
+    {
+        _emulator.Start();
+        Directory.CreateDirectory(_folder);
+        RepositoryBase.DefaultDbPath = Path.Combine(_folder, "ElmeVio.db");
+        using (var dbContext = new RalroViaDataContext(RepositoryBase.DefaultDbPath))
+        {
+            dbContext.Database.Migrate();
+        }
+
+        // AnalyticsService needs a culture with a region (RegionInfo).
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _context.DisposeAsync();
+        await _emulator.DisposeAsync();
+        CultureInfo.CurrentCulture = _culture;
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    [Fact]
+    public async Task ShowsThePrintersSettingsAndApplyWritesThemToThePrinter()
+    {
+        // The printer as the app's PrinterService joins it, set up by the user.
+        var printerService = new PrinterService();
+        await printerService.WaitForPollingToFinish();
+        var printer = new MagSharp.Printer(new TcpConnection(Address));
+        await printer.Initialize();
+        var info = await printerService.CreatePrinterInfo(printer);
+        info.Setup = true;
+        printerService.AllPrinters.Add(info);
+
+        var analytics = new AnalyticsService();
+        _context.JSInterop.Mode = JSRuntimeMode.Loose;
+        _context.Services.AddSingleton(printerService);
+        _context.Services.AddSingleton(analytics);
+        _context.Services.AddSingleton<ICrmService>(new CrmService());
+        _context.Services.AddSingleton(new PageHistoryState());
+        _context.Services.AddSingleton<INotificationService<NotificationBase>>(new NotificationService(new NotificationRepo(), analytics));
+        _context.Render<Header>();
+
+        var navigation = _context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo(navigation.GetUriWithQueryParameter(nameof(ManagePrinter.PrinterId), info.Id));
+        var page = _context.Render<ManagePrinter>();
+
+        page.WaitForAssertion(() => Assert.Equal("60", page.Find("#standby-after").GetAttribute("value")), TimeSpan.FromSeconds(10));
+        Assert.Equal("240", page.Find("#shutdown-after").GetAttribute("value"));
+        Assert.Equal("en", page.Find("#printer-language").GetAttribute("value"));
+        Assert.Contains(_emulator.SerialNumber, page.Markup);
+        Assert.Contains("1.10.2", page.Markup);
+
+        page.Find("#standby-after").Change("120");
+        page.Find("#printer-language").Change("de");
+        // The browser raises no click on a disabled button; an edit is what enables Apply.
+        Assert.False(page.Find("#apply-printer-settings").HasAttribute("disabled"));
+        await page.Find("#apply-printer-settings").ClickAsync(new());
+
+        var check = new MagSharp.Printer(new TcpConnection(Address));
+        Assert.Equal("120", await check.Read("power-standby-timeout"));
+        Assert.Equal("240", await check.Read("power-off-timeout"));
+        Assert.Equal("de", await check.Read("ui-language"));
+    }
+}
