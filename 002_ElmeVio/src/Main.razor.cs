@@ -68,6 +68,9 @@ namespace ElmeVio
             PackageUpdater.UpdateDetected += ShowToastForHUBUpdate;
             PackageUpdater.AppShutdownRequested += ShutdownApp;
             _hubUpdater.Start(notificationService, analyticsService);
+            _fwUpdater = new FirmwareUpdateNotifier();
+            FirmwareUpdateNotifier.UpdateDetected += ShowToastForFWUpdate;
+            _fwUpdater.Start(notificationService, PrinterService, hkWebAPIService, crmService);
         }
 
         private async Task ShowToastForHUBUpdate(HubToastMessage notification)

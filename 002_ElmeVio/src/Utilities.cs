@@ -18,9 +18,10 @@ namespace ElmeVio
     {
         /// <summary>
         /// Read once when the class is first used. A missing value gives String.Empty, but a
-        /// missing key gives null, and then ToString throws in the type initializer.
+        /// missing key gives null, and then ToString throws in the type initializer. Other systems
+        /// have no registry and get String.Empty.
         /// </summary>
-        private static string DownloadsPath = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "{374DE290-123F-4565-9164-39C4925E467B}", String.Empty).ToString();
+        private static string DownloadsPath = !OperatingSystem.IsWindows() ? String.Empty : Registry.GetValue("HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "{374DE290-123F-4565-9164-39C4925E467B}", String.Empty).ToString();
         private static string BaseUrlString = "https://content.example/";
 
         private const String EXPIREDSTATUS = "EXPIRED";

@@ -176,6 +176,7 @@ namespace ElmeVio.Components
                         progressBuilder.OpenComponent<BlazorBootstrap.ProgressBar>(62);
                         progressBuilder.AddAttribute(63, "Type", ProgressType.StripedAndAnimated);
                         progressBuilder.AddAttribute(64, "Width", (double)_summaryPrintingPercentage);
+                        progressBuilder.AddComponentReferenceCapture(65, r => progress = (BlazorBootstrap.ProgressBar)r);
                         progressBuilder.CloseComponent();
                     }));
                     builder.CloseComponent();

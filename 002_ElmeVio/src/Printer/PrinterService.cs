@@ -134,6 +134,7 @@ public class PrinterService
                 continue;
 
             printer.Model.Ip = network.Model.Ip;
+            printer.Printer = network.Printer;
             printer.IsConnected = true;
             PrinterRepository.SavePrinter(printer.Model);
         }
@@ -188,9 +189,10 @@ public class PrinterService
                         info = await CreatePrinterInfo(printer);
                     } catch {
                         // If the printer answers but its details can't be read, the saved model is
-                        // returned as not connected with an unknown model.
+                        // returned as set up but not connected, with an unknown model.
                         return new PrinterInfo
                         {
+                            Setup = true,
                             Model = p,
                             ModelInfo = PrinterModelInfo.Unknown
                         };
@@ -204,6 +206,7 @@ public class PrinterService
                 var modelInfo = PrinterModelInfo.GetPrinterModelInfo(p.Manufacturer, p.DeviceName);
                 return new PrinterInfo
                 {
+                    Setup = true,
                     Model = p,
                     ModelInfo = modelInfo
                 };

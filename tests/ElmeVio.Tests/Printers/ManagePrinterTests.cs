@@ -6,6 +6,7 @@ using ElmeVio.Data;
 using ElmeVio.Notifications;
 using ElmeVio.Pages.Printers;
 using ElmeVio.Printer;
+using ElmeVio.Resources;
 using ElmeVio.Tests.Services;
 using MagSharp.Connections;
 using Microsoft.AspNetCore.Components;
@@ -23,16 +24,13 @@ namespace ElmeVio.Tests.Printers;
 [Collection("WebApis")]
 public sealed class ManagePrinterTests : IAsyncLifetime
 {
-    private const string Address = "127.0.0.71";
-
     private readonly string _folder = Path.Combine(Path.GetTempPath(), $"elmevio-manageprinter-{Guid.NewGuid():N}");
     private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
-    private readonly EmulatedPrinter _emulator = new(Address);
     private readonly BunitContext _context = new();
+    private EmulatedPrinter? _emulator;
 
     public Task InitializeAsync()
     {
-        _emulator.Start();
         Directory.CreateDirectory(_folder);
         RepositoryBase.DefaultDbPath = Path.Combine(_folder, "ElmeVio.db");
         using (var dbContext = new RalroViaDataContext(RepositoryBase.DefaultDbPath))
@@ -48,19 +46,25 @@ public sealed class ManagePrinterTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _context.DisposeAsync();
-        await _emulator.DisposeAsync();
+        if (_emulator != null)
+            await _emulator.DisposeAsync();
         CultureInfo.CurrentCulture = _culture;
         SqliteConnection.ClearAllPools();
         Directory.Delete(_folder, true);
     }
 
-    [Fact]
-    public async Task ShowsThePrintersSettingsAndApplyWritesThemToThePrinter()
+    /// <summary>
+    /// Starts the emulator, joins its printer as PrinterService does for a set-up printer, and opens the page
+    /// for it.
+    /// </summary>
+    private async Task<IRenderedComponent<ManagePrinter>> OpenPage(string address, string? errorCode = null)
     {
-        // The printer as the app's PrinterService joins it, set up by the user.
+        _emulator = new EmulatedPrinter(address, errorCode: errorCode);
+        _emulator.Start();
+
         var printerService = new PrinterService();
         await printerService.WaitForPollingToFinish();
-        var printer = new MagSharp.Printer(new TcpConnection(Address));
+        var printer = new MagSharp.Printer(new TcpConnection(address));
         await printer.Initialize();
         var info = await printerService.CreatePrinterInfo(printer);
         info.Setup = true;
@@ -78,11 +82,20 @@ public sealed class ManagePrinterTests : IAsyncLifetime
         var navigation = _context.Services.GetRequiredService<NavigationManager>();
         navigation.NavigateTo(navigation.GetUriWithQueryParameter(nameof(ManagePrinter.PrinterId), info.Id));
         var page = _context.Render<ManagePrinter>();
+        // The warranty, looked up last, shows once the page has loaded.
+        page.WaitForAssertion(() => Assert.Contains(Localizations.WarrantyStatus, page.Markup), TimeSpan.FromSeconds(10));
+        return page;
+    }
 
-        page.WaitForAssertion(() => Assert.Equal("60", page.Find("#standby-after").GetAttribute("value")), TimeSpan.FromSeconds(10));
+    [Fact]
+    public async Task ShowsThePrintersSettingsAndApplyWritesThemToThePrinter()
+    {
+        var page = await OpenPage("127.0.0.71");
+
+        Assert.Equal("60", page.Find("#standby-after").GetAttribute("value"));
         Assert.Equal("240", page.Find("#shutdown-after").GetAttribute("value"));
         Assert.Equal("en", page.Find("#printer-language").GetAttribute("value"));
-        Assert.Contains(_emulator.SerialNumber, page.Markup);
+        Assert.Contains(_emulator!.SerialNumber, page.Markup);
         Assert.Contains("1.10.2", page.Markup);
 
         page.Find("#standby-after").Change("120");
@@ -91,9 +104,30 @@ public sealed class ManagePrinterTests : IAsyncLifetime
         Assert.False(page.Find("#apply-printer-settings").HasAttribute("disabled"));
         await page.Find("#apply-printer-settings").ClickAsync(new());
 
-        var check = new MagSharp.Printer(new TcpConnection(Address));
+        var check = new MagSharp.Printer(new TcpConnection("127.0.0.71"));
         Assert.Equal("120", await check.Read("power-standby-timeout"));
         Assert.Equal("240", await check.Read("power-off-timeout"));
         Assert.Equal("de", await check.Read("ui-language"));
+    }
+
+    [Fact]
+    public async Task CancelOfTheShownErrorClearsItOnThePrinter()
+    {
+        var page = await OpenPage("127.0.0.72", EmulatedPrinter.DefaultErrorCode);
+
+        var cancel = page.FindAll(".error-btn").Single(b => b.TextContent == Localizations.Cancel);
+        Assert.Contains("03:07", page.Markup);
+        await cancel.ClickAsync(new());
+
+        Assert.Null(_emulator!.Error);
+    }
+
+    [Fact]
+    public async Task TmpMore()
+    {
+        var page = await OpenPage("127.0.0.73");
+        await page.FindAll("button").Single(b => b.TextContent == Localizations.MoreInformation).ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Contains("Rings", page.Markup), TimeSpan.FromSeconds(10));
+        File.WriteAllText("/tmp/mp-markup.html", page.Markup);
     }
 }

@@ -62,9 +62,10 @@ namespace ElmeVio.Data.Settings
                 return;
             }
 
-            // With no file yet, defaults are written straight away, so the next load takes the
-            // branch above.
-            Current = new HubSettings();
+            // With no file yet, this is the first run. Defaults are written straight away with this
+            // version, so the next load takes the same-version branch above.
+            MauiProgram.FirstLaunch = true;
+            Current = new HubSettings() { LastRunVersion = currentVersion };
             File.WriteAllText(SettingsPath, JsonSerializer.Serialize(Current, new JsonSerializerOptions { WriteIndented = true }));
             OnSettingsUpdated?.Invoke();
         }

@@ -364,6 +364,12 @@ public partial class Quickstart : ComponentBase, IDisposable
 
     public void SetPrinterName()
     {
+        // A name another printer already has is refused; the page shows the warning.
+        if (_duplicatePrinterNameDetected)
+        {
+            return;
+        }
+
         // An empty entry keeps the existing model name, which the input shows as its placeholder.
         if (!string.IsNullOrEmpty(_printerName))
         {
@@ -389,13 +395,13 @@ public partial class Quickstart : ComponentBase, IDisposable
             return;
         }
 
-        GoToStep(QuickStartState.Confirmation);
+        GoToStep(QuickStartState.UpdateFirmware);
     }
     
     private void CheckForDuplicateNames()
     {
         // The check compares exact, case-sensitive names and runs after every keystroke through
-        // @bind:after; it only warns and never blocks saving.
+        // @bind:after; SetPrinterName refuses a name it flags.
         if (PrinterService.AllPrinters.Any(printerInfos => printerInfos.Model.Name == _printerName))
         {
             _duplicatePrinterNameDetected = true;

@@ -420,6 +420,7 @@ namespace ElmeVio.Pages.Spreadsheets
                 spreadsheet.SetJson(importedJson);
                 spreadsheet.CopyImagesFrom(imported);
                 await module.InvokeVoidAsync("setData", importedJson);
+                SetDirty(true);
 
                 await DialogManager.Instance.ShowMessageDialog(MessageDialog.MessageType.Success, Localizations.Success, Localizations.DataImportedSuccessfully, Localizations.Continue);
                 AnalyticsService?.TrackEvent("Spreadsheet_Imported");

@@ -1,4 +1,5 @@
 using ElmeVio.APIServices;
+using ElmeVio.Components;
 using ElmeVio.Components.Dialogs;
 using ElmeVio.Notifications;
 using ElmeVio.Printer;
@@ -776,8 +777,8 @@ namespace ElmeVio.Pages.Support
             {
                 builder.OpenElement(2, "div");
                 builder.AddAttribute(3, "style", "height:12em;");
-                builder.OpenElement(4, "ElmeVio.SharedComponents.WaitingPanel.WaitingPanel");
-                builder.CloseElement();
+                builder.OpenComponent<WaitingPanel>(4);
+                builder.CloseComponent();
                 builder.CloseElement();
             }
             else
@@ -804,8 +805,8 @@ namespace ElmeVio.Pages.Support
             RenderSearchInput(builder, "resource-search-textbox");
             if (_executingSearch)
             {
-                builder.OpenElement(2, "ElmeVio.SharedComponents.WaitingPanel.WaitingPanel");
-                builder.CloseElement();
+                builder.OpenComponent<WaitingPanel>(2);
+                builder.CloseComponent();
             }
             else if (_pageContents.Count == 0)
             {

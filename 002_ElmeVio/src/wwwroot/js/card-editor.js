@@ -47,6 +47,7 @@ function newState() {
         undo: [],
         redo: [],
         restoring: false,
+        synced: false,
         drawMode: null,
         drawPoints: [],
         drawPreview: null,
@@ -65,8 +66,9 @@ export function reset() {
     for (const [target, type, handler] of st?.listeners ?? []) {
         target.removeEventListener(type, handler);
     }
-    for (const side of ['front', 'back']) {
-        st?.sides[side]?.dispose();
+    if (st) {
+        removeSideCanvas('front');
+        removeSideCanvas('back');
     }
     st = newState();
 }
@@ -210,9 +212,13 @@ function cardH() { return st.features?.portrait ? st.width : st.height; }
 function createSide(side) {
     removeSideCanvas(side);
     const host = document.getElementById(side + '-canvas-host');
+    // fabric wraps the canvas element; the box keeps that wrapper apart, to be dropped with the side.
+    const box = document.createElement('div');
     const el = document.createElement('canvas');
-    host?.appendChild(el);
+    box.appendChild(el);
+    host?.appendChild(box);
     const c = new fabric.Canvas(el, { preserveObjectStacking: true, selection: true });
+    c.box = box;
     c.bgFillType = 'none';
     c.bgColors = {};
     c.on('object:modified', () => changed());
@@ -237,11 +243,8 @@ function removeSideCanvas(side) {
     const c = st.sides[side];
     if (c) {
         c.dispose();
+        c.box.remove();
         st.sides[side] = null;
-        const host = document.getElementById(side + '-canvas-host');
-        if (host) {
-            host.innerHTML = '';
-        }
     }
 }
 
@@ -256,6 +259,7 @@ export function setSide(side) {
     cancelDrawing();
     st.sides[st.current]?.discardActiveObject();
     st.current = side;
+    st.synced = false;
     for (const s of ['front', 'back']) {
         show(s + '-canvas-host', s === side);
         document.getElementById('side-' + s + '-button')?.classList.toggle('active', s === side);
@@ -750,8 +754,12 @@ function refreshProperties() {
     if (o?.elementType === 'Text' || o?.elementType === 'PlaceholderImage' || (o && isCode(o))) {
         fillColumnSelect(o);
     }
-    syncPickers(o);
-    st.dotNetRef?.invokeMethodAsync('SetPanelsVisible', !!o);
+    // The pickers and the C# follow the selection, not each edit of it.
+    if (o !== st.synced) {
+        st.synced = o;
+        syncPickers(o);
+        st.dotNetRef?.invokeMethodAsync('SetPanelsVisible', !!o);
+    }
     refreshElementsList();
 }
 
@@ -1201,7 +1209,7 @@ export function hideXtended140Warning() {
     show('xtended140-warning', false);
 }
 
-export function dismissWarning(id) {
+export function hidePanel(id) {
     show(id, false);
 }
 
@@ -1247,7 +1255,7 @@ export async function fileOpened(json) {
 }
 
 // Renders one side of a design to a PNG data URL, on a canvas of its own (no guides, no selection). row, if
-// given, maps spreadsheet column keys to values that go into the elements linked to those columns (an image value
+// given, maps spreadsheet column keys (or titles) to values that go into the elements linked to those columns (an image value
 // is a data URL or base64 PNG/JPEG text). preview puts the design on the card's colour.
 async function renderSide(design, side, row, scale = 1, preview = false) {
     const data = design[side];
@@ -1260,7 +1268,8 @@ async function renderSide(design, side, row, scale = 1, preview = false) {
     await c.loadFromJSON(fabricJson);
     if (row) {
         for (const o of c.getObjects()) {
-            const value = o.column ? row[o.column] : undefined;
+            // row is keyed by column key, or by column title as the design's spreadsheet layout names them.
+            const value = o.column ? row[o.column] ?? row[design.spreadsheet?.titles?.[o.column]] : undefined;
             if (value === undefined || value === null) continue;
             if (o.elementType === 'Text') o.set('text', String(value));
             else if (isCode(o)) await redrawCode(o, { data: String(value) });

@@ -26,6 +26,8 @@ export function initializeEditor(ref) {
     filter = null;
     // A sheet left behind by an earlier visit to the page is removed, with its document handlers.
     [...jspreadsheet.spreadsheet].forEach(s => jspreadsheet.destroy(s.element, true));
+    document.removeEventListener('keydown', shortcuts);
+    document.addEventListener('keydown', shortcuts);
 }
 
 export function setLocalizations(json) {
@@ -74,7 +76,9 @@ export function resetUndoRedo() {
 
 export function insertImageIntoCell(name, thumb) {
     images[name] = thumb;
-    const [x, y] = lastCell;
+    // The cell last selected, kept inside the table in case rows or columns were deleted since.
+    const x = Math.min(lastCell[0], sheet.options.columns.length - 1);
+    const y = Math.min(lastCell[1], sheet.options.data.length - 1);
     if (sheet.options.columns[x].kind !== ImageType) {
         setColumnType(x, ImageType);
     }
@@ -99,7 +103,7 @@ async function build(model) {
     filter = null;
     const keys = [model.columns, model.titles, ...(model.data ?? [])].flatMap(o => Object.keys(o ?? {})).filter(k => /^[A-Z]+$/.test(k));
     // A column sits at the place its letter names, so the keys the cards link to stay the same.
-    const count = Math.max(1, ...keys.map(k => index(k) + 1));
+    const count = keys.reduce((n, k) => Math.max(n, index(k) + 1), 1);
     const columns = [];
     for (let x = 0; x < count; x++) {
         columns.push(column(model.titles?.[key(x)] ?? '', model.columns?.[key(x)] ?? 'text'));
@@ -155,6 +159,14 @@ function renderCell(td, value, x, y, instance, options) {
         img.style.maxHeight = '60px';
         td.textContent = '';
         td.appendChild(img);
+    }
+}
+
+// Ctrl+S saves and Ctrl+O opens, while the editor is on the page.
+function shortcuts(e) {
+    if ((e.ctrlKey || e.metaKey) && (e.key === 's' || e.key === 'o') && document.getElementById('table-container')) {
+        e.preventDefault();
+        dotnet.invokeMethodAsync(e.key === 's' ? 'SaveOrSaveAs' : 'Open');
     }
 }
 

@@ -47,8 +47,9 @@ namespace ElmeVio.Pages.Printers.AddPrinter
             await InvokeAsync(StateHasChanged);
             var allPrinters = await PrinterService.FindNetworkPrinters();
             // Printers that are already set up are hidden, so an empty result shows the
-            // no-printers message even if the scan found devices.
-            this.printers = allPrinters.Where(p => !p.Setup).ToList();
+            // no-printers message even if the scan found devices. The scan's own entries are never
+            // set up, so they are matched by serial against the printers the service knows.
+            this.printers = allPrinters.Where(p => !PrinterService.AllPrinters.Any(s => s.Setup && s.Model.Serial == p.Model.Serial)).ToList();
             scanning = false;
             await InvokeAsync(StateHasChanged);
         }

@@ -1,0 +1,85 @@
+// Stands in for the Windows host of ElmeVio: WinUI, which starts ElmeVio.WinUI.App and its window, and WebView2, which
+// shows MainPage's BlazorWebView. It installs the Essentials (Essentials.cs), starts the app as WinUI does (so the
+// single-instance check and MauiProgram.CreateMauiApp run for real), and serves the BlazorWebView's root component Main
+// to a browser with Blazor Server on 127.0.0.1 (DefaultUrl; --urls changes it), handing the components the services
+// that CreateMauiApp registered. Ctrl+C or SIGTERM closes the window, as its close button does, so that the app's
+// close flow runs; the host stops when the app quits.
+
+using System.Runtime.InteropServices;
+using Microsoft.AspNetCore.Components.WebView.Maui;
+
+namespace ElmeVio.Host;
+
+public static class HostProgram
+{
+    public const string DefaultUrl = "http://127.0.0.1:5000";
+
+    public static async Task Main(string[] args)
+    {
+        // The app reads files relative to the current directory (wwwroot\testcardimage.png), as from its folder on Windows.
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        Essentials.Install();
+        // A second start hands its arguments to the first one and ends inside the constructor.
+        var winApp = new ElmeVio.WinUI.App();
+        winApp.Launch();
+        var app = Create(args, winApp);
+
+        // The first Ctrl+C closes the window; a second one, or one before any page has been opened, stops at once.
+        var signals = 0;
+        void Close(PosixSignalContext context)
+        {
+            context.Cancel = true;
+            if (Interlocked.Increment(ref signals) == 1 && ElmeVio.Main.Instance != null)
+                Task.Run(winApp.Close);
+            else
+                app.Lifetime.StopApplication();
+        }
+        using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, Close);
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Close);
+        winApp.Exited += (_, _) => app.Lifetime.StopApplication();
+
+        await app.StartAsync();
+        Console.WriteLine($"ElmeVio: open {app.Urls.First()}");
+        await app.WaitForShutdownAsync();
+    }
+
+    /// <summary>The web host that serves the launched app's window content, Main, with the app's services.</summary>
+    public static WebApplication Create(string[] args, Microsoft.Maui.MauiWinUIApplication winApp)
+    {
+        var page = (MainPage)((Microsoft.Maui.Controls.Window)winApp.Application.Windows[0]).Page!;
+        if (page.Content is not BlazorWebView)
+            throw new InvalidOperationException($"{Resources.Localizations.WebView2MissingTitle}: no Chromium or Google Chrome.");
+
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+            builder.WebHost.UseUrls(DefaultUrl);
+        builder.WebHost.UseStaticWebAssets();
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+        builder.Services.AddSingleton<IHostLifetime, WindowLifetime>();
+        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+
+        // The app's and its API clients' services come from the MauiApp, so its singletons are the same instances that
+        // the app's close flow uses; Blazor.Bootstrap's are added here, per circuit (ToastService is scoped).
+        var own = new[] { typeof(ElmeVio.Main).Assembly, typeof(APIServices.AnalyticsService).Assembly };
+        foreach (var service in BlazorWebViewServiceCollectionExtensions.Services!.Where(d => own.Contains(d.ServiceType.Assembly)))
+            builder.Services.Add(new ServiceDescriptor(service.ServiceType, _ => winApp.Services.GetRequiredService(service.ServiceType), service.Lifetime));
+        builder.Services.AddBlazorBootstrap();
+
+        var app = builder.Build();
+        // The app's wwwroot (copied beside the host by ElmeVio.csproj) at the root path, ahead of the endpoints.
+        app.UseStaticFiles();
+        app.UseRouting();
+        app.UseAntiforgery();
+        app.MapStaticAssets();
+        app.MapRazorComponents<HostPage>().AddInteractiveServerRenderMode().AddAdditionalAssemblies(typeof(ElmeVio.Main).Assembly);
+        return app;
+    }
+
+    /// <summary>Leaves Ctrl+C and SIGTERM to the window's close (above) instead of ASP.NET's console lifetime.</summary>
+    private sealed class WindowLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+}

@@ -1,0 +1,237 @@
+using System.Globalization;
+using Bunit;
+using ElmeVio.APIServices;
+using ElmeVio.APIServices.Interfaces;
+using ElmeVio.Components;
+using ElmeVio.Components.Dialogs;
+using ElmeVio.Data;
+using ElmeVio.Notifications;
+using ElmeVio.Pages.Printers;
+using ElmeVio.Pages.Printers.AddPrinter;
+using ElmeVio.Printer;
+using ElmeVio.Resources;
+using ElmeVio.Tests.MagSharpTests;
+using MagSharp.Connections;
+using MagSharp.Scanning;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PrinterEmulator;
+
+namespace ElmeVio.Tests.Printers;
+
+/// <summary>
+/// The app's pages as bUnit renders them, with the services the program gives them, an empty notification store
+/// of their own, and the app's PrinterService (its polling stopped after the first pass).
+/// </summary>
+public abstract class PrinterPageTests : IAsyncLifetime
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), $"elmevio-printerjobs-{Guid.NewGuid():N}");
+    private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
+    private readonly string? _dbPath = RepositoryBase.DefaultDbPath;
+    protected readonly BunitContext Context = new();
+    protected PrinterService PrinterService = null!;
+
+    public virtual async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(_folder);
+        RepositoryBase.DefaultDbPath = Path.Combine(_folder, "ElmeVio.db");
+        using (var dbContext = new RalroViaDataContext(RepositoryBase.DefaultDbPath))
+        {
+            dbContext.Database.Migrate();
+        }
+
+        // AnalyticsService needs a culture with a region (RegionInfo).
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        PrinterService = new PrinterService();
+        await PrinterService.WaitForPollingToFinish();
+
+        var analytics = new AnalyticsService();
+        Context.JSInterop.Mode = JSRuntimeMode.Loose;
+        Context.Services.AddSingleton(PrinterService);
+        Context.Services.AddSingleton(analytics);
+        Context.Services.AddSingleton<ICrmService>(new CrmService());
+        Context.Services.AddSingleton<IHKWebAPIService>(new HKWebAPIService());
+        Context.Services.AddSingleton(new PageHistoryState());
+        Context.Services.AddSingleton<INotificationService<NotificationBase>>(new NotificationService(new NotificationRepo(), analytics));
+        Context.Render<Header>();
+        Context.Render<DialogManager>();
+    }
+
+    public virtual async Task DisposeAsync()
+    {
+        await Context.DisposeAsync();
+        CultureInfo.CurrentCulture = _culture;
+        RepositoryBase.DefaultDbPath = _dbPath;
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    /// <summary>The printer at the address as the app joins it, set up by the user and known to PrinterService.</summary>
+    protected async Task<PrinterInfo> AddSetUpPrinter(string address)
+    {
+        var printer = new global::MagSharp.Printer(new TcpConnection(address));
+        await printer.Initialize();
+        var info = await PrinterService.CreatePrinterInfo(printer);
+        info.Setup = true;
+        PrinterService.AllPrinters.Add(info);
+        return info;
+    }
+
+    protected void NavigateWithQuery(string query)
+    {
+        var navigation = Context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo(navigation.BaseUri + "?" + query);
+    }
+
+    protected static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        page.FindAll("button").First(b => b.TextContent.Trim() == text);
+}
+
+/// <summary>
+/// Adding by IP, Quickstart, and a printer error, against emulated printers; the firmware and warranty lookups
+/// go to the web API stand-in.
+/// </summary>
+[Collection("WebApis")]
+public sealed class PrinterJobsTests : PrinterPageTests
+{
+    [Fact]
+    public async Task AddPrinterDialog_RefusesBadAndKnownAddresses_SaysWhenNothingIsThere_AndFindsThePrinter()
+    {
+        await using var emulator = new EmulatedPrinter("127.0.0.80", "Ralrovia", "E+");
+        emulator.Start();
+        PrinterService.AllPrinters.Add(new PrinterInfo { Model = new PrinterModel { Ip = "127.0.0.81", Serial = "KNOWN" } });
+        var dialog = Context.Render<AddPrinterDialog>();
+
+        dialog.Find("input").Input("127.0.0");
+        Assert.Contains(Localizations.InvalidIPAddress, dialog.Markup);
+        Assert.True(Button(dialog, Localizations.Connect).HasAttribute("disabled"));
+        dialog.Find("input").Input("127.0.0.81");
+        Assert.Contains(Localizations.PrinterAlreadyAvailable, dialog.Markup);
+
+        dialog.Find("input").Input("127.0.0.82");
+        await Button(dialog, Localizations.Connect).ClickAsync(new());
+        dialog.WaitForAssertion(() => Assert.Contains(Localizations.PrinterNotConnectedTryAgain, dialog.Markup), TimeSpan.FromSeconds(5));
+
+        await Button(dialog, Localizations.Retry).ClickAsync(new());
+        dialog.Find("input").Input("127.0.0.80");
+        await Button(dialog, Localizations.Connect).ClickAsync(new());
+        var display = PrinterModelInfo.GetPrinterModelInfo("Ralrovia", "E+").DisplayName;
+        dialog.WaitForAssertion(() => Assert.Contains(display, dialog.Find(".printer-model-title").TextContent), TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task Quickstart_RefusesADuplicateName_AndSavesTheNamedPrinterToPrintersJson()
+    {
+        await using var emulator = new EmulatedPrinter("127.0.0.83");
+        emulator.Start();
+        PrinterService.AllPrinters.Add(new PrinterInfo { Setup = true, Model = new PrinterModel { Name = "Front desk", Serial = "OTHER" } });
+        NavigateWithQuery("IpAddress=127.0.0.83&Step=NamePrinter");
+        var page = Context.Render<Quickstart>();
+        page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(5));
+        try
+        {
+            page.Find("input.text-input").Input("Front desk");
+            Assert.Contains(string.Format(Localizations.DuplicatePrinterWarning, "Front desk"), page.Markup);
+            await Button(page, Localizations.Next).ClickAsync(new());
+            Assert.Null(new PrinterRepository().GetPrinterBySerial(emulator.SerialNumber, true));
+
+            page.Find("input.text-input").Input("Badge printer");
+            await Button(page, Localizations.Next).ClickAsync(new());
+            var saved = new PrinterRepository().GetPrinterBySerial(emulator.SerialNumber, true);
+            Assert.Equal(("Badge printer", "127.0.0.83", ConnectionType.Ethernet), (saved?.Name, saved?.Ip, saved?.Connection));
+        }
+        finally
+        {
+            new PrinterRepository().DeletePrinter(new PrinterModel { Serial = emulator.SerialNumber, DeviceName = "300" });
+        }
+    }
+
+    [Fact]
+    public async Task Quickstart_GoesThroughFirmwareAndRegistration_AndPrintsTheTestCard()
+    {
+        await using var emulator = new EmulatedPrinter("127.0.0.84");
+        emulator.Start();
+        NavigateWithQuery("IpAddress=127.0.0.84&Step=NamePrinter");
+        var page = Context.Render<Quickstart>();
+        page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(5));
+        try
+        {
+            await Button(page, Localizations.Next).ClickAsync(new());
+            // The stand-in publishes 1.11.0 for this model, newer than the emulator's 1.10.2; the serial is not registered.
+            page.WaitForAssertion(() => Assert.Contains(Localizations.FirmwareUpdateAvailable, page.Markup), TimeSpan.FromSeconds(10));
+            Assert.Contains("1.11.0", page.Markup);
+            await Button(page, Localizations.Next).ClickAsync(new());
+            Assert.Contains(Localizations.RegisterYourPrinter, page.Markup);
+            await Button(page, Localizations.Next).ClickAsync(new());
+            await Button(page, Localizations.PrintTestCard).ClickAsync(new());
+
+            var job = Assert.Single(await emulator.WaitForJobs(1, TimeSpan.FromSeconds(10)));
+            Assert.True(job.ChecksumOk);
+            Assert.Equal("ymcko", Assert.Single(job.Sides).Panels);
+            Assert.True(job.PayloadSize > 0);
+        }
+        finally
+        {
+            new PrinterRepository().DeletePrinter(new PrinterModel { Serial = emulator.SerialNumber, DeviceName = "300" });
+        }
+    }
+
+    [Fact]
+    public async Task PrintersPage_ShowsThePrintersError_AndRetryClearsIt()
+    {
+        await using var emulator = new EmulatedPrinter("127.0.0.85", errorCode: EmulatedPrinter.DefaultErrorCode);
+        emulator.Start();
+        var info = await AddSetUpPrinter("127.0.0.85");
+        Assert.Equal(PrinterStatus.Error, info.PrinterStatus);
+        var page = Context.Render<ElmeVio.Pages.Printers.Printers>();
+
+        Assert.Contains("Card jam", page.Find(".error-panel").TextContent);
+        await page.FindAll(".error-btn").First(b => b.TextContent.Trim() == Localizations.Retry).ClickAsync(new());
+
+        // The handler is async void and renders nothing when it is done, so the emulator is polled.
+        for (var i = 0; i < 100 && emulator.Error != null; i++)
+            await Task.Delay(50);
+        Assert.Null(emulator.Error);
+        Assert.Equal(0, info.Printer.Error.MajorCode);
+        page.Render();
+        Assert.Empty(page.FindAll(".error-panel"));
+    }
+}
+
+/// <summary>
+/// The Ethernet page's scan, over a subnet of the emulators' own; sets MAGSHARP_SCAN_SUBNET, so it runs alone.
+/// </summary>
+[Collection(nameof(NetworkScanCollection))]
+public sealed class PrinterScanTests : PrinterPageTests
+{
+    private readonly string? _subnet = Environment.GetEnvironmentVariable(NetworkScanner.ScanSubnetVariable);
+
+    public override async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable(NetworkScanner.ScanSubnetVariable, "127.0.8");
+        await base.InitializeAsync();
+    }
+
+    public override async Task DisposeAsync()
+    {
+        await base.DisposeAsync();
+        Environment.SetEnvironmentVariable(NetworkScanner.ScanSubnetVariable, _subnet);
+    }
+
+    [Fact]
+    public async Task AddEthernetPrinter_ListsThePrintersTheScanFinds_ExceptThoseSetUp()
+    {
+        await using var setUp = new EmulatedPrinter("127.0.8.2");
+        await using var found = new EmulatedPrinter("127.0.8.3", "Ralrovia", "E+");
+        setUp.Start();
+        found.Start();
+        await AddSetUpPrinter("127.0.8.2");
+
+        var page = Context.Render<AddEthernetPrinter>();
+
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".printer-model-title")), TimeSpan.FromSeconds(20));
+        Assert.Equal(PrinterModelInfo.GetPrinterModelInfo("Ralrovia", "E+").DisplayName, page.Find(".printer-model-title").TextContent.Trim());
+    }
+}

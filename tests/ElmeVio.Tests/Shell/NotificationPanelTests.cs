@@ -1,0 +1,144 @@
+using IElement = AngleSharp.Dom.IElement;
+using Bunit;
+using ElmeVio.Components;
+using ElmeVio.Notifications;
+using ElmeVio.Printer;
+using ElmeVio.Resources;
+using MagSharp.Connections;
+using PrinterEmulator;
+
+namespace ElmeVio.Tests.Shell;
+
+/// <summary>
+/// J9: the notification panel of the app rendered as the host serves it, opened with the header's bell, over the
+/// notifications the app's NotificationService stores; printer errors are cleared on emulated printers.
+/// </summary>
+[Collection("WebApis")]
+public sealed class NotificationPanelTests
+{
+    private static ErrorNotification Error(string title, string serial) => new()
+    {
+        Id = Guid.NewGuid(),
+        CreationDateTime = DateTime.Now,
+        DeletionDateTime = DateTime.Now.AddDays(30),
+        NotificationTitle = title,
+        NotificationMessage = "Ribbon out",
+        PrinterSerialNumber = serial,
+        DeviceName = "300",
+        Major = 3,
+        Minor = 7,
+    };
+
+    /// <summary>An app update, with the action PackageUpdater gives it.</summary>
+    private static UpdateNotification Update(string title) => new()
+    {
+        Id = Guid.NewGuid(),
+        CreationDateTime = DateTime.Now.AddMinutes(-5),
+        NotificationTitle = title,
+        NotificationMessage = "A new version is ready",
+        NewVersion = "9.0.0",
+        OldVersion = "1.0.0",
+        ComponentName = "ElmeVio",
+        UpdateType = UpdateType.Software,
+        Action = $"{Localizations.UpdateNow}|{typeof(PackageUpdater).AssemblyQualifiedName}|TriggerWindowClose",
+    };
+
+    private static async Task<IRenderedComponent<Main>> OpenPanel(ShellApp app)
+    {
+        var main = app.Context.Render<Main>();
+        await main.Find(".notification-bell-content").ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Contains("offcanvas offcanvas-end show", main.Markup));
+        return main;
+    }
+
+    private static IElement Panel(IRenderedComponent<Main> main, string title) =>
+        main.FindAll(".notification-list-panel").Single(p => p.QuerySelector(".notification-item-title")!.TextContent == title);
+
+    private static IElement Button(IElement panel, string text) =>
+        panel.QuerySelectorAll("button").Single(b => b.TextContent.Trim() == text);
+
+    private static async Task<List<INotification>> Stored(ShellApp app) =>
+        (await app.Service<INotificationService<NotificationBase>>().GetAllNotifications()).ToList();
+
+    [Fact]
+    public async Task OpenRefreshDismissOneAndDismissAll()
+    {
+        await using var app = new ShellApp();
+        var notifications = app.Service<INotificationService<NotificationBase>>();
+        await notifications.NewNotificationToAdd(Error("Error on the first printer", "EMU000001"));
+        await notifications.NewNotificationToAdd(Update("Update available"));
+
+        var main = await OpenPanel(app);
+        Assert.Equal(["Error on the first printer", "Update available"],
+            main.FindAll(".notification-item-title").Select(t => t.TextContent));
+
+        await notifications.NewNotificationToAdd(Error("Error on the second printer", "EMU000002"));
+        await main.Find(".notification-pane-refresh").ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Contains("Error on the second printer", main.Markup));
+
+        await Panel(main, "Error on the first printer").QuerySelector(".btn-close")!.ClickAsync(new());
+        main.WaitForAssertion(() => Assert.DoesNotContain("Error on the first printer", main.Markup));
+        Assert.True((await Stored(app)).Single(n => n.NotificationTitle == "Error on the first printer").IsDismissed);
+
+        await main.FindAll("button").Single(b => b.TextContent == Localizations.DismissAllNotifications).ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Contains(Localizations.NoNotificationsToShow, main.Markup));
+        // Errors stay stored, dismissed; the update is deleted.
+        Assert.All(await Stored(app), n => Assert.True(n is ErrorNotification { IsDismissed: true }));
+        Assert.Equal(2, (await Stored(app)).Count);
+    }
+
+    [Fact]
+    public async Task RetryAndCancelClearThePrintersError()
+    {
+        await using var app = new ShellApp();
+        var log = new StringWriter();
+        await using var first = new EmulatedPrinter("127.0.0.73", errorCode: EmulatedPrinter.DefaultErrorCode, log: TextWriter.Synchronized(log));
+        await using var second = new EmulatedPrinter("127.0.0.74", errorCode: EmulatedPrinter.DefaultErrorCode, log: TextWriter.Synchronized(log));
+        var main = app.Context.Render<Main>();
+        // The printers as a scan joins them, with polling stopped so that no scan replaces them.
+        var printers = app.Service<PrinterService>();
+        await printers.WaitForPollingToFinish();
+        var notifications = app.Service<INotificationService<NotificationBase>>();
+        foreach (var emulator in new[] { first, second })
+        {
+            emulator.Start();
+            var printer = new MagSharp.Printer(new TcpConnection(emulator.Address));
+            await printer.Initialize();
+            var info = await printers.CreatePrinterInfo(printer);
+            info.Setup = true;
+            printers.AllPrinters.Add(info);
+            await notifications.NewNotificationToAdd(Error("Error on " + emulator.SerialNumber, emulator.SerialNumber));
+        }
+
+        await main.Find(".notification-bell-content").ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Equal(2, main.FindAll(".notification-list-panel").Count));
+
+        await Button(Panel(main, "Error on " + first.SerialNumber), Localizations.Retry).ClickAsync(new());
+        await Button(Panel(main, "Error on " + second.SerialNumber), Localizations.Cancel).ClickAsync(new());
+
+        main.WaitForAssertion(() =>
+        {
+            Assert.Null(first.Error);
+            Assert.Null(second.Error);
+            Assert.Empty(main.FindAll(".notification-list-panel"));
+        }, TimeSpan.FromSeconds(10));
+        Assert.Contains("127.0.0.73: error-clear retry-current-print-job", log.ToString());
+        Assert.Contains("127.0.0.74: error-clear cancel-current-print-job", log.ToString());
+        Assert.Empty(await Stored(app));
+    }
+
+    [Fact]
+    public async Task UpdatesActionQueuesTheUpdateForTheCloseAndRemovesTheNotification()
+    {
+        await using var app = new ShellApp();
+        await app.Service<INotificationService<NotificationBase>>().NewNotificationToAdd(Update("Update available"));
+        var main = await OpenPanel(app);
+
+        await Button(Panel(main, "Update available"), Localizations.UpdateNow).ClickAsync(new());
+
+        main.WaitForAssertion(() => Assert.Contains(Localizations.NoNotificationsToShow, main.Markup));
+        Assert.Empty(await Stored(app));
+        Assert.True(MauiProgram.RunUpdatesOnClose);
+        Assert.Single(MauiProgram.UpdateFunctions);
+    }
+}
