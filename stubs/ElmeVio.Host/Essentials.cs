@@ -9,7 +9,7 @@ using Microsoft.Maui.ApplicationModel.DataTransfer;
 
 namespace ElmeVio.Host;
 
-public static class Essentials
+internal static class Essentials
 {
     public static void Install()
     {

@@ -50,13 +50,22 @@ public static class HostProgram
         if (page.Content is not BlazorWebView)
             throw new InvalidOperationException($"{Resources.Localizations.WebView2MissingTitle}: no Chromium or Google Chrome.");
 
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            // The host's own name and folder, whichever program starts it (its static web assets manifests are named so).
+            ApplicationName = typeof(HostProgram).Assembly.GetName().Name,
+            ContentRootPath = AppContext.BaseDirectory,
+        });
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
             builder.WebHost.UseUrls(DefaultUrl);
         builder.WebHost.UseStaticWebAssets();
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.AddSingleton<IHostLifetime, WindowLifetime>();
-        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        // The host stops once the app has quit: the page's connections are cut at once, as the window's WebView ends.
+        builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.Zero);
+        // A WebView2 takes messages of any size from the page (designs and rendered card sides are large).
+        builder.Services.AddRazorComponents().AddInteractiveServerComponents().AddHubOptions(o => o.MaximumReceiveMessageSize = null);
 
         // The app's and its API clients' services come from the MauiApp, so its singletons are the same instances that
         // the app's close flow uses; Blazor.Bootstrap's are added here, per circuit (ToastService is scoped).

@@ -121,13 +121,4 @@ public sealed class ManagePrinterTests : IAsyncLifetime
 
         Assert.Null(_emulator!.Error);
     }
-
-    [Fact]
-    public async Task TmpMore()
-    {
-        var page = await OpenPage("127.0.0.73");
-        await page.FindAll("button").Single(b => b.TextContent == Localizations.MoreInformation).ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Contains("Rings", page.Markup), TimeSpan.FromSeconds(10));
-        File.WriteAllText("/tmp/mp-markup.html", page.Markup);
-    }
 }

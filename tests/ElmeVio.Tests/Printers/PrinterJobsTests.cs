@@ -201,6 +201,50 @@ public sealed class PrinterJobsTests : PrinterPageTests
 }
 
 /// <summary>
+/// The background polling of PrinterService, left running, for a saved printer whose emulator goes away and comes back.
+/// </summary>
+[Collection("WebApis")]
+public sealed class PrinterPollingTests
+{
+    [Fact]
+    public async Task ASavedPrinterThatGoesAway_StaysSetUpButDisconnected_AndIsConnectedWhenItComesBack()
+    {
+        var emulator = new EmulatedPrinter("127.0.0.86");
+        emulator.Start();
+        var serial = emulator.SerialNumber;
+        var repository = new PrinterRepository();
+        repository.SavePrinter(new PrinterModel { Name = "Back office", Manufacturer = "Ralrovia", DeviceName = "300", Serial = serial, Ip = "127.0.0.86", Connection = ConnectionType.Ethernet });
+        var service = new PrinterService();
+        PrinterInfo? Saved() => service.AllPrinters.FirstOrDefault(p => p.Model.Serial == serial);
+        try
+        {
+            await Until(() => Saved()?.IsConnected == true);
+            await emulator.DisposeAsync();
+            await Until(() => Saved()?.IsConnected == false);
+            Assert.True(Saved()!.Setup);
+
+            emulator = new EmulatedPrinter("127.0.0.86");
+            emulator.Start();
+            await Until(() => Saved()?.IsConnected == true);
+            Assert.Equal(("Back office", true), (Saved()!.Model.Name, Saved()!.Setup));
+        }
+        finally
+        {
+            await service.WaitForPollingToFinish();
+            await emulator.DisposeAsync();
+            repository.DeletePrinter(new PrinterModel { Serial = serial, DeviceName = "300" });
+        }
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 300 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+}
+
+/// <summary>
 /// The Ethernet page's scan, over a subnet of the emulators' own; sets MAGSHARP_SCAN_SUBNET, so it runs alone.
 /// </summary>
 [Collection(nameof(NetworkScanCollection))]

@@ -57,6 +57,13 @@ public sealed class NotificationPanelTests
     private static IElement Button(IElement panel, string text) =>
         panel.QuerySelectorAll("button").Single(b => b.TextContent.Trim() == text);
 
+    private static async Task Eventually(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+            await Task.Delay(100);
+        Assert.True(condition());
+    }
+
     private static async Task<List<INotification>> Stored(ShellApp app) =>
         (await app.Service<INotificationService<NotificationBase>>().GetAllNotifications()).ToList();
 
@@ -113,17 +120,19 @@ public sealed class NotificationPanelTests
         await main.Find(".notification-bell-content").ClickAsync(new());
         main.WaitForAssertion(() => Assert.Equal(2, main.FindAll(".notification-list-panel").Count));
 
+        // Waited for without blocking: the handlers' awaits go on on the renderer's thread, which bUnit's
+        // WaitForAssertion would hold.
         await Button(Panel(main, "Error on " + first.SerialNumber), Localizations.Retry).ClickAsync(new());
+        await Eventually(() => first.Error == null);
         await Button(Panel(main, "Error on " + second.SerialNumber), Localizations.Cancel).ClickAsync(new());
+        await Eventually(() => second.Error == null);
 
-        main.WaitForAssertion(() =>
-        {
-            Assert.Null(first.Error);
-            Assert.Null(second.Error);
-            Assert.Empty(main.FindAll(".notification-list-panel"));
-        }, TimeSpan.FromSeconds(10));
+        Assert.Empty(main.FindAll(".notification-list-panel"));
         Assert.Contains("127.0.0.73: error-clear retry-current-print-job", log.ToString());
         Assert.Contains("127.0.0.74: error-clear cancel-current-print-job", log.ToString());
+        // The notification is deleted once the printer has answered.
+        for (var i = 0; i < 50 && (await Stored(app)).Count > 0; i++)
+            await Task.Delay(100);
         Assert.Empty(await Stored(app));
     }
 

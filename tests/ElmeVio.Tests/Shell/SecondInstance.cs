@@ -3,44 +3,57 @@ using System.Reflection;
 
 namespace ElmeVio.Tests.Shell
 {
-
-/// <summary>
-/// A second start of the app in a child process, as a user's double-click on a .card file makes one: the test
-/// process's own entry program (testhost, so that the AppInstance stand-in keeps both instances in the same file)
-/// started with the file as its argument, whose startup hook constructs ElmeVio.WinUI.App before anything else.
-/// </summary>
-internal static class SecondInstance
-{
-    public const string Variable = "ELMEVIO_TEST_SECOND_INSTANCE";
-
-    public static Process Start(string argument)
+    /// <summary>
+    /// A second start of the app in a child process, as a double-click on a .card file makes one: the test process's
+    /// own entry program (testhost, so that the AppInstance stand-in keeps both instances in the same file) started
+    /// with the file as its argument, whose startup hook constructs ElmeVio.WinUI.App before anything else.
+    /// </summary>
+    internal static class SecondInstance
     {
-        var folder = AppContext.BaseDirectory;
-        var tests = Assembly.GetExecutingAssembly().GetName().Name!;
-        var entry = Assembly.GetEntryAssembly()!.GetName().Name!;
-        var start = new ProcessStartInfo("dotnet")
+        public const string Variable = "ELMEVIO_TEST_SECOND_INSTANCE";
+
+        public static Process Start(string argument)
         {
-            ArgumentList =
+            var folder = AppContext.BaseDirectory;
+            var tests = Assembly.GetExecutingAssembly().GetName().Name!;
+            var entry = Assembly.GetEntryAssembly()!.GetName().Name!;
+            var start = new ProcessStartInfo("dotnet")
             {
-                "exec",
-                "--runtimeconfig", Path.Combine(folder, tests + ".runtimeconfig.json"),
-                "--depsfile", Path.Combine(folder, tests + ".deps.json"),
-                Path.Combine(folder, entry + ".dll"),
-                argument,
-            },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.Environment["DOTNET_STARTUP_HOOKS"] = Path.Combine(folder, tests + ".dll");
-        start.Environment[Variable] = "1";
-        return Process.Start(start)!;
+                ArgumentList =
+                {
+                    "exec",
+                    "--runtimeconfig", Path.Combine(folder, tests + ".runtimeconfig.json"),
+                    "--depsfile", Path.Combine(folder, tests + ".deps.json"),
+                    Path.Combine(folder, entry + ".dll"),
+                    argument,
+                },
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.Environment["DOTNET_STARTUP_HOOKS"] = Path.Combine(folder, tests + ".dll");
+            start.Environment[Variable] = "1";
+            return Process.Start(start)!;
+        }
+
+        /// <summary>Waits for the second start to end; one that does not is ended, and the test fails.</summary>
+        public static async Task WaitForExit(Process process)
+        {
+            try
+            {
+                await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            }
+            catch (TimeoutException)
+            {
+                process.Kill();
+                throw;
+            }
+        }
     }
 }
-}
 
 /// <summary>
-/// The startup hook (DOTNET_STARTUP_HOOKS, a StartupHook class outside any namespace) of the child: the app's own start,
-/// which hands over and ends, before the entry program's Main.
+/// The startup hook (DOTNET_STARTUP_HOOKS: a StartupHook class outside any namespace) of the second start: the app's
+/// own start, which hands over and ends, before the entry program's Main.
 /// </summary>
 internal static class StartupHook
 {

@@ -373,7 +373,9 @@ namespace ElmeVio.Pages.Cards
             await ProcessSpreadsheetLayout();
             await ProcessSelectedSpreadsheet();
             await ValidateEncodingDataOnFileOpen();
-            StateHasChanged();
+            // Through the renderer's dispatcher: another instance's handover (MauiProgram.HandleAppAction) calls
+            // this from its activation thread.
+            await InvokeAsync(StateHasChanged);
             // A freshly opened file is clean even though the editor may have reported changes
             // while loading it.
             SetDirty(false);
@@ -559,7 +561,7 @@ namespace ElmeVio.Pages.Cards
         {
             // The 140 mm card type is used to fill the placeholders; if it is not defined, an
             // empty string is shown.
-            var xtended = CardType.AllTypes.FirstOrDefault(t => t.heightMM == 140);
+            var xtended = CardType.AllTypes.FirstOrDefault(t => t.widthMM == 140);
             if (xtended == null)
             {
                 return string.Empty;
@@ -567,12 +569,12 @@ namespace ElmeVio.Pages.Cards
 
             if (SettingsManager.Current.UnitsOfMeasurement == "in")
             {
-                float inchesExact = CardType.MMtoIN(xtended.heightMM);
+                float inchesExact = CardType.MMtoIN(xtended.widthMM);
                 return string.Format(resxString, inchesExact.ToString(), Utilities.GetLocalizedUnitAbbr("in"));
             }
             else
             {
-                return string.Format(resxString, xtended.heightMM.ToString(), Utilities.GetLocalizedUnitAbbr("mm"));
+                return string.Format(resxString, xtended.widthMM.ToString(), Utilities.GetLocalizedUnitAbbr("mm"));
             }
         }
 

@@ -242,7 +242,8 @@ function createSide(side) {
 function removeSideCanvas(side) {
     const c = st.sides[side];
     if (c) {
-        c.dispose();
+        // The page may already have dropped the box (the designer left and opened again).
+        Promise.resolve().then(() => c.dispose()).catch(() => {});
         c.box.remove();
         st.sides[side] = null;
     }
