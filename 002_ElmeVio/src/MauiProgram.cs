@@ -554,9 +554,6 @@ namespace ElmeVio
         {
             try
             {
-                // Cancel any job currently running on the printer.
-                await printerInfo.Printer.ClearError("cancel-current-print-job");
-
                 var currentFW = await printerInfo.Printer.Read("id-version-system");
 
                 // An empty firmware reply skips this printer, since Version cannot parse it.

@@ -1004,12 +1004,12 @@ namespace ElmeVio.Components
         }
 
         //Keep this method
-        private void SetPrintStatus(int current, int total, string model)
+        public void SetPrintStatus(int current, int total, string model)
         {
             // Example: current 3 of total 12 gives 25. A total of 0 gives a float infinity or NaN,
             // not an exception.
             var percentage = (((float)current / total) * 100);
-            progress.SetWidth(percentage);
+            progress?.SetWidth(percentage);
             HeaderBubbleStatus = string.Format(Localizations.PrintingOn, model);
             StateHasChanged();
         }

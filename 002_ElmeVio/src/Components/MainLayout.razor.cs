@@ -79,6 +79,8 @@ namespace ElmeVio.Components;
         Thread.CurrentThread.CurrentUICulture = culture;
         CultureInfo.DefaultThreadCurrentCulture = culture;
         CultureInfo.DefaultThreadCurrentUICulture = culture;
+        // A language chosen in the settings panel re-renders the layout (the panel's title) and the page.
+        //H19TMP SettingsManager.OnSettingsUpdated += () => InvokeAsync(StateHasChanged);
 
         if (!_initialAnalytics)
         {
@@ -212,6 +214,7 @@ namespace ElmeVio.Components;
 
         fader = "";
         bootstrapToggle = "d-none";
+        await InvokeAsync(StateHasChanged);
     }
 
 

@@ -201,6 +201,42 @@ public sealed class PrinterJobsTests : PrinterPageTests
 }
 
 /// <summary>
+/// The header bubble of the app as the host serves it (Main, its layout and header), for a printer in error.
+/// </summary>
+[Collection("WebApis")]
+public sealed class HeaderErrorTests
+{
+    [Fact]
+    public async Task TheHeaderShowsTheSavedPrintersError_RetryClearsIt_AndThePageIsNoLongerCovered()
+    {
+        await using var app = new ElmeVio.Tests.Shell.ShellApp();
+        await using var emulator = new EmulatedPrinter("127.0.0.87", errorCode: EmulatedPrinter.DefaultErrorCode);
+        emulator.Start();
+        new PrinterRepository().SavePrinter(new PrinterModel { Name = "Back office", Manufacturer = "Ralrovia", DeviceName = "300", Serial = emulator.SerialNumber, Ip = emulator.Address, Connection = ConnectionType.Ethernet });
+        var main = app.Context.Render<Main>();
+        try
+        {
+            main.WaitForAssertion(() => Assert.Contains("Card jam", main.Find(".header-print-status").TextContent), TimeSpan.FromSeconds(20));
+            Assert.Contains("d-show", main.Find(".notification-background").ClassName);
+            // A few more polling passes, as a user takes to read the error.
+            await Task.Delay(3000);
+            await main.FindAll("button.cancel-retry").First(b => b.TextContent == Localizations.Retry).ClickAsync(new());
+
+            main.WaitForAssertion(() =>
+            {
+                Assert.Contains("d-none", main.Find(".notification-background").ClassName);
+                Assert.DoesNotContain("Card jam", main.Find(".header-print-status").TextContent);
+            }, TimeSpan.FromSeconds(20));
+            Assert.Null(emulator.Error);
+        }
+        finally
+        {
+            await app.Service<PrinterService>().WaitForPollingToFinish();
+        }
+    }
+}
+
+/// <summary>
 /// The background polling of PrinterService, left running, for a saved printer whose emulator goes away and comes back.
 /// </summary>
 [Collection("WebApis")]

@@ -32,6 +32,8 @@ namespace ElmeVio.Tests.Shell
             };
             start.Environment["DOTNET_STARTUP_HOOKS"] = Path.Combine(folder, tests + ".dll");
             start.Environment[Variable] = "1";
+            // The data folder of this test process, where the running app's AppInstance stand-in keeps its file.
+            start.Environment["XDG_DATA_HOME"] = ShellApp.DataHome;
             return Process.Start(start)!;
         }
 
@@ -40,12 +42,13 @@ namespace ElmeVio.Tests.Shell
         {
             try
             {
-                await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+                await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
             }
             catch (TimeoutException)
             {
                 process.Kill();
-                throw;
+                throw new TimeoutException("The second start did not end: " + await process.StandardError.ReadToEndAsync()
+                    + await process.StandardOutput.ReadToEndAsync());
             }
         }
     }

@@ -47,6 +47,9 @@ public sealed class ShellApp : IAsyncDisposable
         Context.Services.AddBlazorBootstrap();
     }
 
+    /// <summary>The local app data of this test process (XDG_DATA_HOME).</summary>
+    public static string DataHome { get; } = Path.Combine(Path.GetTempPath(), $"elmevio-tests-{Environment.ProcessId}");
+
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), $"elmevio-shell-{Guid.NewGuid():N}");
 
     public ElmeVio.WinUI.App WinApp { get; }
@@ -93,7 +96,7 @@ public sealed class ShellApp : IAsyncDisposable
     {
         if (Environment.GetEnvironmentVariable(SecondInstance.Variable) != null)
             return;
-        var dataHome = Path.Combine(Path.GetTempPath(), $"elmevio-tests-{Environment.ProcessId}");
+        var dataHome = DataHome;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(NetworkScanner.ScanSubnetVariable)))
             Environment.SetEnvironmentVariable(NetworkScanner.ScanSubnetVariable, "127.0.16");

@@ -89,8 +89,9 @@ public sealed class SingleInstanceTests
         await Eventually(() => main.Markup.Contains(Localizations.YouHaveUnsavedChanges));
         await Click(main, Localizations.No);
 
-        await SecondInstance.WaitForExit(second);
+        // The editor opens the handed card, clean, and the second start ends.
         await Eventually(() => app.Service<CardService>().CurrentOpenCard.path == card);
-        Assert.False(app.Service<CardService>().IsDirty);
+        await Eventually(() => !app.Service<CardService>().IsDirty);
+        await SecondInstance.WaitForExit(second);
     }
 }

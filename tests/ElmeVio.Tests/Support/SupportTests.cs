@@ -175,8 +175,9 @@ public sealed class SupportTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task FirmwareCheck_OlderPrinterFirmwareGivesANotificationAndAToast()
+    public async Task FirmwareCheck_OlderPrinterFirmwareGivesANotificationAndAToast_AndLeavesThePrintersJobAlone()
     {
+        // The printer waits in an error for the user to retry or cancel its job.
         var printer = await AddEmulatedPrinter("127.0.0.112", EmulatedPrinter.DefaultErrorCode);
         var toasts = new List<HubToastMessage>();
         Func<HubToastMessage, UpdateNotification, Task> onUpdate = (toast, _) => { toasts.Add(toast); return Task.CompletedTask; };
@@ -197,6 +198,7 @@ public sealed class SupportTests : IAsyncLifetime
         var notification = Assert.IsType<UpdateNotification>(Assert.Single(await _notifications.GetAllNotifications()));
         Assert.Equal(("1.10.2", "1.11.0", $"Firmware_{printer.Model.Serial}"), (notification.OldVersion, notification.NewVersion, notification.ComponentName));
         Assert.Equal(string.Format(Localizations.FWUpdateToastMessage, "1.11.0", printer.Model.Name), Assert.Single(toasts).Message);
+        Assert.NotNull(_emulator!.Error);
     }
 
     private static object? Invoke(object target, string method, params object[] args) =>

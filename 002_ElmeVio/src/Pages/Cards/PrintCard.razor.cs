@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using ElmeVio.APIServices;
 using ElmeVio.Components;
@@ -252,7 +251,7 @@ namespace ElmeVio.Pages.Cards
             {
                 int? row = cards[i];
                 progress?.Report((i * 100 / cards.Count, string.Format(Localizations.PrintingOn, model)));
-                SetHeaderPrintStatus(i, cards.Count, model);
+                Header.Instance?.SetPrintStatus(i, cards.Count, model);
 
                 if (row is int skipped && rowErrors.TryGetValue(skipped, out string? errors))
                 {
@@ -280,19 +279,8 @@ namespace ElmeVio.Pages.Cards
             }
 
             progress?.Report((100, string.Format(Localizations.PrintingOn, model)));
-            SetHeaderPrintStatus(cards.Count, cards.Count, model);
+            Header.Instance?.SetPrintStatus(cards.Count, cards.Count, model);
             return printed;
-        }
-
-        /// <summary>
-        /// Header.SetPrintStatus is private and needs the header's progress bar, which shows only while the printer
-        /// reports printing; until it is public and allows for that, it is reached by name when the bar is there.
-        /// </summary>
-        private static void SetHeaderPrintStatus(int current, int total, string model)
-        {
-            const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            if (typeof(Header).GetField("progress", flags)?.GetValue(Header.Instance) != null)
-                typeof(Header).GetMethod("SetPrintStatus", flags)?.Invoke(Header.Instance, [current, total, model]);
         }
 
         private async Task<(byte[] Front, byte[]? Back)> RenderSides(Dictionary<string, string>? row)
