@@ -80,7 +80,7 @@ namespace ElmeVio.Components;
         CultureInfo.DefaultThreadCurrentCulture = culture;
         CultureInfo.DefaultThreadCurrentUICulture = culture;
         // A language chosen in the settings panel re-renders the layout (the panel's title) and the page.
-        //H19TMP SettingsManager.OnSettingsUpdated += () => InvokeAsync(StateHasChanged);
+        SettingsManager.OnSettingsUpdated += () => InvokeAsync(StateHasChanged);
 
         if (!_initialAnalytics)
         {
