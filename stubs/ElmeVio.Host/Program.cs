@@ -6,6 +6,7 @@
 // close flow runs; the host stops when the app quits.
 
 using System.Runtime.InteropServices;
+using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 
 namespace ElmeVio.Host;
@@ -24,12 +25,12 @@ public static class HostProgram
         winApp.Launch();
         var app = Create(args, winApp);
 
-        // The first Ctrl+C closes the window; a second one, or one before any page has been opened, stops at once.
+        // The first Ctrl+C closes the window; a second one, or one while no page is open, stops at once.
         var signals = 0;
         void Close(PosixSignalContext context)
         {
             context.Cancel = true;
-            if (Interlocked.Increment(ref signals) == 1 && ElmeVio.Main.Instance != null)
+            if (Interlocked.Increment(ref signals) == 1 && ElmeVio.Main.Instance != null && OpenPages.Count > 0)
                 Task.Run(winApp.Close);
             else
                 app.Lifetime.StopApplication();
@@ -73,6 +74,7 @@ public static class HostProgram
         foreach (var service in BlazorWebViewServiceCollectionExtensions.Services!.Where(d => own.Contains(d.ServiceType.Assembly)))
             builder.Services.Add(new ServiceDescriptor(service.ServiceType, _ => winApp.Services.GetRequiredService(service.ServiceType), service.Lifetime));
         builder.Services.AddBlazorBootstrap();
+        builder.Services.AddScoped<CircuitHandler, OpenPages>();
 
         var app = builder.Build();
         // The app's wwwroot (copied beside the host by ElmeVio.csproj) at the root path, ahead of the endpoints.
@@ -82,6 +84,24 @@ public static class HostProgram
         app.MapStaticAssets();
         app.MapRazorComponents<HostPage>().AddInteractiveServerRenderMode().AddAdditionalAssemblies(typeof(ElmeVio.Main).Assembly);
         return app;
+    }
+
+    /// <summary>Counts the pages connected now: the window's content is gone when none is.</summary>
+    private sealed class OpenPages : CircuitHandler
+    {
+        public static int Count;
+
+        public override Task OnConnectionUpAsync(Circuit circuit, CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Count);
+            return Task.CompletedTask;
+        }
+
+        public override Task OnConnectionDownAsync(Circuit circuit, CancellationToken cancellationToken)
+        {
+            Interlocked.Decrement(ref Count);
+            return Task.CompletedTask;
+        }
     }
 
     /// <summary>Leaves Ctrl+C and SIGTERM to the window's close (above) instead of ASP.NET's console lifetime.</summary>
