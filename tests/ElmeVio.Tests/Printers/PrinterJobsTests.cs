@@ -104,18 +104,18 @@ public sealed class PrinterJobsTests : PrinterPageTests
         PrinterService.AllPrinters.Add(new PrinterInfo { Model = new PrinterModel { Ip = "127.0.0.81", Serial = "KNOWN" } });
         var dialog = Context.Render<AddPrinterDialog>();
 
-        dialog.Find("input").Input("127.0.0");
+        await dialog.Find("input").InputAsync("127.0.0");
         Assert.Contains(Localizations.InvalidIPAddress, dialog.Markup);
         Assert.True(Button(dialog, Localizations.Connect).HasAttribute("disabled"));
-        dialog.Find("input").Input("127.0.0.81");
+        await dialog.Find("input").InputAsync("127.0.0.81");
         Assert.Contains(Localizations.PrinterAlreadyAvailable, dialog.Markup);
 
-        dialog.Find("input").Input("127.0.0.82");
+        await dialog.Find("input").InputAsync("127.0.0.82");
         await Button(dialog, Localizations.Connect).ClickAsync(new());
         dialog.WaitForAssertion(() => Assert.Contains(Localizations.PrinterNotConnectedTryAgain, dialog.Markup), TimeSpan.FromSeconds(5));
 
         await Button(dialog, Localizations.Retry).ClickAsync(new());
-        dialog.Find("input").Input("127.0.0.80");
+        await dialog.Find("input").InputAsync("127.0.0.80");
         await Button(dialog, Localizations.Connect).ClickAsync(new());
         var display = PrinterModelInfo.GetPrinterModelInfo("Ralrovia", "E+").DisplayName;
         dialog.WaitForAssertion(() => Assert.Contains(display, dialog.Find(".printer-model-title").TextContent), TimeSpan.FromSeconds(5));
@@ -132,12 +132,12 @@ public sealed class PrinterJobsTests : PrinterPageTests
         page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(5));
         try
         {
-            page.Find("input.text-input").Input("Front desk");
+            await page.Find("input.text-input").InputAsync("Front desk");
             Assert.Contains(string.Format(Localizations.DuplicatePrinterWarning, "Front desk"), page.Markup);
             await Button(page, Localizations.Next).ClickAsync(new());
             Assert.Null(new PrinterRepository().GetPrinterBySerial(emulator.SerialNumber, true));
 
-            page.Find("input.text-input").Input("Badge printer");
+            await page.Find("input.text-input").InputAsync("Badge printer");
             await Button(page, Localizations.Next).ClickAsync(new());
             var saved = new PrinterRepository().GetPrinterBySerial(emulator.SerialNumber, true);
             Assert.Equal(("Badge printer", "127.0.0.83", ConnectionType.Ethernet), (saved?.Name, saved?.Ip, saved?.Connection));

@@ -50,13 +50,13 @@ public sealed class SettingsTests
             var main = app.Context.Render<Main>();
             await main.InvokeAsync(() => MainLayout.Instance!.OnToggleSettings());
 
-            main.Find("#settings-language").Change("fr");
-            main.Find("#settings-show-welcome-dialog").Change(false);
-            main.Find("#settings-enable-print-to-file").Change(true);
-            main.Find("#settings-units-of-measurement").Change("in");
-            main.Find("#settings-snapping").Change(false);
-            main.Find("#settings-show-jpeg-warning").Change(false);
-            main.Find("#settings-show-all-card-sizes").Change(true);
+            await main.Find("#settings-language").ChangeAsync("fr");
+            await main.Find("#settings-show-welcome-dialog").ChangeAsync(false);
+            await main.Find("#settings-enable-print-to-file").ChangeAsync(true);
+            await main.Find("#settings-units-of-measurement").ChangeAsync("in");
+            await main.Find("#settings-snapping").ChangeAsync(false);
+            await main.Find("#settings-show-jpeg-warning").ChangeAsync(false);
+            await main.Find("#settings-show-all-card-sizes").ChangeAsync(true);
 
             // Applied: the language is the app's from now on.
             Assert.Equal("fr", CultureInfo.DefaultThreadCurrentUICulture?.Name);
