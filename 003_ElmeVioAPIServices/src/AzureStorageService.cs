@@ -98,13 +98,13 @@ namespace ElmeVio.APIServices
             var sas = await GetSAS();
             // The SAS token read from the vault is appended straight after the table name, so the
             // stored secret must begin with "?".
-            return new TableClient(new Uri("https://" + ConstantsHelper.GetConstant("a_san") + ".table.core.windows.net/" + ConstantsHelper.GetConstant("a_tn") + sas));
+            return new TableClient(new Uri((Environment.GetEnvironmentVariable("ELMEVIO_TABLE_URL") ?? "https://" + ConstantsHelper.GetConstant("a_san") + ".table.core.windows.net") + "/" + ConstantsHelper.GetConstant("a_tn") + sas));
         }
 
         private async Task<BlobContainerClient> GetBlobContainerClient()
         {
             var sas = await GetSAS();
-            return new BlobContainerClient(new Uri("https://" + ConstantsHelper.GetConstant("a_san") + ".blob.core.windows.net/" + ConstantsHelper.GetConstant("a_cn") + sas));
+            return new BlobContainerClient(new Uri((Environment.GetEnvironmentVariable("ELMEVIO_BLOB_URL") ?? "https://" + ConstantsHelper.GetConstant("a_san") + ".blob.core.windows.net") + "/" + ConstantsHelper.GetConstant("a_cn") + sas));
         }
 
 
@@ -120,7 +120,7 @@ namespace ElmeVio.APIServices
             string clientId = ConstantsHelper.GetConstant("a_cid");
             string clientSecret = ConstantsHelper.GetConstant("a_cs");
 
-            string keyVaultUri = $"https://{keyVaultName}.vault.azure.net";
+            string keyVaultUri = Environment.GetEnvironmentVariable("ELMEVIO_VAULT_URL") ?? $"https://{keyVaultName}.vault.azure.net";
             var clientSecretCredential = new ClientSecretCredential(tenantId, clientId, clientSecret);
             var client = new SecretClient(new Uri(keyVaultUri), clientSecretCredential);
             KeyVaultSecret secret = await client.GetSecretAsync(secretName);

@@ -3,7 +3,8 @@
 // application and window their WinUI counterparts. The host starts the app as WinUI does: it constructs
 // the App and calls Launch, which runs OnLaunched on the UI thread. OnLaunched builds the MauiApp through
 // CreateMauiApp, creates the window and raises OnWindowCreated. RaisePlatformMessage and Close raise the
-// window's messages and its Closing event; Exited tells the host that the app has quit.
+// window's messages and its Closing event, as Application.CloseWindow does; Exited tells the host that the app
+// has quit.
 
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Dispatching;
@@ -76,13 +77,15 @@ namespace Microsoft.Maui
         private void Exit() => Exited?.Invoke(this, EventArgs.Empty);
 
         /// <summary>Gives the MAUI application its platform application; Application.Quit comes here as
-        /// the "Terminate" command.</summary>
+        /// the "Terminate" command, and Application.CloseWindow as "CloseWindow", which closes the main window as
+        /// its close button does, after the caller has returned.</summary>
         private sealed class ApplicationHandler(MauiWinUIApplication platformApplication)
             : ElementHandler<IApplication, MauiWinUIApplication>(
                 new PropertyMapper<IApplication, ApplicationHandler>(),
                 new CommandMapper<IApplication, ApplicationHandler>
                 {
                     ["Terminate"] = (handler, _, _) => handler.PlatformView.Exit(),
+                    ["CloseWindow"] = (handler, _, _) => UIThread.Dispatch(() => handler.PlatformView.MainWindow!.AppWindow.RequestClose()),
                 })
         {
             protected override MauiWinUIApplication CreatePlatformElement() => platformApplication;

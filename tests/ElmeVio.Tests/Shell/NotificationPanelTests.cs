@@ -137,7 +137,7 @@ public sealed class NotificationPanelTests
     }
 
     [Fact]
-    public async Task UpdatesActionQueuesTheUpdateForTheCloseAndRemovesTheNotification()
+    public async Task UpdatesActionRemovesTheNotificationAndClosesTheAppThroughTheQueuedUpdate()
     {
         await using var app = new ShellApp();
         await app.Service<INotificationService<NotificationBase>>().NewNotificationToAdd(Update("Update available"));
@@ -149,5 +149,10 @@ public sealed class NotificationPanelTests
         Assert.Empty(await Stored(app));
         Assert.True(MauiProgram.RunUpdatesOnClose);
         Assert.Single(MauiProgram.UpdateFunctions);
+
+        // The window's close runs the queued update (ShutdownApp's dialog, then the installer) and the app quits.
+        main.WaitForAssertion(() => Assert.Contains(Localizations.Update_PreparingTitle, main.Markup), TimeSpan.FromSeconds(10));
+        await main.FindAll("button").Single(b => b.TextContent.Trim() == Localizations.Update_ShutDownButton).ClickAsync(new());
+        await app.Exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 }
