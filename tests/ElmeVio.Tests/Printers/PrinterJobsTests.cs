@@ -190,8 +190,8 @@ public sealed class PrinterJobsTests : PrinterPageTests
         Assert.Contains("Card jam", page.Find(".error-panel").TextContent);
         await page.FindAll(".error-btn").First(b => b.TextContent.Trim() == Localizations.Retry).ClickAsync(new());
 
-        // The handler is async void and renders nothing when it is done, so the emulator is polled.
-        for (var i = 0; i < 100 && emulator.Error != null; i++)
+        // The handler is async void and renders nothing when it is done, so the emulator and the printer's reply are polled.
+        for (var i = 0; i < 100 && (emulator.Error != null || info.Printer.Error.MajorCode != 0); i++)
             await Task.Delay(50);
         Assert.Null(emulator.Error);
         Assert.Equal(0, info.Printer.Error.MajorCode);

@@ -127,7 +127,7 @@ public sealed class NotificationPanelTests
         await Button(Panel(main, "Error on " + second.SerialNumber), Localizations.Cancel).ClickAsync(new());
         await Eventually(() => second.Error == null);
 
-        Assert.Empty(main.FindAll(".notification-list-panel"));
+        await Eventually(() => main.FindAll(".notification-list-panel").Count == 0);
         Assert.Contains("127.0.0.73: error-clear retry-current-print-job", log.ToString());
         Assert.Contains("127.0.0.74: error-clear cancel-current-print-job", log.ToString());
         // The notification is deleted once the printer has answered.
