@@ -1,4 +1,5 @@
 using ElmeVio.Data.Settings;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Cards;
 
@@ -46,6 +47,6 @@ public sealed class CardProfile : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         SettingsManager.AnalyticsService = _settingsAnalytics;
-        Directory.Delete(Root, true);
+        ShellApp.DeleteFolder(Root);
     }
 }

@@ -6,6 +6,7 @@ using ElmeVio.Data.Cards;
 using ElmeVio.Data.Spreadsheets;
 using ElmeVio.Resources;
 using Microsoft.Extensions.DependencyInjection;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Dialogs;
 
@@ -34,7 +35,7 @@ public class DialogTests : IDisposable
     {
         _context.Dispose();
         CultureInfo.CurrentCulture = _culture;
-        Directory.Delete(_folder, true);
+        ShellApp.DeleteFolder(_folder);
     }
 
     private AngleSharp.Dom.IElement Button(string text) => _manager.FindAll("button").Single(b => b.TextContent == text);

@@ -4,6 +4,7 @@ using ElmeVio.Data;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Host;
 
@@ -21,7 +22,7 @@ public sealed class CreateMauiAppTests : IDisposable
     {
         CultureInfo.CurrentCulture = _culture;
         MauiProgram.AppDataPath = null;
-        Directory.Delete(_folder, true);
+        ShellApp.DeleteFolder(_folder);
     }
 
     [Fact]

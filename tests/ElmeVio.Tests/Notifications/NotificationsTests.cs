@@ -5,6 +5,7 @@ using ElmeVio.Notifications;
 using ElmeVio.Tests.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Notifications;
 
@@ -39,7 +40,7 @@ public sealed class NotificationsTests : IDisposable
     {
         CultureInfo.CurrentCulture = _culture;
         SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
+        ShellApp.DeleteFolder(_folder);
     }
 
     /// <summary>The services as MauiProgram registers them; a new pair reads only what is in the file.</summary>

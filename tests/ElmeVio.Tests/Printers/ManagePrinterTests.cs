@@ -14,6 +14,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PrinterEmulator;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Printers;
 
@@ -50,7 +51,7 @@ public sealed class ManagePrinterTests : IAsyncLifetime
             await _emulator.DisposeAsync();
         CultureInfo.CurrentCulture = _culture;
         SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
+        ShellApp.DeleteFolder(_folder);
     }
 
     /// <summary>

@@ -18,6 +18,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PrinterEmulator;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Printers;
 
@@ -65,7 +66,7 @@ public abstract class PrinterPageTests : IAsyncLifetime
         CultureInfo.CurrentCulture = _culture;
         RepositoryBase.DefaultDbPath = _dbPath;
         SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
+        ShellApp.DeleteFolder(_folder);
     }
 
     /// <summary>The printer at the address as the app joins it, set up by the user and known to PrinterService.</summary>

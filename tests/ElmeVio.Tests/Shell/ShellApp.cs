@@ -78,11 +78,16 @@ public sealed class ShellApp : IAsyncDisposable
         CultureInfo.DefaultThreadCurrentUICulture = null;
         SqliteConnection.ClearAllPools();
         log4net.LogManager.ShutdownRepository(typeof(MauiProgram).Assembly);
-        // The app's background work (notifications, printer polling) may still write here for a moment.
-        for (var attempt = 0; Directory.Exists(Folder); attempt++)
+        DeleteFolder(Folder);
+    }
+
+    /// <summary>Deletes a test's folder, where the app's background work (notifications, printer polling) may still write for a moment.</summary>
+    public static void DeleteFolder(string folder)
+    {
+        for (var attempt = 0; Directory.Exists(folder); attempt++)
         {
-            try { Directory.Delete(Folder, true); }
-            catch (IOException) when (attempt < 20) { await Task.Delay(100); }
+            try { Directory.Delete(folder, true); }
+            catch (IOException) when (attempt < 20) { Thread.Sleep(100); }
         }
     }
 

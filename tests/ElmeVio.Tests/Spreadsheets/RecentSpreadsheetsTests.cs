@@ -1,4 +1,5 @@
 using ElmeVio.Data.Spreadsheets;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Spreadsheets;
 
@@ -26,7 +27,7 @@ public class RecentSpreadsheetsTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        Directory.Delete(_folder, true);
+        ShellApp.DeleteFolder(_folder);
     }
 
     [Fact]

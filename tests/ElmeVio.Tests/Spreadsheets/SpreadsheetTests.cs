@@ -14,6 +14,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Color = System.Drawing.Color;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Spreadsheets;
 
@@ -39,7 +40,7 @@ public class SpreadsheetTests : IDisposable
     {
         _sheets.ForEach(s => s.Dispose());
         CultureInfo.CurrentCulture = _culture;
-        Directory.Delete(_folder, true);
+        ShellApp.DeleteFolder(_folder);
     }
 
     [Fact]

@@ -19,6 +19,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using PrinterEmulator;
 using WebApis;
+using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Support;
 
@@ -68,7 +69,7 @@ public sealed class SupportTests : IAsyncLifetime
         CultureInfo.CurrentCulture = _culture;
         RepositoryBase.DefaultDbPath = _dbPath;
         SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
+        ShellApp.DeleteFolder(_folder);
     }
 
     /// <summary>A printer the emulator plays, joined as PrinterService joins a set-up printer.</summary>
