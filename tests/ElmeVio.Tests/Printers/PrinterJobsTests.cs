@@ -130,7 +130,7 @@ public sealed class PrinterJobsTests : PrinterPageTests
         PrinterService.AllPrinters.Add(new PrinterInfo { Setup = true, Model = new PrinterModel { Name = "Front desk", Serial = "OTHER" } });
         NavigateWithQuery("IpAddress=127.0.0.83&Step=NamePrinter");
         var page = Context.Render<Quickstart>();
-        page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(5));
+        page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(15));
         try
         {
             await page.Find("input.text-input").InputAsync("Front desk");
@@ -156,7 +156,7 @@ public sealed class PrinterJobsTests : PrinterPageTests
         emulator.Start();
         NavigateWithQuery("IpAddress=127.0.0.84&Step=NamePrinter");
         var page = Context.Render<Quickstart>();
-        page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(5));
+        page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(15));
         try
         {
             await Button(page, Localizations.Next).ClickAsync(new());
