@@ -166,12 +166,21 @@ public sealed class PrinterJobsTests : PrinterPageTests
             await Button(page, Localizations.Next).ClickAsync(new());
             Assert.Contains(Localizations.RegisterYourPrinter, page.Markup);
             await Button(page, Localizations.Next).ClickAsync(new());
+            // The page goes home once the card is printed; the router would then drop it, so the test stops it there.
+            var home = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var stayHere = Context.Services.GetRequiredService<NavigationManager>().RegisterLocationChangingHandler(context =>
+            {
+                home.TrySetResult(new Uri(context.TargetLocation).AbsolutePath);
+                context.PreventNavigation();
+                return ValueTask.CompletedTask;
+            });
             await Button(page, Localizations.PrintTestCard).ClickAsync(new());
 
             var job = Assert.Single(await emulator.WaitForJobs(1, TimeSpan.FromSeconds(10)));
             Assert.True(job.ChecksumOk);
             Assert.Equal("ymcko", Assert.Single(job.Sides).Panels);
             Assert.True(job.PayloadSize > 0);
+            Assert.Equal("/", await home.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         }
         finally
         {
