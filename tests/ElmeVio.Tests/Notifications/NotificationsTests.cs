@@ -1,11 +1,7 @@
-using System.Globalization;
 using ElmeVio.APIServices;
 using ElmeVio.Data;
 using ElmeVio.Notifications;
 using ElmeVio.Tests.Services;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Notifications;
 
@@ -17,31 +13,15 @@ namespace ElmeVio.Tests.Notifications;
 [Collection("WebApis")]
 public sealed class NotificationsTests : IDisposable
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), $"elmevio-notifications-{Guid.NewGuid():N}");
-    private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
+    private readonly TestDatabase _database = new("notifications");
     private readonly NotificationService _service;
 
     public NotificationsTests()
     {
-        Directory.CreateDirectory(_folder);
-        var dbPath = Path.Combine(_folder, "ElmeVio.db");
-        RepositoryBase.DefaultDbPath = dbPath;
-        using (var dbContext = new RalroViaDataContext(dbPath))
-        {
-            dbContext.Database.Migrate();
-        }
-
-        // AnalyticsService needs a culture with a region (RegionInfo).
-        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
         _service = NewService();
     }
 
-    public void Dispose()
-    {
-        CultureInfo.CurrentCulture = _culture;
-        SqliteConnection.ClearAllPools();
-        ShellApp.DeleteFolder(_folder);
-    }
+    public void Dispose() => _database.Dispose();
 
     /// <summary>The services as MauiProgram registers them; a new pair reads only what is in the file.</summary>
     private static NotificationService NewService() => new(new NotificationRepo(), new AnalyticsService());

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Bunit;
 using ElmeVio.APIServices;
 using ElmeVio.Components;
@@ -10,11 +9,8 @@ using ElmeVio.Resources;
 using ElmeVio.Tests.Services;
 using MagSharp.Connections;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PrinterEmulator;
-using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Printers;
 
@@ -25,22 +21,13 @@ namespace ElmeVio.Tests.Printers;
 [Collection("WebApis")]
 public sealed class ManagePrinterTests : IAsyncLifetime
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), $"elmevio-manageprinter-{Guid.NewGuid():N}");
-    private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
+    private TestDatabase? _database;
     private readonly BunitContext _context = new();
     private EmulatedPrinter? _emulator;
 
     public Task InitializeAsync()
     {
-        Directory.CreateDirectory(_folder);
-        RepositoryBase.DefaultDbPath = Path.Combine(_folder, "ElmeVio.db");
-        using (var dbContext = new RalroViaDataContext(RepositoryBase.DefaultDbPath))
-        {
-            dbContext.Database.Migrate();
-        }
-
-        // AnalyticsService needs a culture with a region (RegionInfo).
-        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        _database = new TestDatabase("manageprinter");
         return Task.CompletedTask;
     }
 
@@ -49,9 +36,7 @@ public sealed class ManagePrinterTests : IAsyncLifetime
         await _context.DisposeAsync();
         if (_emulator != null)
             await _emulator.DisposeAsync();
-        CultureInfo.CurrentCulture = _culture;
-        SqliteConnection.ClearAllPools();
-        ShellApp.DeleteFolder(_folder);
+        _database?.Dispose();
     }
 
     /// <summary>

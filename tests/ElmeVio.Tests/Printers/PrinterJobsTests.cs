@@ -1,4 +1,3 @@
-using System.Globalization;
 using Bunit;
 using ElmeVio.APIServices;
 using ElmeVio.APIServices.Interfaces;
@@ -14,8 +13,6 @@ using ElmeVio.Tests.MagSharpTests;
 using MagSharp.Connections;
 using MagSharp.Scanning;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PrinterEmulator;
 using ElmeVio.Tests.Shell;
@@ -28,23 +25,13 @@ namespace ElmeVio.Tests.Printers;
 /// </summary>
 public abstract class PrinterPageTests : IAsyncLifetime
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), $"elmevio-printerjobs-{Guid.NewGuid():N}");
-    private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
-    private readonly string? _dbPath = RepositoryBase.DefaultDbPath;
+    private TestDatabase? _database;
     protected readonly BunitContext Context = new();
     protected PrinterService PrinterService = null!;
 
     public virtual async Task InitializeAsync()
     {
-        Directory.CreateDirectory(_folder);
-        RepositoryBase.DefaultDbPath = Path.Combine(_folder, "ElmeVio.db");
-        using (var dbContext = new RalroViaDataContext(RepositoryBase.DefaultDbPath))
-        {
-            dbContext.Database.Migrate();
-        }
-
-        // AnalyticsService needs a culture with a region (RegionInfo).
-        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        _database = new TestDatabase("printerjobs");
         PrinterService = new PrinterService();
         await PrinterService.WaitForPollingToFinish();
 
@@ -63,10 +50,7 @@ public abstract class PrinterPageTests : IAsyncLifetime
     public virtual async Task DisposeAsync()
     {
         await Context.DisposeAsync();
-        CultureInfo.CurrentCulture = _culture;
-        RepositoryBase.DefaultDbPath = _dbPath;
-        SqliteConnection.ClearAllPools();
-        ShellApp.DeleteFolder(_folder);
+        _database?.Dispose();
     }
 
     /// <summary>The printer at the address as the app joins it, set up by the user and known to PrinterService.</summary>

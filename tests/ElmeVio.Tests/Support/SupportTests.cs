@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Bunit;
@@ -13,13 +12,10 @@ using ElmeVio.Resources;
 using ElmeVio.Tests.Services;
 using MagSharp.Connections;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using PrinterEmulator;
 using WebApis;
-using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Support;
 
@@ -30,9 +26,7 @@ namespace ElmeVio.Tests.Support;
 [Collection("WebApis")]
 public sealed class SupportTests : IAsyncLifetime
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), $"elmevio-support-{Guid.NewGuid():N}");
-    private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
-    private readonly string? _dbPath = RepositoryBase.DefaultDbPath;
+    private TestDatabase? _database;
     private readonly BunitContext _context = new();
     private readonly List<IAsyncDisposable> _disposables = new();
     private PrinterService _printerService = null!;
@@ -41,15 +35,7 @@ public sealed class SupportTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(_folder);
-        RepositoryBase.DefaultDbPath = Path.Combine(_folder, "ElmeVio.db");
-        using (var dbContext = new RalroViaDataContext(RepositoryBase.DefaultDbPath))
-        {
-            dbContext.Database.Migrate();
-        }
-
-        // AnalyticsService needs a culture with a region (RegionInfo).
-        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        _database = new TestDatabase("support");
         _printerService = new PrinterService();
         await _printerService.WaitForPollingToFinish();
         var analytics = new AnalyticsService();
@@ -66,10 +52,7 @@ public sealed class SupportTests : IAsyncLifetime
         await _context.DisposeAsync();
         foreach (var disposable in _disposables)
             await disposable.DisposeAsync();
-        CultureInfo.CurrentCulture = _culture;
-        RepositoryBase.DefaultDbPath = _dbPath;
-        SqliteConnection.ClearAllPools();
-        ShellApp.DeleteFolder(_folder);
+        _database?.Dispose();
     }
 
     /// <summary>A printer the emulator plays, joined as PrinterService joins a set-up printer.</summary>
@@ -106,7 +89,7 @@ public sealed class SupportTests : IAsyncLifetime
             data["crm"]!["kbArticles"]!.AsArray().Add(new JsonObject { ["id"] = $"kb-guide-{i}", ["name"] = $"Printing guide {i}", ["status"] = "published", ["deleted"] = false, ["description"] = "Printing on each card.", ["permalink_c"] = $"guide-{i}" });
             data["crm"]!["classes"]![0]!["kbArticleIds"]!.AsArray().Add($"kb-guide-{i}");
         }
-        var dataFile = Path.Combine(_folder, "data.json");
+        var dataFile = Path.Combine(_database!.Folder, "data.json");
         File.WriteAllText(dataFile, data.ToJsonString());
         var crmStandIn = WebApisServer.Create(["--urls", "http://127.0.0.1:5082", "--data", dataFile]);
         await crmStandIn.StartAsync();
