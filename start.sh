@@ -18,12 +18,13 @@ export ELMEVIO_TABLE_URL=http://127.0.0.1:10002/devstoreaccount1 ELMEVIO_BLOB_UR
 export ELMEVIO_VAULT_URL=https://standin-vault.localhost:5443 AZURE_AUTHORITY_HOST=https://127.0.0.1:5443
 export HTTPS_PROXY=http://127.0.0.1:5079 SSL_CERT_FILE=${TMPDIR:-/tmp}/elmevio-ca-$$.pem
 
-# Background jobs of a script ignore Ctrl+C's SIGINT: the trap hands it to them as SIGTERM.
+# Background jobs of a script ignore Ctrl+C's SIGINT (Azurite, which handles it itself, runs in a session of its own):
+# the trap hands it to them as SIGTERM.
 # The stand-ins stop once the host has quit.
 trap 'if [[ -n ${host:-} ]]; then kill -TERM $host || true; else kill -TERM ${emulator:-} ${azurite:-} ${webapis:-} 2>/dev/null; exit 130; fi' INT TERM
 dotnet stubs/PrinterEmulator/bin/Debug/net10.0/PrinterEmulator.dll --printer 127.0.0.2 --printer 127.0.0.3:wifi &
 emulator=$!
-node stubs/Azurite/node_modules/azurite/dist/src/azurite.js --silent --inMemoryPersistence --skipApiVersionCheck --disableTelemetry \
+setsid node stubs/Azurite/node_modules/azurite/dist/src/azurite.js --silent --inMemoryPersistence --skipApiVersionCheck --disableTelemetry \
   --blobHost 127.0.0.1 --blobPort 10000 --queueHost 127.0.0.1 --queuePort 10001 --tableHost 127.0.0.1 --tablePort 10002 &
 azurite=$!
 until (: </dev/tcp/127.0.0.1/10002) 2>/dev/null; do sleep 0.2; done

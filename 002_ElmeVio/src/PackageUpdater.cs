@@ -21,7 +21,8 @@ public class PackageUpdater
     private static readonly ILog _logger = LogManager.GetLogger(typeof(PackageUpdater));
 
     /// <summary>
-    /// The installer downloaded by the last check that found a newer version; empty until then.
+    /// The installer downloaded by the last check that found a newer version, or the one "Update now"
+    /// found in the Updates folder; empty until then.
     /// </summary>
     private static string _updateFilePath = string.Empty;
 
@@ -106,11 +107,21 @@ public class PackageUpdater
     }
 
     /// <summary>
-    /// Queues the update for the window's close and closes the main window. Internal static, as the
+    /// Queues the downloaded update for the window's close and closes the main window; without one the
+    /// app stays open. Internal static, as the
     /// notification's action is looked up among the non-public static methods.
     /// </summary>
     internal static void TriggerWindowClose()
     {
+        // A notification kept from an earlier run: its installer is the one the Updates folder kept.
+        if (string.IsNullOrEmpty(_updateFilePath))
+            _updateFilePath = DownloadedUpdate();
+        if (string.IsNullOrEmpty(_updateFilePath))
+        {
+            _logger.Error("No downloaded ElmeVio update to run.");
+            return;
+        }
+
         var window = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault();
         if (window == null)
         {
@@ -121,6 +132,21 @@ public class PackageUpdater
 
         MauiProgram.SetUpHUBUpdateOnClose();
         Microsoft.Maui.Controls.Application.Current!.CloseWindow(window);
+    }
+
+    /// <summary>
+    /// The installer in the Updates folder ("VERSION_file", as the check downloads it) of the newest
+    /// version above the running one; empty when there is none.
+    /// </summary>
+    private static string DownloadedUpdate()
+    {
+        var downloadDirectory = Data.Constants.GetLocalApplicationDataDirectory("Updates");
+        var currentVersion = new Version(AppInfo.Current.Version.ToString(3));
+        if (!Directory.Exists(downloadDirectory)) return string.Empty;
+        return Directory.GetFiles(downloadDirectory)
+            .Select(path => (path, version: Version.TryParse(Path.GetFileName(path).Split('_')[0], out var version) ? version : null))
+            .Where(file => file.version > currentVersion)
+            .MaxBy(file => file.version).path ?? string.Empty;
     }
 
     /// <summary>

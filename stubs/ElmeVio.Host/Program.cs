@@ -3,11 +3,13 @@
 // single-instance check and MauiProgram.CreateMauiApp run for real), and serves the BlazorWebView's root component Main
 // to a browser with Blazor Server on 127.0.0.1 (DefaultUrl; --urls changes it), handing the components the services
 // that CreateMauiApp registered. Ctrl+C or SIGTERM closes the window, as its close button does, so that the app's
-// close flow runs; the host stops when the app quits.
+// close flow runs; the host stops when the app quits. A link to another origin opens with the Launcher (HostPage).
 
 using System.Runtime.InteropServices;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.AspNetCore.Components.WebView.Maui;
+using Microsoft.JSInterop;
+using Microsoft.Maui.ApplicationModel;
 
 namespace ElmeVio.Host;
 
@@ -85,6 +87,10 @@ public static class HostProgram
         app.MapRazorComponents<HostPage>().AddInteractiveServerRenderMode().AddAdditionalAssemblies(typeof(ElmeVio.Main).Assembly);
         return app;
     }
+
+    /// <summary>Opens a link to another origin that the host page hands over, with the Launcher (Essentials.cs).</summary>
+    [JSInvokable]
+    public static Task<bool> OpenExternalLink(string url) => Launcher.Default.OpenAsync(new Uri(url));
 
     /// <summary>Counts the pages connected now: the window's content is gone when none is.</summary>
     private sealed class OpenPages : CircuitHandler

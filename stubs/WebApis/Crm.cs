@@ -1,9 +1,12 @@
 // Stand-in for the support CRM's REST API (SugarCRM v11 style) that CrmService and SugarAuthenticator call:
 // OAuth2 tokens (password and refresh grants), then, with a valid OAuth-Token header, SerialNumber/MultiCheck,
 // Serial/Solution, Errors/Class/Pagination, KBase/Class/Pagination and the filtered KBContents and
-// pec_Printer_Error_Codes searches, all answered from the "crm" part of data.json. The obfuscated serial that
-// Serial/Solution receives is an opaque value here: it is required, never decoded.
+// pec_Printer_Error_Codes searches and Class/Attributes (a class's model record and consumables), all answered from
+// the "crm" part of data.json. The obfuscated serial that Serial/Solution receives is an opaque value here: it is
+// required, never decoded. Class/Attributes finds the class whose id, obfuscated as the app's client does it with our
+// own made-up secret ("idSecret", values.json's sg_os), equals the ID it receives; nothing is decoded.
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -29,6 +32,7 @@ internal class Crm(JsonObject data)
         crm.MapGet("/KBase/Class/Pagination", (HttpRequest request) => Authorized(request, body => ClassList(body, "kbArticleIds", "kbArticles")));
         crm.MapGet("/KBContents", (HttpRequest request) => Authorized(request, body => Search(body, "kbArticles", "KBContents")));
         crm.MapGet("/pec_Printer_Error_Codes", (HttpRequest request) => Authorized(request, body => Search(body, "errorCodes", "pec_Printer_Error_Codes")));
+        crm.MapGet("/Class/Attributes", (HttpRequest request) => Authorized(request, ClassAttributes));
     }
 
     private async Task<IResult> Token(HttpRequest request)
@@ -95,6 +99,25 @@ internal class Crm(JsonObject data)
             .Select(r => Pick(r, SolutionFields))
             .ToArray();
         return Results.Json(new JsonObject { ["AllTotal"] = records.Length, ["Total"] = records.Length, ["records"] = new JsonArray(records) });
+    }
+
+    private IResult ClassAttributes(JsonObject body)
+    {
+        var classRecord = Records("classes").FirstOrDefault(c => Obfuscated(Text(c["id"])) == Text(body["ID"]));
+        return classRecord == null
+            ? Error(404, "not_found", "No class has that ID.")
+            : Results.Json(new JsonObject { ["class_attributes"] = classRecord["attributes"]!.DeepClone(), ["consumables"] = classRecord["consumables"]!.DeepClone() });
+    }
+
+    /// <summary>An id as the client sends it: AES-CBC with PKCS7 padding (key: the first 32 characters of the lowercase
+    /// hex SHA-256 of the secret; IV: the secret's hex bytes), then base64 twice.</summary>
+    private string Obfuscated(string id)
+    {
+        var secret = Text(data["idSecret"]);
+        using var aes = Aes.Create();
+        aes.Key = Encoding.UTF8.GetBytes(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(secret)))[..32]);
+        var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(id), Convert.FromHexString(secret));
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(Convert.ToBase64String(cipher)));
     }
 
     /// <summary>The ids of one class's records (from its list in "classes") that have the status asked for.</summary>

@@ -23,6 +23,8 @@ public static class FileSavePicker
             return FileDialogs.GetSaveFileName(ofn) ? ofn.File : null;
         }
 
-        return FileDialogs.RunZenity("--save", "--confirm-overwrite", "--filename=" + suggestedFileName, "--file-filter=" + pattern);
+        var path = FileDialogs.RunZenity("--save", "--confirm-overwrite", "--filename=" + suggestedFileName, "--file-filter=" + pattern);
+        // A name typed without an extension gets the file type's, as the Windows dialog's DefExt adds it.
+        return path == null || Path.HasExtension(path) ? path : path + fileExtension;
     }
 }

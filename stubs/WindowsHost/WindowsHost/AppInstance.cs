@@ -32,7 +32,7 @@ namespace Microsoft.Windows.AppLifecycle
         private sealed record Entry(string Key, uint ProcessId, long StartTime, int Port);
 
         private static readonly string RegistryPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             Assembly.GetEntryAssembly()?.GetName().Name ?? Process.GetCurrentProcess().ProcessName,
             "AppInstances.json");
 

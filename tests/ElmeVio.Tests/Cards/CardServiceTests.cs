@@ -100,6 +100,27 @@ public sealed class CardServiceTests : IDisposable
     }
 
     [Fact]
+    public void SaveAsWithANameTypedWithoutTheExtensionWritesADesignFile()
+    {
+        // The user types "badge" in the file dialog (zenity, first on PATH).
+        string zenity = Path.Combine(_profile.Root, "zenity");
+        File.WriteAllText(zenity, $"#!/bin/sh\necho '{Path.Combine(_profile.OtherFolder, "badge")}'\n");
+        File.SetUnixFileMode(zenity, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        string? path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", _profile.Root + ":" + path);
+        try
+        {
+            Assert.True(new CardService().SaveAs(File.ReadAllText(_profile.WriteCard(_profile.DefaultFolder, "New"))));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        Assert.Equal(["badge.card"], Directory.GetFiles(_profile.OtherFolder).Select(Path.GetFileName));
+    }
+
+    [Fact]
     public void SampleDesignsShipWithTheAppAndRead()
     {
         // Where the dashboard's Samples tab reads them (CardDashboard.LoadSampleDesigns).

@@ -97,6 +97,18 @@ public sealed class ManagePrinterTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ListsTheConsumablesOfThePrintersClassFromTheCrm()
+    {
+        // EMU000004, a Rio Pro 360 in the stand-in's records.
+        var page = await OpenPage("127.0.0.4");
+
+        page.WaitForAssertion(() => Assert.Contains("YMCKO colour dye film (350 prints) (R3511)", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain("R3617", page.Markup);
+        Assert.DoesNotContain(Localizations.LoadingConsumableInfo, page.Markup);
+        Assert.EndsWith("/9e41b6d0-2f7a-4c85-8d39-360ymcko.png", page.Find("img[alt^='YMCKO']").GetAttribute("src"));
+    }
+
+    [Fact]
     public async Task CancelOfTheShownErrorClearsItOnThePrinter()
     {
         var page = await OpenPage("127.0.0.72", EmulatedPrinter.DefaultErrorCode);

@@ -1,3 +1,4 @@
+using System.Reflection;
 using IElement = AngleSharp.Dom.IElement;
 using Bunit;
 using ElmeVio.Components;
@@ -137,12 +138,28 @@ public sealed class NotificationPanelTests
     }
 
     [Fact]
-    public async Task UpdatesActionRemovesTheNotificationAndClosesTheAppThroughTheQueuedUpdate()
+    public async Task UpdatesActionClosesTheAppThroughTheQueuedUpdateOnlyWithADownloadedInstaller()
     {
         await using var app = new ShellApp();
-        await app.Service<INotificationService<NotificationBase>>().NewNotificationToAdd(Update("Update available"));
+        // A notification kept from an earlier run: this run's check has downloaded nothing.
+        typeof(PackageUpdater).GetField("_updateFilePath", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, string.Empty);
+        var updates = Data.Constants.GetLocalApplicationDataDirectory("Updates");
+        ShellApp.DeleteFolder(updates);
+        var notifications = app.Service<INotificationService<NotificationBase>>();
+        await notifications.NewNotificationToAdd(Update("Update available"));
         var main = await OpenPanel(app);
 
+        // With no installer in the Updates folder, the app stays open.
+        await Button(Panel(main, "Update available"), Localizations.UpdateNow).ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Contains(Localizations.NoNotificationsToShow, main.Markup));
+        Assert.False(MauiProgram.RunUpdatesOnClose);
+
+        // The installer that the earlier run downloaded for that version is the one that runs.
+        Directory.CreateDirectory(updates);
+        File.WriteAllText(Path.Combine(updates, "9.0.0_ElmeVio-9.0.0.msix"), "installer");
+        await notifications.NewNotificationToAdd(Update("Update available"));
+        await main.Find(".notification-pane-refresh").ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Contains("Update available", main.Markup));
         await Button(Panel(main, "Update available"), Localizations.UpdateNow).ClickAsync(new());
 
         main.WaitForAssertion(() => Assert.Contains(Localizations.NoNotificationsToShow, main.Markup));
@@ -154,5 +171,6 @@ public sealed class NotificationPanelTests
         main.WaitForAssertion(() => Assert.Contains(Localizations.Update_PreparingTitle, main.Markup), TimeSpan.FromSeconds(10));
         await main.FindAll("button").Single(b => b.TextContent.Trim() == Localizations.Update_ShutDownButton).ClickAsync(new());
         await app.Exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        ShellApp.DeleteFolder(updates);
     }
 }

@@ -121,6 +121,8 @@ namespace ElmeVio.Pages.Printers
 
         private PrinterInfo printerInfo = new PrinterInfo();
         private IPrinterSerialRecord printerSerialRecord;
+        // Null while they are being loaded.
+        private ISugarConsumableRecord[] Consumables;
 
         private ILog log;
         private bool establishingConnection = true;
@@ -174,6 +176,10 @@ namespace ElmeVio.Pages.Printers
             await GetPrinterSettings();
             printerSerialRecord = await CrmService.SerialCheckRequest(printerInfo.Model.Serial);
 
+            StateHasChanged();
+            // The consumables are the printer class's attributes; a record without a class (the CRM
+            // unreachable) has none to ask for.
+            Consumables = string.IsNullOrEmpty(printerSerialRecord.ClassId) ? [] : (await CrmService.PrinterRecordRequest(printerSerialRecord.ClassId)).Item2;
             StateHasChanged();
         }
 

@@ -221,7 +221,7 @@ function createSide(side) {
     c.box = box;
     c.bgFillType = 'none';
     c.bgColors = {};
-    c.on('object:modified', () => changed());
+    c.on('object:modified', () => { changed(); refreshProperties(); });
     c.on('text:changed', () => scheduleChanged());
     c.on('selection:created', () => refreshProperties());
     c.on('selection:updated', () => refreshProperties());
@@ -1231,7 +1231,8 @@ export async function save() {
 }
 
 export async function fileOpened(json) {
-    const design = JSON.parse(json);
+    // An empty design (a file that could not be read) opens as a blank card of the current type.
+    const design = json ? JSON.parse(json) : {};
     const about = design.about ?? {};
     st.features = { ...(about.features ?? {}), portrait: !!about.portrait, doubleSided: !!design.back };
     st.cardType = about.type ?? st.cardType;

@@ -134,8 +134,9 @@ async function build(model) {
         onmoverow: changed,
         onchangeheader: changed,
         onsort: changed,
-        onundo: changed,
-        onredo: changed,
+        // With nothing to undo or redo, the event comes without a history record.
+        onundo: (instance, record) => record && changed(),
+        onredo: (instance, record) => record && changed(),
         onselection: (instance, x1, y1) => lastCell = [x1, y1]
     }));
     sheet = spreadsheet.worksheets[0];
