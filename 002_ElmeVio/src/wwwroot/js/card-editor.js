@@ -1231,8 +1231,7 @@ export async function save() {
 }
 
 export async function fileOpened(json) {
-    // An empty design (a file that could not be read) opens as a blank card of the current type.
-    const design = json ? JSON.parse(json) : {};
+    const design = JSON.parse(json);
     const about = design.about ?? {};
     st.features = { ...(about.features ?? {}), portrait: !!about.portrait, doubleSided: !!design.back };
     st.cardType = about.type ?? st.cardType;

@@ -4,6 +4,10 @@
 const FORMAT = 1;
 
 export function convertCardDesign(cardJson, cardSizesJson) {
+    // An empty design (a file that could not be read) becomes a blank one: a card of the current type.
+    if (!cardJson) {
+        return '{}';
+    }
     let design;
     try {
         design = JSON.parse(cardJson);
