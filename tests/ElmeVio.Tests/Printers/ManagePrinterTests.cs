@@ -84,8 +84,8 @@ public sealed class ManagePrinterTests : IAsyncLifetime
         Assert.Contains(_emulator!.SerialNumber, page.Markup);
         Assert.Contains("1.10.2", page.Markup);
 
-        page.Find("#standby-after").Change("120");
-        page.Find("#printer-language").Change("de");
+        await page.Find("#standby-after").ChangeAsync("120");
+        await page.Find("#printer-language").ChangeAsync("de");
         // The browser raises no click on a disabled button; an edit is what enables Apply.
         Assert.False(page.Find("#apply-printer-settings").HasAttribute("disabled"));
         await page.Find("#apply-printer-settings").ClickAsync(new());
