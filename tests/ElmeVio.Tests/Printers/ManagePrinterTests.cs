@@ -50,11 +50,7 @@ public sealed class ManagePrinterTests : IAsyncLifetime
 
         var printerService = new PrinterService();
         await printerService.WaitForPollingToFinish();
-        var printer = new MagSharp.Printer(new TcpConnection(address));
-        await printer.Initialize();
-        var info = await printerService.CreatePrinterInfo(printer);
-        info.Setup = true;
-        printerService.AllPrinters.Add(info);
+        var info = await printerService.AddSetUpPrinter(address);
 
         var analytics = new AnalyticsService();
         _context.JSInterop.Mode = JSRuntimeMode.Loose;

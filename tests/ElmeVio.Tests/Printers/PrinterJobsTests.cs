@@ -19,6 +19,20 @@ using ElmeVio.Tests.Shell;
 
 namespace ElmeVio.Tests.Printers;
 
+public static class SetUpPrinters
+{
+    /// <summary>The printer at the address as the app joins it, set up by the user and known to PrinterService.</summary>
+    public static async Task<PrinterInfo> AddSetUpPrinter(this PrinterService printers, string address)
+    {
+        var printer = new global::MagSharp.Printer(new TcpConnection(address));
+        await printer.Initialize();
+        var info = await printers.CreatePrinterInfo(printer);
+        info.Setup = true;
+        printers.AllPrinters.Add(info);
+        return info;
+    }
+}
+
 /// <summary>
 /// The app's pages as bUnit renders them, with the services the program gives them, an empty notification store
 /// of their own, and the app's PrinterService (its polling stopped after the first pass).
@@ -51,17 +65,6 @@ public abstract class PrinterPageTests : IAsyncLifetime
     {
         await Context.DisposeAsync();
         _database?.Dispose();
-    }
-
-    /// <summary>The printer at the address as the app joins it, set up by the user and known to PrinterService.</summary>
-    protected async Task<PrinterInfo> AddSetUpPrinter(string address)
-    {
-        var printer = new global::MagSharp.Printer(new TcpConnection(address));
-        await printer.Initialize();
-        var info = await PrinterService.CreatePrinterInfo(printer);
-        info.Setup = true;
-        PrinterService.AllPrinters.Add(info);
-        return info;
     }
 
     protected void NavigateWithQuery(string query)
@@ -177,7 +180,7 @@ public sealed class PrinterJobsTests : PrinterPageTests
     {
         await using var emulator = new EmulatedPrinter("127.0.0.85", errorCode: EmulatedPrinter.DefaultErrorCode);
         emulator.Start();
-        var info = await AddSetUpPrinter("127.0.0.85");
+        var info = await PrinterService.AddSetUpPrinter("127.0.0.85");
         Assert.Equal(PrinterStatus.Error, info.PrinterStatus);
         var page = Context.Render<ElmeVio.Pages.Printers.Printers>();
 
@@ -301,7 +304,7 @@ public sealed class PrinterScanTests : PrinterPageTests
         await using var found = new EmulatedPrinter("127.0.8.3", "Ralrovia", "E+");
         setUp.Start();
         found.Start();
-        await AddSetUpPrinter("127.0.8.2");
+        await PrinterService.AddSetUpPrinter("127.0.8.2");
 
         var page = Context.Render<AddEthernetPrinter>();
 

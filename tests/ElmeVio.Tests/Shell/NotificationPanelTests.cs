@@ -5,7 +5,7 @@ using ElmeVio.Components;
 using ElmeVio.Notifications;
 using ElmeVio.Printer;
 using ElmeVio.Resources;
-using MagSharp.Connections;
+using ElmeVio.Tests.Printers;
 using PrinterEmulator;
 
 namespace ElmeVio.Tests.Shell;
@@ -110,11 +110,7 @@ public sealed class NotificationPanelTests
         foreach (var emulator in new[] { first, second })
         {
             emulator.Start();
-            var printer = new MagSharp.Printer(new TcpConnection(emulator.Address));
-            await printer.Initialize();
-            var info = await printers.CreatePrinterInfo(printer);
-            info.Setup = true;
-            printers.AllPrinters.Add(info);
+            await printers.AddSetUpPrinter(emulator.Address);
             await notifications.NewNotificationToAdd(Error("Error on " + emulator.SerialNumber, emulator.SerialNumber));
         }
 

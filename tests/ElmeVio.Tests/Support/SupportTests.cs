@@ -9,8 +9,8 @@ using ElmeVio.Notifications;
 using ElmeVio.Pages.Support;
 using ElmeVio.Printer;
 using ElmeVio.Resources;
+using ElmeVio.Tests.Printers;
 using ElmeVio.Tests.Services;
-using MagSharp.Connections;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
@@ -61,12 +61,7 @@ public sealed class SupportTests : IAsyncLifetime
         _emulator = new EmulatedPrinter(address, errorCode: errorCode);
         _emulator.Start();
         _disposables.Add(_emulator);
-        var printer = new global::MagSharp.Printer(new TcpConnection(address));
-        await printer.Initialize();
-        var info = await _printerService.CreatePrinterInfo(printer);
-        info.Setup = true;
-        _printerService.AllPrinters.Add(info);
-        return info;
+        return await _printerService.AddSetUpPrinter(address);
     }
 
     private IRenderedComponent<T> OpenPage<T>(ICrmService crm, PrinterInfo printer) where T : IComponent
