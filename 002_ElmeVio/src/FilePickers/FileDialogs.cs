@@ -109,4 +109,14 @@ internal static class FileDialogs
         var path = output.TrimEnd('\r', '\n');
         return process.ExitCode == 0 && path.Length > 0 ? path : null;
     }
+
+    /// <summary>
+    /// Asks a yes/no question with `zenity --question`. Returns true when the user answers Yes.
+    /// </summary>
+    internal static bool AskZenity(string text)
+    {
+        using var process = Process.Start("zenity", ["--question", "--no-markup", "--text=" + text])!;
+        process.WaitForExit();
+        return process.ExitCode == 0;
+    }
 }

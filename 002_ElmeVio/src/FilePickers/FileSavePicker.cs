@@ -23,8 +23,22 @@ public static class FileSavePicker
             return FileDialogs.GetSaveFileName(ofn) ? ofn.File : null;
         }
 
-        var path = FileDialogs.RunZenity("--save", "--confirm-overwrite", "--filename=" + suggestedFileName, "--file-filter=" + pattern);
-        // A name typed without an extension gets the file type's, as the Windows dialog's DefExt adds it.
-        return path == null || Path.HasExtension(path) ? path : path + fileExtension;
+        while (true)
+        {
+            var path = FileDialogs.RunZenity("--save", "--confirm-overwrite", "--filename=" + suggestedFileName, "--file-filter=" + pattern);
+            if (path == null || path.EndsWith(fileExtension, StringComparison.OrdinalIgnoreCase))
+            {
+                return path;
+            }
+
+            // A name typed without the file type's extension gets it, as the Windows dialog's DefExt adds it.
+            // zenity asked about the name as typed, so a file that the extension makes it name is asked about
+            // here; on No the dialog shows again, as the Windows one stays open.
+            path += fileExtension;
+            if (!File.Exists(path) || FileDialogs.AskZenity($"A file named \"{Path.GetFileName(path)}\" already exists. Do you want to replace it?"))
+            {
+                return path;
+            }
+        }
     }
 }

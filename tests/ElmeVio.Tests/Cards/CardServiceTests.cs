@@ -102,22 +102,46 @@ public sealed class CardServiceTests : IDisposable
     [Fact]
     public void SaveAsWithANameTypedWithoutTheExtensionWritesADesignFile()
     {
-        // The user types "badge" in the file dialog (zenity, first on PATH).
+        // The user types "badge" in the file dialog.
+        Assert.True(SaveAsThroughZenity($"echo '{Path.Combine(_profile.OtherFolder, "badge")}'"));
+
+        Assert.Equal(["badge.card"], Directory.GetFiles(_profile.OtherFolder).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void SaveAsAsksBeforeTheAddedExtensionNamesAnExistingFileAndKeepsADottedNamesType()
+    {
+        string existing = _profile.WriteCard(_profile.OtherFolder, "badge", "data:image/png;base64,KEPT");
+        string before = File.ReadAllText(existing);
+
+        // The user types "badge", answers No to replacing badge.card, and then types "badge.v2".
+        Assert.True(SaveAsThroughZenity(
+            $"case \"$1\" in --question) echo asked >> '{_profile.Root}/asked'; exit 1;; esac\n" +
+            $"[ -e '{_profile.Root}/asked' ] && echo '{Path.Combine(_profile.OtherFolder, "badge.v2")}' || echo '{Path.Combine(_profile.OtherFolder, "badge")}'"));
+
+        Assert.Equal(["asked"], File.ReadAllLines(Path.Combine(_profile.Root, "asked")));
+        Assert.Equal(before, File.ReadAllText(existing));
+        Assert.Equal(["badge.card", "badge.v2.card"], Directory.GetFiles(_profile.OtherFolder).Select(Path.GetFileName).Order());
+    }
+
+    /// <summary>
+    /// Saves a new design with Save As, where the file dialog is a zenity script, first on PATH.
+    /// </summary>
+    private bool SaveAsThroughZenity(string script)
+    {
         string zenity = Path.Combine(_profile.Root, "zenity");
-        File.WriteAllText(zenity, $"#!/bin/sh\necho '{Path.Combine(_profile.OtherFolder, "badge")}'\n");
+        File.WriteAllText(zenity, "#!/bin/sh\n" + script + "\n");
         File.SetUnixFileMode(zenity, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         string? path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", _profile.Root + ":" + path);
         try
         {
-            Assert.True(new CardService().SaveAs(File.ReadAllText(_profile.WriteCard(_profile.DefaultFolder, "New"))));
+            return new CardService().SaveAs(File.ReadAllText(_profile.WriteCard(_profile.DefaultFolder, "New")));
         }
         finally
         {
             Environment.SetEnvironmentVariable("PATH", path);
         }
-
-        Assert.Equal(["badge.card"], Directory.GetFiles(_profile.OtherFolder).Select(Path.GetFileName));
     }
 
     [Fact]

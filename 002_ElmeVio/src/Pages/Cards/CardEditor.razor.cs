@@ -113,6 +113,7 @@ namespace ElmeVio.Pages.Cards
         {
             this.locationChangeHandler?.Dispose();
             SpreadsheetService.RecentSpreadsheetsUpdated -= OnRecentSpreadsheetsUpdated;
+            SettingsManager.OnSettingsUpdated -= UpdateSettings;
             Instance = null;
         }
 
