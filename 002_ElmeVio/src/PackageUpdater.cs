@@ -108,8 +108,8 @@ public class PackageUpdater
 
     /// <summary>
     /// Queues the downloaded update for the window's close and closes the main window; without one the
-    /// app stays open. Internal static, as the
-    /// notification's action is looked up among the non-public static methods.
+    /// app stays open. Internal static, as the notification's action is looked up among the non-public
+    /// static methods.
     /// </summary>
     internal static void TriggerWindowClose()
     {
@@ -141,8 +141,8 @@ public class PackageUpdater
     private static string DownloadedUpdate()
     {
         var downloadDirectory = Data.Constants.GetLocalApplicationDataDirectory("Updates");
-        var currentVersion = new Version(AppInfo.Current.Version.ToString(3));
         if (!Directory.Exists(downloadDirectory)) return string.Empty;
+        var currentVersion = new Version(AppInfo.Current.Version.ToString(3));
         return Directory.GetFiles(downloadDirectory)
             .Select(path => (path, version: Version.TryParse(Path.GetFileName(path).Split('_')[0], out var version) ? version : null))
             .Where(file => file.version > currentVersion)
