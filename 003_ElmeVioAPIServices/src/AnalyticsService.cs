@@ -42,9 +42,8 @@ namespace ElmeVio.APIServices
             public AnalyticsService()
             {
                   _OSDetails = Environment.OSVersion.ToString();
-                  // Build numbers above 22000 are reported as Windows 11 and everything else as
-                  // Windows 10, so the build 22000 itself counts as Windows 10.
-                  _OSFriendlyName = Environment.OSVersion.Version.Build > 22000 ? "Windows 11" : "Windows 10";
+                  // Windows 11 starts at build 22000; earlier builds are reported as Windows 10.
+                  _OSFriendlyName = Environment.OSVersion.Version.Build >= 22000 ? "Windows 11" : "Windows 10";
                   _OSCulture = GetOSRegionInfo();
                   // The measurement id and API secret are put into the query string once here, so
                   // every later post reuses this same URI.
@@ -87,8 +86,8 @@ namespace ElmeVio.APIServices
                 { "params", eventParams }
             };
 
-                  // "events" holds one event object here, not a list.
-                  baseValues.Add("events", eventContents);
+                  // "events" is the list the collector takes, here of one event.
+                  baseValues.Add("events", new[] { eventContents });
                   _ = PostDataAsync(action, baseValues);
             }
 
@@ -156,14 +155,15 @@ namespace ElmeVio.APIServices
                         }
                         else
                         {
-                              // The interpolation writes a GUID wrapped in literal braces, for
-                              // example "{1b4e28ba-2fa1-11d2-883f-0016d3cca427}".
-                              _clientID = $$"""{{{Guid.NewGuid()}}}""";
+                              // The file holds the GUID wrapped in literal braces, for example
+                              // "{1b4e28ba-2fa1-11d2-883f-0016d3cca427}"; the id is sent without
+                              // them, as it is when read back.
+                              _clientID = Guid.NewGuid().ToString();
 
                               // We are using StreamWrite as it is more efficient than File.Writing
                               using (StreamWriter fileStream = File.CreateText(ralroviaGuidFilePath))
                               {
-                                    fileStream.Write(_clientID);
+                                    fileStream.Write($$"""{{{_clientID}}}""");
                               }
                         }
                   }
@@ -234,7 +234,9 @@ namespace ElmeVio.APIServices
                   else
                         regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 
-                  _machineID = regKey.OpenSubKey($@"{GoogleAnalyticsEssentials.SOFTWARE}\{GoogleAnalyticsEssentials.MICROSOFT}\{GoogleAnalyticsEssentials.CRYPTOGRAPHY}")?.GetValue(GoogleAnalyticsEssentials.MACHINE_GUID)?.ToString() ?? string.Empty;
+                  using (regKey)
+                  using (RegistryKey? cryptographyKey = regKey.OpenSubKey($@"{GoogleAnalyticsEssentials.SOFTWARE}\{GoogleAnalyticsEssentials.MICROSOFT}\{GoogleAnalyticsEssentials.CRYPTOGRAPHY}"))
+                        _machineID = cryptographyKey?.GetValue(GoogleAnalyticsEssentials.MACHINE_GUID)?.ToString() ?? string.Empty;
                   return _machineID;
             }
 

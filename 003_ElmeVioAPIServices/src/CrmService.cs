@@ -115,18 +115,16 @@ namespace ElmeVio.APIServices
             PrinterResponseList? returnValue = new PrinterResponseList();
 
             // Create body for multi-check request.
-            var body = "{\"Serial_Numbers\":[\"";
+            var body = "{\"Serial_Numbers\":[";
             // Tracks the first element so commas go only between items. For "A1" and "B2" the body
-            // is {"Serial_Numbers":["A1","B2"]}.
+            // is {"Serial_Numbers":["A1","B2"]}; with no serials it is an empty list.
             bool first = true;
-            // With an empty array the opening quote is never closed, so the body ends as ["]}
-            // rather than an empty list.
             foreach (var serial in theSerialNumbers)
             {
                 if (first)
                 {
                     first = false;
-                    body += JsonEscape(serial) + "\"";
+                    body += "\"" + JsonEscape(serial) + "\"";
                 }
                 else
                 { 

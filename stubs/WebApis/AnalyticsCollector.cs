@@ -1,6 +1,6 @@
 // Stand-in for the Google Analytics measurement-protocol collector that AnalyticsService posts to:
-// POST /mp/collect?measurement_id=..&api_secret=.. with a JSON body whose "events" is one event object (as
-// AnalyticsService sends it) or a list. Each event of the account in data.json ("analytics") is logged as one
+// POST /mp/collect?measurement_id=..&api_secret=.. with a JSON body whose "events" is a list of events (anything
+// else holds no event). Each event of the account in data.json ("analytics") is logged as one
 // JSON line {"name":..,"params":{..}} to stdout and, when a log path is given, to that file. Like the real
 // collector it answers 204 whatever it receives.
 using System.Text.Json.Nodes;
@@ -26,7 +26,6 @@ internal class AnalyticsCollector(JsonObject data, string? logPath)
         var events = body?["events"] switch
         {
             JsonArray list => list.ToArray(),
-            JsonObject single => [single],
             _ => [],
         };
         foreach (var e in events)

@@ -15,8 +15,9 @@ public static class PrintPrnBuilder
     // High-level helper: builds a combined print PRN with side images and mag track data.
     public static byte[] CreatePrintPrn(Card card)
     {
-        // Fails fast when there is nothing to print or encode, so an empty job never gets built.
-        if (card.Front == null && card.Back == null && card.MagEncoding == null)
+        // Fails fast when there is nothing to print or encode, so an empty job never gets built. A
+        // back alone prints only on a duplex job.
+        if (card.Front == null && (card.Back == null || !card.Duplex) && card.MagEncoding == null)
         {
             throw new ArgumentException("Card must have at least one side (front or back) or mag encoding to print.");
         }

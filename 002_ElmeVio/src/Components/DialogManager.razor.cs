@@ -131,13 +131,12 @@ public class DialogManager : ComponentBase
             { nameof(MessageDialog.Title), title },
             { nameof(MessageDialog.Message), message },
             { nameof(MessageDialog.ButtonText), buttonText },
-            { nameof(MessageDialog.OnButton), EventCallback.Factory.Create(this, tcs.SetResult) }
+            { nameof(MessageDialog.OnButton), EventCallback.Factory.Create(this, () => tcs.TrySetResult()) }
         };
 
         await messageDialog.ShowAsync<MessageDialog>(string.Empty, parameters: parameters);
         currentOpenDialog = messageDialog;
-        // A second press would call SetResult again and throw, because the task can only be
-        // completed once.
+        // Only the first press completes the task; a second press before the hide is ignored.
         await tcs.Task;
 
         // currentOpenDialog is not cleared here, so a later HideCurrentDialog hides this modal
@@ -204,7 +203,7 @@ public class DialogManager : ComponentBase
     public async Task<ConfirmationResult> ShowConfirmationDialog(string title, string message, bool showCancel = true, bool showNo = true, string yesText = null)
     {
         // Yes, No and Cancel each complete the same task. The first press decides the result, and
-        // any further press throws because the task is already completed.
+        // any further press is ignored.
         var tcs = new TaskCompletionSource<ConfirmationResult>();
 
         var parameters = new Dictionary<string, object>
@@ -216,9 +215,9 @@ public class DialogManager : ComponentBase
             { nameof(DismissibleConfirmDialog.OnYesText), yesText ?? Localizations.Yes },
             { nameof(DismissibleConfirmDialog.OnNoText), Localizations.No },
             { nameof(DismissibleConfirmDialog.OnCancelText), Localizations.Cancel },
-            { nameof(DismissibleConfirmDialog.OnYes), EventCallback.Factory.Create(this, () => { tcs.SetResult(ConfirmationResult.Yes); }) },
-            { nameof(DismissibleConfirmDialog.OnNo), EventCallback.Factory.Create(this, () => { tcs.SetResult(ConfirmationResult.No); }) },
-            { nameof(DismissibleConfirmDialog.OnCancel), EventCallback.Factory.Create(this, () => { tcs.SetResult(ConfirmationResult.Cancel); }) },
+            { nameof(DismissibleConfirmDialog.OnYes), EventCallback.Factory.Create(this, () => { tcs.TrySetResult(ConfirmationResult.Yes); }) },
+            { nameof(DismissibleConfirmDialog.OnNo), EventCallback.Factory.Create(this, () => { tcs.TrySetResult(ConfirmationResult.No); }) },
+            { nameof(DismissibleConfirmDialog.OnCancel), EventCallback.Factory.Create(this, () => { tcs.TrySetResult(ConfirmationResult.Cancel); }) },
         };
 
         // The parameters are built before the old dialog is hidden, unlike the other methods. The
@@ -318,8 +317,8 @@ public class DialogManager : ComponentBase
             { nameof(EncodingDialog.SpreadsheetEntry), entry },
             { nameof(EncodingDialog.OnClose), EventCallback.Factory.Create<EncodingData>(this, (EncodingData data) => {
                 // The result is set before the hide starts, so the awaiting caller resumes even
-                // though the hide is not awaited. A second OnClose would throw.
-                tcs.SetResult(data);
+                // though the hide is not awaited. A second OnClose is ignored.
+                tcs.TrySetResult(data);
                 encodingDialog.HideAsync();
                 StateHasChanged();
             }) }
@@ -343,7 +342,7 @@ public class DialogManager : ComponentBase
 
         var parameters = new Dictionary<string, object>
         {
-            { nameof(ImportDataDialog.OnDataImported), EventCallback.Factory.Create<Spreadsheet>(this, tcs.SetResult) },
+            { nameof(ImportDataDialog.OnDataImported), EventCallback.Factory.Create<Spreadsheet>(this, spreadsheet => tcs.TrySetResult(spreadsheet)) },
             { nameof(ImportDataDialog.ExistingSpreadsheet), existing },
         };
 
@@ -419,7 +418,7 @@ public class DialogManager : ComponentBase
             { nameof(RelinkSpreadsheetDialog.Spreadsheet), spreadsheet },
             { nameof(RelinkSpreadsheetDialog.CardElementsFront), frontElements },
             { nameof(RelinkSpreadsheetDialog.CardElementsBack), backElements },
-            { nameof(RelinkSpreadsheetDialog.OnMappingConfirmed), EventCallback.Factory.Create<Dictionary<Guid, string>>(this, tcs.SetResult) },
+            { nameof(RelinkSpreadsheetDialog.OnMappingConfirmed), EventCallback.Factory.Create<Dictionary<Guid, string>>(this, mapping => tcs.TrySetResult(mapping)) },
         };
 
         await relinkSpreadsheetDialog.ShowAsync<RelinkSpreadsheetDialog>(string.Empty, parameters: parameters);

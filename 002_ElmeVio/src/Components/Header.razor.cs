@@ -36,6 +36,7 @@ namespace ElmeVio.Components
         public static Header? Instance { get; private set; }
         private string LinkStaticColor { get; set; }
         private PrinterInfo? _errorHeaderDisplayedPrinter { get; set; }
+        private KeyValuePair<PrinterInfo, INotification?> _errorHeaderDisplayedEntry;
         private bool IsPrinterListDisplayed { get; set; } = false;
         private string ActionString { get; set; }
         private bool IsAnyHeaderContentExpanded { get; set; }
@@ -469,7 +470,7 @@ namespace ElmeVio.Components
                 return;
             }
 
-            var matchingEntry = _printerNotificationDictionary.FirstOrDefault(kvp => kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter.Model.Serial);
+            var matchingEntry = FindPrinterEntry(_errorHeaderDisplayedPrinter.Model.Serial);
 
             if (matchingEntry is { Key: not null, Value: not null })
             {
@@ -491,7 +492,7 @@ namespace ElmeVio.Components
         /// </summary>
         public async Task CancelNotification(string serial)
         {
-            var targetEntry = _printerNotificationDictionary.FirstOrDefault(kvp => kvp.Key.Model.Serial == serial);
+            var targetEntry = FindPrinterEntry(serial);
             if (targetEntry.Value != null)
             {
                 _notificationsToClearOut.Add(new KeyValuePair<string, INotification>(serial, targetEntry.Value));
@@ -703,8 +704,7 @@ namespace ElmeVio.Components
                 // entry with a null serial would match.
                 var currentErrorHeaderDisplayedPrinter = sortedList.FirstOrDefault(kvp =>
                     kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter?.Model.Serial);
-                var currentHeaderDisplayedPrinter = _printerNotificationDictionary.FirstOrDefault(kvp =>
-                    kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter?.Model.Serial);
+                var currentHeaderDisplayedPrinter = FindPrinterEntry(_errorHeaderDisplayedPrinter?.Model.Serial);
                 
                 // The summary follows the first sorted printer. A printer that is not set up
                 // always reads as Ready. The percentage becomes -1, which hides the progress bar,
@@ -712,6 +712,11 @@ namespace ElmeVio.Components
                 if(firstPrinterInfo.Key != null)
                 {
                     _summaryStatus = firstPrinterInfo.Key.PrinterStatus;
+                }
+                else
+                {
+                    // With no printers there is nothing to summarise.
+                    _summaryStatus = PrinterStatus.Ready;
                 }
 
                 if (firstPrinterInfo.Key is { Setup: true } && _summaryStatus != PrinterStatus.Printing)
@@ -829,7 +834,7 @@ namespace ElmeVio.Components
         /// The shown error printer is removed from the list kept for the drop-down, so it is not
         /// listed twice. The removal only happens when its notification is still undismissed. It
         /// matches by reference, so it only works when the same PrinterInfo instance is passed
-        /// back.
+        /// back. The entry is kept apart, where FindPrinterEntry finds it.
         /// </summary>
         private async Task SetDataForExpansion(List<KeyValuePair<PrinterInfo, INotification>> printerNotifyDict, PrinterInfo expandedPrinterInfo)
         {
@@ -845,6 +850,7 @@ namespace ElmeVio.Components
                     // the lookup above.
                     var printerRemove = printerNotifyDict.FirstOrDefault(kvp => kvp.Key == expandedPrinterInfo);
                     printerNotifyDict.Remove(printerRemove);
+                    _errorHeaderDisplayedEntry = printerMatch;
                     IsAnyHeaderContentExpanded = true;
                 }
             }
@@ -855,6 +861,13 @@ namespace ElmeVio.Components
             await UpdateNotificationBadge(false);
             UpdateVisibility();
         }
+
+        /// <summary>
+        /// The entry of the printer with this serial, in the drop-down list or, for the shown error
+        /// printer that SetDataForExpansion took out of that list, the entry kept apart.
+        /// </summary>
+        private KeyValuePair<PrinterInfo, INotification?> FindPrinterEntry(string? serial) =>
+            _printerNotificationDictionary.Append(_errorHeaderDisplayedEntry).FirstOrDefault(kvp => kvp.Key?.Model.Serial == serial);
 
         private string UpdateErrorStatus()
         {
@@ -983,17 +996,15 @@ namespace ElmeVio.Components
 
         /// <summary>
         /// Only error entries open the panel. Reopening clears the dismissed flag so the scan sort
-        /// shows the error again. Both values are taken as non-null, which holds for error entries
-        /// built by the update.
+        /// shows the error again. An error whose notification is not stored yet has none to clear.
         /// </summary>
         private void PrinterInfoClickAction(KeyValuePair<PrinterInfo, INotification?> entry)
         {
             if (entry.Key.PrinterStatus == PrinterStatus.Error && entry.Key.Setup)
             {
                 IsAnyHeaderContentExpanded = true;
-                var matchForCurrentPrinter = _printerNotificationDictionary.FirstOrDefault(p => 
-                    p.Value!.PrinterSerialNumber == entry.Value!.PrinterSerialNumber);
-                matchForCurrentPrinter.Value.IsDismissed = false;
+                var matchForCurrentPrinter = FindPrinterEntry(entry.Key.Model.Serial);
+                matchForCurrentPrinter.Value?.IsDismissed = false;
 
                 _errorHeaderDisplayedPrinter = matchForCurrentPrinter.Key;
                 UpdateVisibility();
@@ -1033,8 +1044,7 @@ namespace ElmeVio.Components
                     // that succeeds. A PrinterConnectionException skips the rest, so the panel
                     // stays open.
                     await modalPrinter.Printer.ClearError("retry-current-print-job");
-                    var targetEntry = _printerNotificationDictionary.FirstOrDefault(kvp =>
-                        kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter.Model.Serial);
+                    var targetEntry = FindPrinterEntry(_errorHeaderDisplayedPrinter.Model.Serial);
                     await NotificationService.DeleteNotification<ErrorNotification>(targetEntry.Value);
 
                     await InvokeAsync(async () => { await UpdateNotificationBadge(true); });

@@ -213,7 +213,9 @@ namespace ElmeVio.Components;
         await Task.Delay(500);
 
         fader = "";
-        bootstrapToggle = "d-none";
+        // An overlay shown again during the fade stays.
+        if (!isDarkOverlayVisible)
+            bootstrapToggle = "d-none";
         await InvokeAsync(StateHasChanged);
     }
 
@@ -381,7 +383,7 @@ namespace ElmeVio.Components;
         _notificationList.Clear();
     }
 
-    private async void RetryError(INotification notification)
+    private async Task RetryError(INotification notification)
     {
         var printer = PrinterService.AllPrinters.FirstOrDefault(p => p.Model.Serial == notification.PrinterSerialNumber);
         // Checked against the live printer list rather than the panel's cached list, because the
@@ -397,11 +399,17 @@ namespace ElmeVio.Components;
             _notificationList.Remove(notification);
             StateHasChanged();
 
-            // The printer error is cleared before the stored notification is deleted.
-            await printer.Printer.ClearError("retry-current-print-job");
-            await _notificationService.DeleteNotification<ErrorNotification>(notification);
-
-            _syncingPaused = false;
+            // The printer error is cleared before the stored notification is deleted. Syncing
+            // resumes even when either fails, and the failure reaches the renderer.
+            try
+            {
+                await printer.Printer.ClearError("retry-current-print-job");
+                await _notificationService.DeleteNotification<ErrorNotification>(notification);
+            }
+            finally
+            {
+                _syncingPaused = false;
+            }
 
             if (notification is ErrorNotification errorNotification)
             {
@@ -415,7 +423,7 @@ namespace ElmeVio.Components;
         }
     }
 
-    private async void CancelError(INotification notification)
+    private async Task CancelError(INotification notification)
     {
         var printer = PrinterService.AllPrinters.FirstOrDefault(p => p.Model.Serial == notification.PrinterSerialNumber);
         if (printer != null && printer.PrinterStatus == PrinterStatus.Error)
@@ -427,10 +435,15 @@ namespace ElmeVio.Components;
             _notificationList.Remove(notification);
             StateHasChanged();
 
-            await printer.Printer.ClearError("cancel-current-print-job");
-            await _notificationService.DeleteNotification<ErrorNotification>(notification);
-
-            _syncingPaused = false;
+            try
+            {
+                await printer.Printer.ClearError("cancel-current-print-job");
+                await _notificationService.DeleteNotification<ErrorNotification>(notification);
+            }
+            finally
+            {
+                _syncingPaused = false;
+            }
         }
     }
 
@@ -540,7 +553,7 @@ namespace ElmeVio.Components;
                 CreateNoWindow = true
             };
 
-            var proc = new Process { StartInfo = psi };
+            using var proc = new Process { StartInfo = psi };
             proc.Start();
             var output = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();

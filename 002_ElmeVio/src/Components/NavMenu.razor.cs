@@ -12,7 +12,7 @@ namespace ElmeVio.Components;
 /// Side menu that remembers its collapsed state through SettingsManager; every render reads
 /// _expanded, so that flag must change before StateHasChanged is called.
 /// </summary>
-public class NavMenu : ComponentBase
+public class NavMenu : ComponentBase, IDisposable
 {
     private bool _expanded = true;
     private bool _pluginsLoaded;
@@ -28,12 +28,16 @@ public class NavMenu : ComponentBase
         }
         
         // Subscribe to settings updates to refresh the UI
-        SettingsManager.OnSettingsUpdated += () => InvokeAsync(StateHasChanged);
+        SettingsManager.OnSettingsUpdated += SettingsUpdated;
         
         // The saved setting stores "collapsed", so it is negated here; a fresh install whose
         // setting is false opens expanded.
         _expanded = !SettingsManager.Current.DisplaySidebarCollapsed;
     }
+
+    private void SettingsUpdated() => InvokeAsync(StateHasChanged);
+
+    public void Dispose() => SettingsManager.OnSettingsUpdated -= SettingsUpdated;
 
     private void Expand()
     {

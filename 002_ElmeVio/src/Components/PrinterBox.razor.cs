@@ -110,11 +110,10 @@ namespace ElmeVio.Components
         /// <summary>
         /// Handles the click event by invoking the click callback.
         /// </summary>
-        private void HandleClick()
+        private async Task HandleClick()
         {
-            // The returned task is not awaited, so any exception from the callback does not
-            // surface here.
-            OnClick.InvokeAsync();
+            // Awaited, so an exception from the callback reaches the renderer.
+            await OnClick.InvokeAsync();
         }
 
         /// <summary>

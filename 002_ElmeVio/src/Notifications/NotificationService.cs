@@ -162,9 +162,9 @@ namespace ElmeVio.Notifications
         /// instance.</param>
         public async Task NewNotificationToAdd(INotification notification)
         {
-            // This blocks on the async read with .Result before anything is added, so the
-            // duplicate check sees the store as it is right now.
-            var notifications = GetAllNotifications().Result;
+            // The store is read before anything is added, so the duplicate check sees the store as
+            // it is right now.
+            var notifications = await GetAllNotifications();
             // Only error and update notifications are stored here. Any other type, prompts
             // included, falls through both branches and is dropped without an error.
             if (notification is ErrorNotification errorNotification)

@@ -110,11 +110,10 @@ public class Home : ComponentBase, IDisposable
     }
 
     // keep the page in sync with all settings
-    private void SettingsUpdated()
+    private async void SettingsUpdated()
     {
-        // This call is not awaited, unlike the one in OnInitializedAsync. The render below may
-        // therefore still show the previous recent cards.
-        CardFileManager.LoadRecentFiles();
+        // Awaited, as in OnInitializedAsync, so the render below shows the reloaded recent cards.
+        await CardFileManager.LoadRecentFiles();
         SpreadsheetService.LoadRecentFiles();
         StateHasChanged();
     }

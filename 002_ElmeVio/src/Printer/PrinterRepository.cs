@@ -22,12 +22,13 @@ public class PrinterRepository
     {
         try
         {
-            // Reload before matching so a printer saved by another caller since the last read is
-            // still found and the rewrite does not drop it.
-            RefreshFromFile();
-
             lock (printerLock)
             {
+                // Reload before matching so a printer saved by another caller since the last read
+                // is still found and the rewrite does not drop it; under the lock, so no save
+                // runs between the reload and the write.
+                RefreshFromFile();
+
                 // A printer is identified here by serial and device name together; an entry with
                 // the same serial but another device name is left in place.
                 var index = printerModels.FindIndex(item => item.Serial == printer.Serial && item.DeviceName == printer.DeviceName);
@@ -126,34 +127,39 @@ public class PrinterRepository
     {
         try
         {
-            // SavePrinter replaces by serial alone, unlike DeletePrinter, so a saved printer whose
-            // device name changed overwrites the old entry.
-            RefreshFromFile();
-            
-            var dbPrinterWithSerialNumber = GetPrinterBySerial(incomingPrinter.Serial);
-            
-            if (dbPrinterWithSerialNumber != null)
-            {
-                lock (printerLock)
-                {
-                    // Remove then Add moves the replaced printer to the end of the list, so file
-                    // order follows save order.
-                    printerModels.Remove(dbPrinterWithSerialNumber);
-                    printerModels.Add(incomingPrinter);
-                }
-            }
-            else
-            {
-                lock (printerLock)
-                {
-                    printerModels.Add(incomingPrinter);
-                }
-            }
-            
+            // The whole read, change and write is one step under the lock, so a save or delete
+            // running at the same time cannot reload the file between this change and its write.
             lock (printerLock)
             {
-                var updatedJson = JsonSerializer.Serialize(printerModels, jsonSerializerOptions);
-                File.WriteAllText(PrintersFilePath, updatedJson);
+                // SavePrinter replaces by serial alone, unlike DeletePrinter, so a saved printer whose
+                // device name changed overwrites the old entry.
+                RefreshFromFile();
+
+                var dbPrinterWithSerialNumber = GetPrinterBySerial(incomingPrinter.Serial);
+
+                if (dbPrinterWithSerialNumber != null)
+                {
+                    lock (printerLock)
+                    {
+                        // Remove then Add moves the replaced printer to the end of the list, so file
+                        // order follows save order.
+                        printerModels.Remove(dbPrinterWithSerialNumber);
+                        printerModels.Add(incomingPrinter);
+                    }
+                }
+                else
+                {
+                    lock (printerLock)
+                    {
+                        printerModels.Add(incomingPrinter);
+                    }
+                }
+
+                lock (printerLock)
+                {
+                    var updatedJson = JsonSerializer.Serialize(printerModels, jsonSerializerOptions);
+                    File.WriteAllText(PrintersFilePath, updatedJson);
+                }
             }
         }
         catch (Exception ex)

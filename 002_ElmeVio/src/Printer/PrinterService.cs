@@ -20,6 +20,7 @@ public class PrinterService
 
     private bool isPolling = true;
     private bool finishedPolling = false;
+    private Task refreshing = Task.CompletedTask;
 
     public Action<List<PrinterInfo>>? PrinterScanComplete { get; set; } = null;
     public Action<PrinterInfo>? PrinterConnected { get; set; } = null;
@@ -144,9 +145,11 @@ public class PrinterService
     {
         while (isPolling)
         {
-            // A pass gets at most 10 seconds before the loop moves on, but an unfinished pass
-            // keeps running and may still finish and replace AllPrinters later.
-            await Task.WhenAny(RefreshAllPrinters(), Task.Delay(TimeSpan.FromSeconds(10)));
+            // A pass gets at most 10 seconds before the loop moves on; an unfinished pass keeps
+            // running, and no new pass starts until it has finished.
+            if (refreshing.IsCompleted)
+                refreshing = RefreshAllPrinters();
+            await Task.WhenAny(refreshing, Task.Delay(TimeSpan.FromSeconds(10)));
             await Task.Delay(TimeSpan.FromSeconds(1));
         }
         finishedPolling = true;

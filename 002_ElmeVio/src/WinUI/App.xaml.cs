@@ -44,8 +44,9 @@ public partial class App : MauiWinUIApplication
 
 			var instanceCurrent = AppInstance.GetCurrent();
 			// Blocks until the activation reaches the current instance, then gives up its key and
-			// exits.
-			appInstance.RedirectActivationToAsync(instanceCurrent.GetActivatedEventArgs()).GetAwaiter().GetResult();
+			// exits. The redirect runs on the thread pool, so its completion does not wait for this
+			// blocked UI thread.
+			Task.Run(async () => await appInstance.RedirectActivationToAsync(instanceCurrent.GetActivatedEventArgs())).GetAwaiter().GetResult();
 			instanceCurrent.UnregisterKey();
 	
 			Process.GetCurrentProcess().Kill();

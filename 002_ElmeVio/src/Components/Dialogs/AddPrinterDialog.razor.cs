@@ -15,7 +15,7 @@ public class AddPrinterDialog : ComponentBase
 {
     /// <summary>
     /// Steps of the dialog: AddPrinter, then Connecting, then PrinterFound or
-    /// PrinterConnectionFailed. Retry and every parameter set return to AddPrinter.
+    /// PrinterConnectionFailed. Retry and every new showing return to AddPrinter.
     /// </summary>
     private enum State
     {
@@ -48,12 +48,12 @@ public class AddPrinterDialog : ComponentBase
     public PrinterService PrinterService { get; set; } = default!;
 
     /// <summary>
-    /// Runs on every parameter set, including the first, so any typed address and result are
-    /// discarded and the input step shows again.
+    /// Runs once for each showing (the modal makes a new instance each time), so any typed address
+    /// and result are discarded and the input step shows again; a re-render of the parent keeps them.
     /// </summary>
-    protected override void OnParametersSet()
+    protected override void OnInitialized()
     {
-        base.OnParametersSet();
+        base.OnInitialized();
         ipAddress = string.Empty;
         message = string.Empty;
         ipAddressValid = false;
@@ -126,7 +126,7 @@ public class AddPrinterDialog : ComponentBase
 
     void Retry()
     {
-        // Same reset as OnParametersSet. foundPrinterInfo is left as is but is only shown after a
+        // Same reset as OnInitialized. foundPrinterInfo is left as is but is only shown after a
         // new successful connect.
         ipAddress = string.Empty;
         message = string.Empty;

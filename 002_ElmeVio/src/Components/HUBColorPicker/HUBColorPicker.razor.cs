@@ -9,7 +9,7 @@ using PointerEventArgs = Microsoft.AspNetCore.Components.Web.PointerEventArgs;
 
 namespace ElmeVio.Components.HUBColorPicker
 {
-    public class HUBColorPicker : ComponentBase
+    public class HUBColorPicker : ComponentBase, IDisposable
     {
         #region Color Picker Parameters
 
@@ -504,6 +504,8 @@ namespace ElmeVio.Components.HUBColorPicker
             // Without an injected tool the eyedropper button does nothing.
             if (this._eyeDropperTool != null)
             {
+                // Subscribed once, however often the button is clicked before a pick.
+                this._eyeDropperTool.ColorSelected -= OnEyeDropperColorSelected;
                 this._eyeDropperTool.ColorSelected += OnEyeDropperColorSelected;
                 this._eyeDropperTool?.Activate();
             }
@@ -521,6 +523,14 @@ namespace ElmeVio.Components.HUBColorPicker
             this.TriggerColorCommit();
             // The subscription is one-shot: it is removed after the first picked color, so the
             // next click has to subscribe again.
+            if (this._eyeDropperTool != null) this._eyeDropperTool.ColorSelected -= OnEyeDropperColorSelected;
+        }
+
+        /// <summary>
+        /// A picker that goes away before a pick leaves the tool.
+        /// </summary>
+        public void Dispose()
+        {
             if (this._eyeDropperTool != null) this._eyeDropperTool.ColorSelected -= OnEyeDropperColorSelected;
         }
 

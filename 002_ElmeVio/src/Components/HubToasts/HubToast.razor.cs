@@ -41,6 +41,11 @@ namespace ElmeVio.Components.HubToasts
 
         private bool _progressBarStarted;
 
+        /// <summary>
+        /// The timer of the running countdown loop, disposed by StopTimer to end that loop.
+        /// </summary>
+        private PeriodicTimer? _progressBarTimer;
+
         protected override void OnInitialized()
         {
             if (objRef == null)
@@ -79,7 +84,7 @@ namespace ElmeVio.Components.HubToasts
                 // The bar loses this many percent per 100 ms tick, so it reaches zero after Delay
                 // milliseconds. Example: Delay 5000 gives 2 per tick, 50 ticks, 5 seconds.
                 double progressBarDecrement = 10000d / Delay;
-                PeriodicTimer timer = new PeriodicTimer(TimeSpan.FromMilliseconds(100d));
+                PeriodicTimer timer = _progressBarTimer = new PeriodicTimer(TimeSpan.FromMilliseconds(100d));
                 try
                 {
                     while (await timer.WaitForNextTickAsync())
@@ -123,11 +128,13 @@ namespace ElmeVio.Components.HubToasts
 
 
         /// <summary>
-        /// Hovering sets the width to zero, which ends any running countdown loop, and turns
-        /// auto-hide off on both the toast and its message.
+        /// Hovering ends any running countdown loop, even one that has not seen the width at zero
+        /// before the pointer leaves again, and turns auto-hide off on both the toast and its
+        /// message.
         /// </summary>
         private void StopTimer()
         {
+            _progressBarTimer?.Dispose();
             _toastProgressBarWidth = 0;
             _showProgressBar = false;
             AutoHide = false;
@@ -148,18 +155,18 @@ namespace ElmeVio.Components.HubToasts
 
         }
 
-        private void ExecuteMessageFunction()
+        private async Task ExecuteMessageFunction()
         {
             // Hiding is started before the click function runs and is not awaited, so the toast
             // closes even if that function throws.
-            InvokeAsync(HideAsync);
+            _ = InvokeAsync(HideAsync);
 
             if (ToastMessage is HubToastMessage HubMessage)
             {
                 if (HubMessage.ClickFunction != null)
                 {
-                    // The function's task is not awaited, so its errors are not observed here.
-                    HubMessage.ClickFunction();
+                    // Awaited, so an error of the function reaches the renderer.
+                    await HubMessage.ClickFunction();
                 }
             }
         }
@@ -197,6 +204,8 @@ namespace ElmeVio.Components.HubToasts
             builder.AddComponentParameter(19, "Name", IconName.XCircle);
             builder.AddComponentParameter(20, "Size", IconSize.x3);
             builder.AddComponentParameter(21, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HideAsync));
+            // The close click stays on the icon, so it does not also run the toast's click function.
+            builder.AddEventStopPropagationAttribute(21, "onclick", true);
             builder.AddComponentParameter(22, "aria-label", ElmeVio.Resources.Localizations.Hide);
             builder.CloseComponent();
 
@@ -318,6 +327,9 @@ namespace ElmeVio.Components.HubToasts
                 foreach (var message in Messages)
                 {
                     builder.OpenComponent<HubToast>(4);
+                    // Each message keeps its own toast, with its progress and hover state, when
+                    // others are removed from the list.
+                    builder.SetKey(message);
                     // A toast auto-hides if the stack does or the message asks it to, and every
                     // toast shares the stack's Delay.
                     builder.AddComponentParameter(5, "AutoHide", AutoHide || message.AutoHide);

@@ -46,6 +46,9 @@ public class CardService
             string? directory = Path.GetDirectoryName(file.path) ?? string.Empty;
             string newFilePath = Path.Combine(directory, newName + FileExtension);
             File.Move(file.path, newFilePath);
+            // The open card follows its file, so a later save writes the renamed file.
+            if (CurrentOpenCard.path == file.path)
+                CurrentOpenCard = CurrentOpenCard with { path = newFilePath, name = newName };
             // Match is by exact path string, so the same file reached through a differently cased
             // or relative path is not found.
             int index = recentFileEntries.FindIndex(x => x.CardFile.path == file.path);

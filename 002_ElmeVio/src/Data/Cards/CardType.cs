@@ -79,7 +79,8 @@ public class CardType
     {
         try
         {
-            var root = System.Text.Json.JsonDocument.Parse(json).RootElement;
+            using var document = System.Text.Json.JsonDocument.Parse(json);
+            var root = document.RootElement;
             if (root.TryGetProperty("about", out var about) &&
                 about.TryGetProperty("type", out var typeObj) &&
                 typeObj.TryGetProperty("name", out var nameObj) &&

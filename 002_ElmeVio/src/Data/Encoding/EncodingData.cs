@@ -32,7 +32,8 @@ namespace ElmeVio.Data.Encoding
         /// </summary>
         public static EncodingData ExtractFromJson(string json)
         {
-            JsonElement root = JsonDocument.Parse(json).RootElement;
+            using JsonDocument document = JsonDocument.Parse(json);
+            JsonElement root = document.RootElement;
 
             if (root.TryGetProperty("encoding", out JsonElement encodingElement) &&
                 encodingElement.ValueKind == JsonValueKind.Object &&

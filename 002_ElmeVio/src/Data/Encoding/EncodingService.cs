@@ -295,7 +295,10 @@ namespace ElmeVio.Data.Encoding
                         continue;
                     }
 
-                    trackExample = Regex.Replace(trackExample, "\\{" + Regex.Escape(title) + "\\}", value, RegexOptions.IgnoreCase);
+                    // The value is taken as it is, not as a replacement pattern; braces are
+                    // stripped as in the encoded text, so it cannot form a new token.
+                    value = value.Replace("{", "").Replace("}", "");
+                    trackExample = Regex.Replace(trackExample, "\\{" + Regex.Escape(title) + "\\}", _ => value, RegexOptions.IgnoreCase);
                 }
 
                 // The list has one entry per spreadsheet row, so list indices equal row indices
@@ -533,7 +536,7 @@ namespace ElmeVio.Data.Encoding
                 // Braces are stripped from the value so it cannot form a new token that the
                 // cleanup below would delete.
                 value = value.Replace("{", "").Replace("}", "");
-                resolved = Regex.Replace(resolved, "\\{" + Regex.Escape(title) + "\\}", value, RegexOptions.IgnoreCase);
+                resolved = Regex.Replace(resolved, "\\{" + Regex.Escape(title) + "\\}", _ => value, RegexOptions.IgnoreCase);
             }
 
             // Tokens with no matching title are removed, so they never reach the stripe as text.
@@ -600,7 +603,7 @@ namespace ElmeVio.Data.Encoding
                     {
                         // Several errors for the same row and track are merged into one text, with
                         // repeats removed by Distinct.
-                        var existing = rowErrors[error.TrackNumber].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+                        var existing = rowErrors[error.TrackNumber].Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
                         existing.Add(localizedMessage);
                         rowErrors[error.TrackNumber] = string.Join("\n", existing.Distinct());
                     }

@@ -32,8 +32,16 @@ namespace ElmeVio.Data.Spreadsheets
             SavePath = path;
             stagingPath = Path.GetTempFileName();
             // Opening a file copies it straight into staging, so later edits never touch the
-            // original until Save.
-            CopyFileWithRetry(SavePath, stagingPath);
+            // original until Save. A copy that fails takes its staging file with it.
+            try
+            {
+                CopyFileWithRetry(SavePath, stagingPath);
+            }
+            catch
+            {
+                File.Delete(stagingPath);
+                throw;
+            }
         }
 
         private static void CopyFileWithRetry(string sourcePath, string destinationPath, int maxRetries = 3)

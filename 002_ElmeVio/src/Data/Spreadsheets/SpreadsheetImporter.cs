@@ -98,6 +98,8 @@ public static class SpreadsheetImporter
         // an existing one when the titles are identical.
         var mergedModel = MergeColumnDefinitions(existing, importedModel);
         MergeRowData(mergedModel, existing, importedModel);
+        foreach (var (key, title) in mergedModel.Titles.Where(kvp => kvp.Value.StartsWith(NewColumn)).ToList())
+            mergedModel.Titles[key] = title[NewColumn.Length..];
         // Images are merged after rows; on a duplicate file name the imported thumbnail replaces
         // the existing one.
         MergeImages(mergedModel, existing, importedModel);
@@ -165,7 +167,9 @@ public static class SpreadsheetImporter
             if (targetColumnOrAction == DoNotImport)
                 columnsToDelete.Add(incomingTitleKey.Key);
             else if (targetColumnOrAction == NewColumn)
-                continue;
+                // Marked so that the merge by title does not join it to an existing column of the
+                // same title; the mark is taken off once the rows are merged.
+                importedModel.Titles[incomingTitleKey.Key] = NewColumn + incomingColumnName;
             else
                 importedModel.Titles[incomingTitleKey.Key] = targetColumnOrAction;
         }
@@ -186,9 +190,12 @@ public static class SpreadsheetImporter
     {
         var mergedModel = new SpreadsheetDataModel();
         // Existing titles come first, so existing columns keep their relative order and new titles
-        // are appended. Distinct drops repeated titles, which also joins columns that share a
-        // title within one file.
-        var allTitles = existingModel.GetAllColumnTitles().Values.Concat(imported.GetAllColumnTitles().Values).Distinct().ToList();
+        // are appended. Each incoming title joins one existing column of that title that no
+        // earlier incoming column joined, so columns that share a title within one file stay
+        // apart.
+        var existingTitles = existingModel.GetAllColumnTitles().Values.ToList();
+        var unmatchedTitles = existingTitles.ToList();
+        var allTitles = existingTitles.Concat(imported.GetAllColumnTitles().Values.Where(title => !unmatchedTitles.Remove(title))).ToList();
 
         for (int i = 0; i < allTitles.Count; i++)
         {
@@ -248,9 +255,14 @@ public static class SpreadsheetImporter
         Dictionary<string, string> newTitles)
     {
         var newRow = new Dictionary<string, string>();
+        // Each source column fills one merged column, so the second column of a title fills the
+        // second merged column of that title.
+        var unmatchedTitles = new Dictionary<string, string>(oldTitles);
         foreach (var (newKey, title) in newTitles)
         {
-            var oldKey = oldTitles.FirstOrDefault(kvp => kvp.Value == title).Key;
+            var oldKey = unmatchedTitles.FirstOrDefault(kvp => kvp.Value == title).Key;
+            if (oldKey != null)
+                unmatchedTitles.Remove(oldKey);
             // Cells whose title is absent from the source become empty strings, so every merged
             // row has a value for every merged column.
             newRow[newKey] = oldKey != null && oldRow.TryGetValue(oldKey, out var value) ? value : string.Empty;

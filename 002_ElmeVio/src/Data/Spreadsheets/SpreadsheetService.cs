@@ -100,9 +100,8 @@ public class SpreadsheetService
             LastOpened = DateTime.Now
         };
         
-        // The new entry is appended to the end, not the front, so the list is only newest first
-        // again after the next load.
-        RecentSpreadsheets.Add(newInstance);
+        // The new entry goes to the front, so the list stays newest first.
+        RecentSpreadsheets.Insert(0, newInstance);
         SaveRecentSpreadsheets();
         return newInstance;
     }

@@ -72,10 +72,7 @@ namespace ElmeVio.Pages.Cards
 
             // Any card service error during this page's use shows a generic "error opening card"
             // dialog. The message text passed to the handler is ignored.
-            CardFileManager.OnError += async (string _) =>
-            {
-                await DialogManager.Instance.ShowMessageDialog(MessageDialog.MessageType.Error, Localizations.ErrorOpeningCard, Localizations.ErrorOpeningCard, Localizations.Continue);
-            };
+            CardFileManager.OnError += OnCardError;
 
             await CardFileManager.LoadRecentFiles();
 
@@ -106,19 +103,25 @@ namespace ElmeVio.Pages.Cards
             LoadSampleDesigns();
         }
 
-        private void SettingsUpdated()
+        private async void OnCardError(string _)
+        {
+            await DialogManager.Instance.ShowMessageDialog(MessageDialog.MessageType.Error, Localizations.ErrorOpeningCard, Localizations.ErrorOpeningCard, Localizations.Continue);
+        }
+
+        private async void SettingsUpdated()
         {
             // Settings such as units or the recent-file list can change while the page is open, so
-            // the recent files are reloaded and the page is re-rendered.
-            CardFileManager.LoadRecentFiles();
+            // the recent files are reloaded and the page is re-rendered once they are.
+            await CardFileManager.LoadRecentFiles();
             StateHasChanged();
         }
 
         public void Dispose()
         {
-            // The handler is removed here so the static SettingsManager does not keep this page
-            // alive or call it after disposal.
+            // The handlers are removed here so the static SettingsManager and the card service do
+            // not keep this page alive or call it after disposal.
             SettingsManager.OnSettingsUpdated -= SettingsUpdated;
+            CardFileManager.OnError -= OnCardError;
         }
 
         private void SetTab(DesignerHomePageTab tab)

@@ -53,6 +53,7 @@ namespace ElmeVio.Pages.Cards
         #endregion
 
         private IDisposable? locationChangeHandler;
+        private DotNetObjectReference<CardEditor>? dotNetRef;
         private ILog logger;
 
         private bool loading = true;
@@ -112,6 +113,9 @@ namespace ElmeVio.Pages.Cards
         public void Dispose()
         {
             this.locationChangeHandler?.Dispose();
+            CardService.OnCardSaved -= OnCardSaved;
+            CardService.OnError -= OnCardError;
+            dotNetRef?.Dispose();
             SpreadsheetService.RecentSpreadsheetsUpdated -= OnRecentSpreadsheetsUpdated;
             SettingsManager.OnSettingsUpdated -= UpdateSettings;
             Instance = null;
@@ -181,15 +185,19 @@ namespace ElmeVio.Pages.Cards
 
         private void SetupEventHandlers()
         {
-            CardService.OnCardSaved += () => SetDirty(false);
-            CardService.OnError += async _ => await DialogManager.Instance.ShowMessageDialog(MessageDialog.MessageType.Error, Localizations.ErrorOpeningCard, Localizations.ErrorOpeningCard, Localizations.Continue);
+            CardService.OnCardSaved += OnCardSaved;
+            CardService.OnError += OnCardError;
             SettingsManager.OnSettingsUpdated += UpdateSettings;
             ColorPickerMode = SettingsManager.Current.PreferredColorPickerMode;
         }
 
+        private void OnCardSaved() => SetDirty(false);
+
+        private async void OnCardError(string _) => await DialogManager.Instance.ShowMessageDialog(MessageDialog.MessageType.Error, Localizations.ErrorOpeningCard, Localizations.ErrorOpeningCard, Localizations.Continue);
+
         private async Task InitializeEditorJS()
         {
-            await CallJsFunction("setDotNetRef", DotNetObjectReference.Create(this));
+            await CallJsFunction("setDotNetRef", dotNetRef = DotNetObjectReference.Create(this));
             await CallJsFunction("setHUBSettings", SettingsManager.GetCurrentSettingsJson());
             await CallJsFunction("setHUBVersion", AppInfo.Current.Version.ToString(3));
             await CallJsFunction("startDesigner");
@@ -396,7 +404,7 @@ namespace ElmeVio.Pages.Cards
 
             string cardSizeJson = JsonSerializer.Serialize(cardSizeMap);
 
-            var module = await JS.InvokeAsync<IJSObjectReference>("import", "./js/modules/converter.js");
+            await using var module = await JS.InvokeAsync<IJSObjectReference>("import", "./js/modules/converter.js");
             string cardJson = await module.InvokeAsync<string>("convertCardDesign", cardDesignJson, cardSizeJson);
 
             return cardJson;
@@ -789,6 +797,8 @@ namespace ElmeVio.Pages.Cards
             }
 
             List<string> changedColumns = spreadsheetLayout.GetChangedColumns(currentLayout);
+            // The card takes the new structure, so a save stores it and a relink sends it.
+            spreadsheetLayout = currentLayout;
             // Changed columns are unlinked and the card is marked dirty before the user answers.
             // Declining the relink still leaves those elements unlinked.
             await CallJsFunction("unlinkColumns", changedColumns);
@@ -908,6 +918,7 @@ namespace ElmeVio.Pages.Cards
                 // The current spreadsheetLayout is passed in and may be null when no data source
                 // is linked.
                 await EncodingService.ValidateAndPopulateEncodingDataAsync(encodingData, spreadsheetLayout, SpreadsheetService);
+                encodingValidationSuccess = encodingData.ValidationSuccess ?? false;
                 hasEncodingValidationRun = true;
                 StateHasChanged();
             }

@@ -75,7 +75,7 @@ namespace ElmeVio.Pages.Printers
         private string WiFiIp;
         private string WiFiGateway;
         private string WiFiSubnet;
-        private string WiFiPassword;
+        private string WiFiPassword = string.Empty;
         private string WiFiNetwork;
 
         private bool DuplexCapability;
@@ -236,6 +236,8 @@ namespace ElmeVio.Pages.Printers
             catch (MagSharp.PrinterConnectionException)
             {
                 log.Error("Failed to load expanded printer settings.");
+                // Cleared, so that the next expand tries the load again.
+                loadingMoreInfo = false;
 
                 await DialogManager.Instance.ShowPrinterDisconnectedError();
                 return;

@@ -103,7 +103,9 @@ public partial class Quickstart : ComponentBase, IDisposable
         
         try
         {
-            if(IpAddress != null)
+            // The printer at IpAddress is connected once; later step navigations keep that
+            // connection.
+            if(IpAddress != null && establishingConnection)
             {
                 printer = new MagSharp.Printer(new TcpConnection(IpAddress));
             
@@ -111,7 +113,7 @@ public partial class Quickstart : ComponentBase, IDisposable
             
                 currentPrinter = await PrinterService.CreatePrinterInfo(printer);
             }
-            else
+            else if (IpAddress == null)
             {
                 currentPrinter = PrinterService.AllPrinters.Find(p => p.Id == PrinterId)!;
             }
@@ -381,11 +383,11 @@ public partial class Quickstart : ComponentBase, IDisposable
         currentPrinter.Setup = true;
         PrinterService.PrinterRepository.SavePrinter(currentPrinter.Model);
         
-        // While a check is running or an update is pending, the state changes with no navigation,
-        // so the URL keeps the old Step value.
+        // While a check is running or an update is pending, the firmware step shows again, with no
+        // navigation, so the URL keeps the old Step value; its Next leads on to registration.
         if (_determiningFirmware || _firmwareUpdateRequired)
         {
-            state = QuickStartState.Confirmation;
+            state = QuickStartState.UpdateFirmware;
             return;
         }
         
@@ -413,23 +415,31 @@ public partial class Quickstart : ComponentBase, IDisposable
     }
     
     /// <summary>
-    /// async void: an exception from Print or loading the image cannot be awaited by the caller,
-    /// and NavigateHome only runs after the print call finishes.
+    /// NavigateHome only runs after the print call finishes. A printer that is gone shows the
+    /// disconnected error; any other failure reaches the renderer.
     /// </summary>
-    public async void PrintTestCard()
+    public async Task PrintTestCard()
     {
-        await printer.Print(new Card()
+        try
         {
-            Duplex = false,
-            Copies = 1,
-            Size = CardSize.CR80,
-            Front = new Side()
+            await printer.Print(new Card()
             {
-                HoloKote = 0,
-                Payload = ImageUtils.ImageToPayload("wwwroot\\testcardimage.png"),
-                Panels = PanelOptions.YMCKO
-            }
-        });
+                Duplex = false,
+                Copies = 1,
+                Size = CardSize.CR80,
+                Front = new Side()
+                {
+                    HoloKote = 0,
+                    Payload = ImageUtils.ImageToPayload("wwwroot\\testcardimage.png"),
+                    Panels = PanelOptions.YMCKO
+                }
+            });
+        }
+        catch (PrinterConnectionException)
+        {
+            await DialogManager.Instance.ShowPrinterDisconnectedError(true);
+            return;
+        }
         
         NavigateHome();
     }

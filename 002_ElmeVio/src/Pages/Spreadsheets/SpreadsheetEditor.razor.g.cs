@@ -39,6 +39,7 @@ namespace ElmeVio.Pages.Spreadsheets
         private RecentSpreadsheetEntry? entry;
         private Spreadsheet spreadsheet;
         private IJSObjectReference module;
+        private DotNetObjectReference<SpreadsheetEditor> dotNetRef;
         private bool dirty;
         private IDisposable? locationChangeHandler;
 
@@ -170,7 +171,7 @@ namespace ElmeVio.Pages.Spreadsheets
             }
 
             module = await JS.InvokeAsync<IJSObjectReference>("import", "./js/spreadsheet-editor.js");
-            await module.InvokeVoidAsync("initializeEditor", DotNetObjectReference.Create(this));
+            await module.InvokeVoidAsync("initializeEditor", dotNetRef = DotNetObjectReference.Create(this));
             await SetSpreadsheetLocalizations();
 
             if (!string.IsNullOrWhiteSpace(SpreadsheetPath))
@@ -210,6 +211,8 @@ namespace ElmeVio.Pages.Spreadsheets
             locationChangeHandler?.Dispose();
             entry = null;
             spreadsheet?.Dispose();
+            dotNetRef?.Dispose();
+            _ = module?.DisposeAsync();
             AnalyticsService?.TrackEvent("Spreadsheet_Closed");
             SettingsManager.OnSettingsUpdated -= SettingsUpdated;
         }
@@ -323,6 +326,8 @@ namespace ElmeVio.Pages.Spreadsheets
             }
 
             this.entry = entry;
+            // The spreadsheet that was open gives up its staging copy.
+            spreadsheet?.Dispose();
             spreadsheet = new Spreadsheet(entry.Path);
             AnalyticsService?.TrackEvent("Spreadsheet_Opened");
             await module.InvokeVoidAsync("resetUndoRedo");

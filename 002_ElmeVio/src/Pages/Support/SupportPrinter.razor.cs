@@ -227,22 +227,24 @@ namespace ElmeVio.Pages.Support
                     _haveIncomingWizardQuery = true;
                     InvokeAsync(StateHasChanged);
                     // The search waits five seconds before it starts, and GetSearchResults then
-                    // waits up to 15 more seconds for the class lists loaded in OnAfterRender. The
-                    // continuation runs off the render thread, so that method marshals its own
-                    // re-renders through InvokeAsync.
+                    // waits up to 15 more seconds for the class lists loaded in OnAfterRender. It
+                    // runs on the renderer, as the user's searches do.
                     Task.Delay(5000)
-                        .ContinueWith(new Func<Task, Task>((t) => GetSearchResults()));
+                        .ContinueWith(new Func<Task, Task>((t) => InvokeAsync(GetSearchResults)));
                 }
             }
-            // Registered on each parameter pass; OnExitPage disposes the registration when the
-            // user navigates off this route.
+            // Registered on each parameter pass, in place of the previous registration; OnExitPage
+            // disposes the registration when the user navigates off this route.
+            exitHandler?.Dispose();
             exitHandler = navManager?.RegisterLocationChangingHandler(OnExitPage);
             // Find returns null when no printer matches PrinterId or PrinterId is null. The panels
             // then render without printer details, and the class-list load in OnAfterRender is
             // skipped.
             selectedPrinterInfo = PrinterService.AllPrinters.Find(p => p.Id == PrinterId);
             // Later scans replace the list and re-resolve the selected printer through
-            // SetPrinterInfosAndSelectedPrinterInfo.
+            // SetPrinterInfosAndSelectedPrinterInfo. Unsubscribing first keeps one subscription
+            // however often the parameters are set.
+            PrinterService.PrinterScanComplete -= SetPrinterInfosAndSelectedPrinterInfo;
             PrinterService.PrinterScanComplete += SetPrinterInfosAndSelectedPrinterInfo;
             InvokeAsync(StateHasChanged);
             pageIsLoaded = true;
@@ -268,6 +270,7 @@ namespace ElmeVio.Pages.Support
                     // Two empty lists are taken to mean the support service could not be reached.
                     // The search panel then shows only the offline text and the support-site link.
                     _unableToConnect = (_printerClassErrorIds.Count == 0 && _printerClassKBaseIds.Count == 0);
+                    StateHasChanged();
                     Trace.WriteLine("--- FINISHED ---");
                 });
             }
@@ -381,6 +384,9 @@ namespace ElmeVio.Pages.Support
             }
             _pageContents.Clear();
             _resultsCurrentPage = 1;
+            // The pages are built apart and then replace the shown ones, so a search that started
+            // meanwhile and finishes first cannot collide with this one.
+            var pageContents = new Dictionary<int, ISearchRecord[]>();
             // Each word is sent as its own keyword search to both sources, so a record found by
             // several words is added more than once. The duplicates are removed further down.
             var words = _searchTerm.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -426,10 +432,11 @@ namespace ElmeVio.Pages.Support
                 deduped = deduped.Skip(ten.Length).ToList();
                 if (ten.Length > 0)
                 {
-                    _pageContents.Add(pageNum, ten);
+                    pageContents.Add(pageNum, ten);
                     pageNum++;
                 }
             }
+            _pageContents = pageContents;
 
             if (Analytics != null)
             {

@@ -34,10 +34,12 @@ public class TroubleshootGuide : ComponentBase
     private IDisposable exitHandler;
     private string errorNavigationUrl;
 
-    protected override void OnParametersSet()
+    protected override async Task OnParametersSetAsync()
     {
-        base.OnParametersSet();
+        await base.OnParametersSetAsync();
 
+        // Replaces the registration of an earlier parameter pass.
+        exitHandler?.Dispose();
         exitHandler = NavManager.RegisterLocationChangingHandler(OnExitPage);
 
         errorContentLoading = true;
@@ -46,9 +48,15 @@ public class TroubleshootGuide : ComponentBase
         Header.Instance.SetTitle(() => Localizations.TroubleshootingTitle);
 
         InvokeAsync(StateHasChanged);
-        Task.Run(InitializeErrorContent);
 
         pageIsLoaded = true;
+        // Awaited, so that a failure reaches the renderer instead of leaving the page waiting. A
+        // printer that is not in the list has no error to look up, and the page says none was
+        // found.
+        if (selectedPrinterInfo != null)
+            await InitializeErrorContent();
+        else
+            errorContentLoading = false;
     }
     private ValueTask OnExitPage(LocationChangingContext context)
     {
@@ -97,7 +105,7 @@ public class TroubleshootGuide : ComponentBase
 
         builder.OpenElement(4, "h1");
         builder.AddAttribute(5, "class", "panel-title troubleshooting-panel-left");
-        builder.AddContent(6, $"{Localizations.Error} - {selectedPrinterInfo.Printer.Error.Message}");
+        builder.AddContent(6, $"{Localizations.Error} - {selectedPrinterInfo?.Printer.Error.Message}");
         builder.CloseElement();
 
         if (errorContentCompleted)

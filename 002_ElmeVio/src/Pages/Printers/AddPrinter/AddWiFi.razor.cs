@@ -41,6 +41,7 @@ public partial class AddWiFiPrinter : ComponentBase, IDisposable
 	private bool WiFiEnabled;
 	private bool WiFiConnected;
 	private bool modifiedSettings;
+	private bool disposed;
 
 	private string CurrentCarouselImage => Path.Combine("images", "guides", carouselImages[index]);
 
@@ -70,6 +71,7 @@ public partial class AddWiFiPrinter : ComponentBase, IDisposable
 
 	public void Dispose()
 	{
+		disposed = true;
 		PrinterService.PrinterScanComplete -= UpdatePrinters;
 	}
 
@@ -117,8 +119,9 @@ public partial class AddWiFiPrinter : ComponentBase, IDisposable
 		if (connectToWifi)
 		{
 			// While the Wi-Fi form is open, scan results are used only to re-find the selected
-			// printer by Id; if it is gone, the disconnected error is shown instead.
-			selectedPrinter = foundPrinters.FirstOrDefault(p => p.Id == selectedPrinter!.Id);
+			// printer by Id; if it is gone, the disconnected error is shown instead, and again on
+			// later scans.
+			selectedPrinter = foundPrinters.FirstOrDefault(p => p.Id == selectedPrinter?.Id);
 
 			if (selectedPrinter == null)
 			{
@@ -268,10 +271,16 @@ public partial class AddWiFiPrinter : ComponentBase, IDisposable
 
 			// Cleared so that fetches triggered by later scans update the form again.
 			modifiedSettings = false;
+			// The printer is now joining this network, whatever network it was on before.
+			WiFiConnected = false;
 
-			// Polls every 2.5 seconds until the status contains "ready" or "online".
+			// Polls every 2.5 seconds until the status contains "ready" or "online", or until
+			// the page is left.
 			while (!WiFiConnected)
 			{
+				if (disposed)
+					return;
+
 				//Each iteration must be a separate read to not get stale responses
 				var connectionStatus = await selectedPrinter!.Printer.Read("wifi-connection-status");
 
