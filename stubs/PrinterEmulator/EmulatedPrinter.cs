@@ -189,7 +189,11 @@ public sealed class EmulatedPrinter : IAsyncDisposable
                 return;
             }
 
-            _ = Task.Run(() => Serve(client, port));
+            // Print jobs are taken one at a time, in the order they arrive, as a printer queues them.
+            if (port == PrintJobPort)
+                await Serve(client, port);
+            else
+                _ = Task.Run(() => Serve(client, port));
         }
     }
 

@@ -36,7 +36,6 @@ namespace ElmeVio.Components
         public static Header? Instance { get; private set; }
         private string LinkStaticColor { get; set; }
         private PrinterInfo? _errorHeaderDisplayedPrinter { get; set; }
-        private KeyValuePair<PrinterInfo, INotification?> _errorHeaderDisplayedEntry;
         private bool IsPrinterListDisplayed { get; set; } = false;
         private string ActionString { get; set; }
         private bool IsAnyHeaderContentExpanded { get; set; }
@@ -470,7 +469,7 @@ namespace ElmeVio.Components
                 return;
             }
 
-            var matchingEntry = FindPrinterEntry(_errorHeaderDisplayedPrinter.Model.Serial);
+            var matchingEntry = _printerNotificationDictionary.FirstOrDefault(kvp => kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter.Model.Serial);
 
             if (matchingEntry is { Key: not null, Value: not null })
             {
@@ -492,7 +491,7 @@ namespace ElmeVio.Components
         /// </summary>
         public async Task CancelNotification(string serial)
         {
-            var targetEntry = FindPrinterEntry(serial);
+            var targetEntry = _printerNotificationDictionary.FirstOrDefault(kvp => kvp.Key.Model.Serial == serial);
             if (targetEntry.Value != null)
             {
                 _notificationsToClearOut.Add(new KeyValuePair<string, INotification>(serial, targetEntry.Value));
@@ -704,7 +703,8 @@ namespace ElmeVio.Components
                 // entry with a null serial would match.
                 var currentErrorHeaderDisplayedPrinter = sortedList.FirstOrDefault(kvp =>
                     kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter?.Model.Serial);
-                var currentHeaderDisplayedPrinter = FindPrinterEntry(_errorHeaderDisplayedPrinter?.Model.Serial);
+                var currentHeaderDisplayedPrinter = _printerNotificationDictionary.FirstOrDefault(kvp =>
+                    kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter?.Model.Serial);
                 
                 // The summary follows the first sorted printer. A printer that is not set up
                 // always reads as Ready. The percentage becomes -1, which hides the progress bar,
@@ -831,10 +831,9 @@ namespace ElmeVio.Components
         }
 
         /// <summary>
-        /// The shown error printer is removed from the list kept for the drop-down, so it is not
-        /// listed twice. The removal only happens when its notification is still undismissed. It
-        /// matches by reference, so it only works when the same PrinterInfo instance is passed
-        /// back. The entry is kept apart, where FindPrinterEntry finds it.
+        /// The shown error printer stays in the list, where the Okay, Retry and Cancel handlers,
+        /// the summary and the next scan find its entry; the drop-down skips it when it renders, so
+        /// it is not listed twice.
         /// </summary>
         private async Task SetDataForExpansion(List<KeyValuePair<PrinterInfo, INotification>> printerNotifyDict, PrinterInfo expandedPrinterInfo)
         {
@@ -846,28 +845,15 @@ namespace ElmeVio.Components
 
                 if (printerMatch is { Key: not null, Value: not null } && printerMatch.Value.IsDismissed == false)
                 {
-                    // kvp.Key is compared by reference to expandedPrinterInfo, not by serial like
-                    // the lookup above.
-                    var printerRemove = printerNotifyDict.FirstOrDefault(kvp => kvp.Key == expandedPrinterInfo);
-                    printerNotifyDict.Remove(printerRemove);
-                    _errorHeaderDisplayedEntry = printerMatch;
                     IsAnyHeaderContentExpanded = true;
                 }
             }
 
-            // The new list replaces the old one only after the removal above. Rendering and the
-            // click handlers read this field.
+            // Rendering and the click handlers read this field.
             _printerNotificationDictionary = printerNotifyDict;
             await UpdateNotificationBadge(false);
             UpdateVisibility();
         }
-
-        /// <summary>
-        /// The entry of the printer with this serial, in the drop-down list or, for the shown error
-        /// printer that SetDataForExpansion took out of that list, the entry kept apart.
-        /// </summary>
-        private KeyValuePair<PrinterInfo, INotification?> FindPrinterEntry(string? serial) =>
-            _printerNotificationDictionary.Append(_errorHeaderDisplayedEntry).FirstOrDefault(kvp => kvp.Key?.Model.Serial == serial);
 
         private string UpdateErrorStatus()
         {
@@ -914,7 +900,6 @@ namespace ElmeVio.Components
         private string GetSummaryStatusText()
         {
             // In Error, the summary names the first listed printer, which the sort places first.
-            // An empty list here would throw.
             if (_summaryStatus == PrinterStatus.Error)
             {
                 return Localizations.Error + " - " + _printerNotificationDictionary.FirstOrDefault().Key.Model.Name;
@@ -1003,7 +988,8 @@ namespace ElmeVio.Components
             if (entry.Key.PrinterStatus == PrinterStatus.Error && entry.Key.Setup)
             {
                 IsAnyHeaderContentExpanded = true;
-                var matchForCurrentPrinter = FindPrinterEntry(entry.Key.Model.Serial);
+                var matchForCurrentPrinter = _printerNotificationDictionary.FirstOrDefault(p => 
+                    p.Key.Model.Serial == entry.Key.Model.Serial);
                 matchForCurrentPrinter.Value?.IsDismissed = false;
 
                 _errorHeaderDisplayedPrinter = matchForCurrentPrinter.Key;
@@ -1044,7 +1030,8 @@ namespace ElmeVio.Components
                     // that succeeds. A PrinterConnectionException skips the rest, so the panel
                     // stays open.
                     await modalPrinter.Printer.ClearError("retry-current-print-job");
-                    var targetEntry = FindPrinterEntry(_errorHeaderDisplayedPrinter.Model.Serial);
+                    var targetEntry = _printerNotificationDictionary.FirstOrDefault(kvp =>
+                        kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter.Model.Serial);
                     await NotificationService.DeleteNotification<ErrorNotification>(targetEntry.Value);
 
                     await InvokeAsync(async () => { await UpdateNotificationBadge(true); });

@@ -383,7 +383,7 @@ namespace ElmeVio.Components;
         _notificationList.Clear();
     }
 
-    private async Task RetryError(INotification notification)
+    private async void RetryError(INotification notification)
     {
         var printer = PrinterService.AllPrinters.FirstOrDefault(p => p.Model.Serial == notification.PrinterSerialNumber);
         // Checked against the live printer list rather than the panel's cached list, because the
@@ -399,12 +399,17 @@ namespace ElmeVio.Components;
             _notificationList.Remove(notification);
             StateHasChanged();
 
-            // The printer error is cleared before the stored notification is deleted. Syncing
-            // resumes even when either fails, and the failure reaches the renderer.
+            // The printer error is cleared before the stored notification is deleted. A printer
+            // that is gone skips the rest, and syncing resumes either way, so the next scan lists
+            // the notification again.
             try
             {
                 await printer.Printer.ClearError("retry-current-print-job");
                 await _notificationService.DeleteNotification<ErrorNotification>(notification);
+            }
+            catch (MagSharp.PrinterConnectionException)
+            {
+                return;
             }
             finally
             {
@@ -423,7 +428,7 @@ namespace ElmeVio.Components;
         }
     }
 
-    private async Task CancelError(INotification notification)
+    private async void CancelError(INotification notification)
     {
         var printer = PrinterService.AllPrinters.FirstOrDefault(p => p.Model.Serial == notification.PrinterSerialNumber);
         if (printer != null && printer.PrinterStatus == PrinterStatus.Error)
@@ -439,6 +444,9 @@ namespace ElmeVio.Components;
             {
                 await printer.Printer.ClearError("cancel-current-print-job");
                 await _notificationService.DeleteNotification<ErrorNotification>(notification);
+            }
+            catch (MagSharp.PrinterConnectionException)
+            {
             }
             finally
             {

@@ -1,10 +1,12 @@
 using System.Globalization;
+using System.Reflection;
 using System.Text.Json;
 using Bunit;
 using ElmeVio.APIServices;
 using ElmeVio.Components;
 using ElmeVio.Data;
 using ElmeVio.Data.Cards;
+using ElmeVio.Data.Settings;
 using ElmeVio.Data.Spreadsheets;
 using ElmeVio.Notifications;
 using ElmeVio.Pages.Cards;
@@ -18,8 +20,9 @@ using Microsoft.Extensions.DependencyInjection;
 namespace ElmeVio.Tests.Cards;
 
 /// <summary>
-/// The designer page (/carddesign/designer) rendered with bUnit under the header, as in the app, with the calls to
-/// its JS modules answered by bUnit's JSInterop in place of card-editor.js and the modules beside it.
+/// The designer page (/carddesign/designer), and the dashboard beside it, rendered with bUnit under the header, as in
+/// the app, with the calls to its JS modules answered by bUnit's JSInterop in place of card-editor.js and the modules
+/// beside it.
 /// </summary>
 [Collection(CardDesignerCollection.Name)]
 public sealed class CardEditorTests : IDisposable
@@ -175,6 +178,52 @@ public sealed class CardEditorTests : IDisposable
         Assert.False(_cards.IsDirty);
         Assert.Contains($"Staff ({Localizations.Saved})", _header!.Markup);
         Assert.Single(_analytics.Invocations["getCardContentForAnalytics"]);
+    }
+
+    [Fact]
+    public void OpenedDesignTakesTheChangedStructureOfItsSpreadsheet()
+    {
+        string sheet = Path.Combine(_profile.OtherFolder, "staff" + Spreadsheet.FileExtension);
+        var model = new SpreadsheetDataModel { Titles = { ["A"] = "Name", ["B"] = "Photo" }, Columns = { ["A"] = "text", ["B"] = SpreadsheetImporter.ImageColumnType } };
+        using (var spreadsheet = new Spreadsheet(model))
+            spreadsheet.SaveAs(sheet);
+        // The design was linked while column B held text.
+        string path = Path.Combine(_profile.OtherFolder, "Staff.card");
+        string opened = $$$$"""{"about":{"format":1,"preview":"","type":{"name":"CR80"}},"front":{"objects":[]},"back":null,"spreadsheet":{"path":{{{{JsonSerializer.Serialize(sheet)}}}},"columns":{"A":"text","B":"text"},"titles":{"A":"Name","B":"Photo"}}}""";
+        File.WriteAllText(path, opened);
+        _converter.Setup<string>("convertCardDesign", _ => true).SetResult(opened);
+        _cards.Open(path);
+        var manager = _context.Render<DialogManager>();
+        var page = RenderEditor();
+
+        manager.WaitForAssertion(() => manager.FindAll("button").Single(b => b.TextContent == Localizations.No).Click(), TimeSpan.FromSeconds(10));
+        page.FindAll("button").First(b => b.TextContent.Trim() == Localizations.Save).Click();
+
+        page.WaitForAssertion(() => Assert.Contains("NEW", File.ReadAllText(path)));
+        using var saved = JsonDocument.Parse(File.ReadAllText(path));
+        Assert.Equal(SpreadsheetImporter.ImageColumnType, saved.RootElement.GetProperty("spreadsheet").GetProperty("columns").GetProperty("B").GetString());
+    }
+
+    [Fact]
+    public async Task DashboardShowsTheRecentDesignsAgainOnceASettingChanges_AndTheLeftPagesNoLongerHearTheCardService()
+    {
+        _cards.Open(_profile.WriteCard(_profile.OtherFolder, "Visitor"));
+        _cards.OpenNew(CardType.AllTypes.First(t => t.CardSize == CardSize.CR80));
+        RenderEditor();
+        var dashboard = _context.Render<CardDashboard>();
+        dashboard.WaitForAssertion(() => Assert.Contains("Visitor", dashboard.Markup));
+
+        await dashboard.InvokeAsync(() =>
+        {
+            var settings = SettingsManager.Current;
+            settings.UnitsOfMeasurement = "in";
+            SettingsManager.SaveSettings(settings);
+        });
+        dashboard.WaitForAssertion(() => Assert.Contains("Visitor", dashboard.Markup), TimeSpan.FromSeconds(5));
+
+        await _context.DisposeComponentsAsync();
+        Assert.Null(typeof(CardService).GetField(nameof(CardService.OnError), BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_cards));
+        Assert.Null(typeof(CardService).GetField(nameof(CardService.OnCardSaved), BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_cards));
     }
 
     private sealed class NoNotifications : INotificationService<NotificationBase>

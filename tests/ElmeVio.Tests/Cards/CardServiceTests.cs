@@ -58,6 +58,10 @@ public sealed class CardServiceTests : IDisposable
         var entry = Assert.Single(service.GetRecentFiles());
         Assert.Equal(("Visitor badge", renamed), (entry.name, entry.path));
         Assert.Equal([renamed], RecentJson());
+        // The open design follows its file: saving it writes the renamed one.
+        service.Save("{}");
+        Assert.Equal("{}", File.ReadAllText(renamed));
+        Assert.False(File.Exists(path));
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Globalization;
 using Bunit;
 using ElmeVio.APIServices;
 using ElmeVio.Components;
+using ElmeVio.Components.Dialogs;
 using ElmeVio.Data.Cards;
 using ElmeVio.Data.Spreadsheets;
 using ElmeVio.Resources;
@@ -52,6 +53,22 @@ public class DialogTests : IDisposable
 
         Assert.Equal(answer, await result.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.DoesNotContain("Are you sure?", _manager.Markup);
+    }
+
+    [Fact]
+    public async Task ASecondPressBeforeTheDialogHidesIsIgnored()
+    {
+        var message = _manager.InvokeAsync(() => _manager.Instance.ShowMessageDialog(MessageDialog.MessageType.Error, "Printer", "Card jam", Localizations.Continue));
+        var button = _manager.FindComponent<MessageDialog>().Instance.OnButton;
+        await _manager.InvokeAsync(() => button.InvokeAsync());
+        await _manager.InvokeAsync(() => button.InvokeAsync());
+        await message.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var answer = _manager.InvokeAsync(() => _manager.Instance.ShowConfirmationDialog("Delete printer", "Are you sure?"));
+        var confirm = _manager.FindComponent<DismissibleConfirmDialog>().Instance;
+        await _manager.InvokeAsync(() => confirm.OnYes.InvokeAsync());
+        await _manager.InvokeAsync(() => confirm.OnNo.InvokeAsync());
+        Assert.Equal(ConfirmationResult.Yes, await answer.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]

@@ -93,6 +93,23 @@ public sealed class ManagePrinterTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task JoinsAnOpenWiFiNetworkWithoutAPassword()
+    {
+        var page = await OpenPage("127.0.0.76");
+
+        // Found and used in one step: the page still renders what the CRM sends.
+        await page.InvokeAsync(() => page.FindAll("select").Single(s => s.InnerHtml.Contains("Workshop")).Change("Workshop"));
+        await page.InvokeAsync(() =>
+        {
+            var connect = page.FindAll("button").Single(b => b.TextContent == Localizations.Connect);
+            Assert.False(connect.HasAttribute("disabled"));
+            return connect.ClickAsync(new());
+        });
+
+        Assert.StartsWith("576f726b73686f70,", await new MagSharp.Printer(new TcpConnection("127.0.0.76")).Read("wifi-connection-status"));
+    }
+
+    [Fact]
     public async Task ListsTheConsumablesOfThePrintersClassFromTheCrm()
     {
         // EMU000004, a Rio Pro 360 in the stand-in's records.

@@ -42,6 +42,7 @@ public abstract class PrinterPageTests : IAsyncLifetime
     private TestDatabase? _database;
     protected readonly BunitContext Context = new();
     protected PrinterService PrinterService = null!;
+    protected IRenderedComponent<DialogManager> Dialogs = null!;
 
     public virtual async Task InitializeAsync()
     {
@@ -58,7 +59,7 @@ public abstract class PrinterPageTests : IAsyncLifetime
         Context.Services.AddSingleton(new PageHistoryState());
         Context.Services.AddSingleton<INotificationService<NotificationBase>>(new NotificationService(new NotificationRepo(), analytics));
         Context.Render<Header>();
-        Context.Render<DialogManager>();
+        Dialogs = Context.Render<DialogManager>();
     }
 
     public virtual async Task DisposeAsync()
@@ -104,6 +105,9 @@ public sealed class PrinterJobsTests : PrinterPageTests
 
         await Button(dialog, Localizations.Retry).ClickAsync(new());
         await dialog.Find("input").InputAsync("127.0.0.80");
+        // The parent renders again meanwhile: the typed address stays.
+        dialog.Render();
+        Assert.Equal("127.0.0.80", dialog.Find("input").GetAttribute("value"));
         await Button(dialog, Localizations.Connect).ClickAsync(new());
         var display = PrinterModelInfo.GetPrinterModelInfo("Ralrovia", "E+").DisplayName;
         dialog.WaitForAssertion(() => Assert.Contains(display, dialog.Find(".printer-model-title").TextContent), TimeSpan.FromSeconds(5));
@@ -150,6 +154,11 @@ public sealed class PrinterJobsTests : PrinterPageTests
             // The stand-in publishes 1.11.0 for this model, newer than the emulator's 1.10.2; the serial is not registered.
             page.WaitForAssertion(() => Assert.Contains(Localizations.FirmwareUpdateAvailable, page.Markup), TimeSpan.FromSeconds(10));
             Assert.Contains("1.11.0", page.Markup);
+            // Back to the name, as the back arrow goes, and Next again: the update is shown again.
+            NavigateWithQuery("IpAddress=127.0.0.84&Step=NamePrinter");
+            page.WaitForAssertion(() => page.Find("input.text-input"));
+            await Button(page, Localizations.Next).ClickAsync(new());
+            Assert.Contains(Localizations.FirmwareUpdateAvailable, page.Markup);
             await Button(page, Localizations.Next).ClickAsync(new());
             Assert.Contains(Localizations.RegisterYourPrinter, page.Markup);
             await Button(page, Localizations.Next).ClickAsync(new());
@@ -172,6 +181,68 @@ public sealed class PrinterJobsTests : PrinterPageTests
         finally
         {
             new PrinterRepository().DeletePrinter(new PrinterModel { Serial = emulator.SerialNumber, DeviceName = "300" });
+        }
+    }
+
+    [Fact]
+    public async Task Quickstart_APrinterGoneAtTheTestPrintShowsTheDisconnectedError()
+    {
+        var emulator = new EmulatedPrinter("127.0.0.90");
+        emulator.Start();
+        NavigateWithQuery("IpAddress=127.0.0.90&Step=NamePrinter");
+        var page = Context.Render<Quickstart>();
+        page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(15));
+        NavigateWithQuery("IpAddress=127.0.0.90&Step=Confirmation");
+        page.WaitForAssertion(() => Button(page, Localizations.PrintTestCard));
+        await emulator.DisposeAsync();
+
+        // The print waits for the user to acknowledge the message.
+        _ = Button(page, Localizations.PrintTestCard).ClickAsync(new());
+
+        Dialogs.WaitForAssertion(() => Assert.Contains(Localizations.PrinterNotConnectedTryAgain, Dialogs.Markup), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task AddWiFiPrinter_JoinsTheChosenNetworkAndOffersThePrinterThere_AndSaysEachTimeItIsGone()
+    {
+        await using var emulator = new EmulatedPrinter("127.0.0.92");
+        emulator.Start();
+        await PrinterService.AddSetUpPrinter("127.0.0.92");
+        var page = Context.Render<AddWiFiPrinter>();
+        PrinterService.PrinterScanComplete!(PrinterService.AllPrinters);
+        page.WaitForAssertion(() => page.Find(".printer-model-title"), TimeSpan.FromSeconds(10));
+
+        await page.Find(".printer-model-title").ParentElement!.ClickAsync(new());
+        page.WaitForAssertion(() => Button(page, "Enable Wi-Fi"), TimeSpan.FromSeconds(10));
+        await Button(page, "Enable Wi-Fi").ClickAsync(new());
+        await page.Find("select").ChangeAsync("Workshop");
+        await page.Find("input[type=password]").InputAsync("secret");
+        await Button(page, Localizations.Connect).ClickAsync(new());
+
+        page.WaitForAssertion(() => Assert.Contains("Workshop - " + Localizations.Connected, page.Markup), TimeSpan.FromSeconds(10));
+        Assert.StartsWith("576f726b73686f70,", await new global::MagSharp.Printer(new TcpConnection("127.0.0.92")).Read("wifi-connection-status"));
+        await page.Find(".printer-model-title").ParentElement!.ClickAsync(new());
+        Assert.EndsWith("IpAddress=127.0.0.92&Step=NamePrinter", Context.Services.GetRequiredService<NavigationManager>().Uri);
+
+        // A scan without the printer, then one with printers again: the printer is gone both times.
+        PrinterService.PrinterScanComplete!([]);
+        PrinterService.PrinterScanComplete!(PrinterService.AllPrinters);
+        Dialogs.WaitForAssertion(() => Assert.Contains(Localizations.PrinterNotConnectedTryAgain, Dialogs.Markup));
+    }
+
+    [Fact]
+    public async Task PrintersSavedAtTheSameTimeAreAllKeptInPrintersJson()
+    {
+        var serials = Enumerable.Range(1, 40).Select(i => $"SAVED{i:00}").ToList();
+        try
+        {
+            await Task.WhenAll(serials.Select(serial => Task.Run(() => PrinterService.PrinterRepository.SavePrinter(new PrinterModel { Serial = serial, DeviceName = "300" }))));
+
+            Assert.Equal(serials, new PrinterRepository().GetAllPrintersFromFile().Select(p => p.Serial).Where(serials.Contains).Order());
+        }
+        finally
+        {
+            serials.ForEach(serial => PrinterService.PrinterRepository.DeletePrinter(new PrinterModel { Serial = serial, DeviceName = "300" }));
         }
     }
 
@@ -230,6 +301,60 @@ public sealed class HeaderErrorTests
         {
             await app.Service<PrinterService>().WaitForPollingToFinish();
         }
+    }
+
+    /// <summary>
+    /// Main for a set-up printer in error, once the header shows the error; the scans are the test's own, and none
+    /// follows.
+    /// </summary>
+    private static async Task<IRenderedComponent<Main>> ShowThePrintersError(ShellApp app, EmulatedPrinter emulator)
+    {
+        var printers = app.Service<PrinterService>();
+        await printers.WaitForPollingToFinish();
+        emulator.Start();
+        await printers.AddSetUpPrinter(emulator.Address);
+        var main = app.Context.Render<Main>();
+        for (var i = 0; i < 20 && !main.Markup.Contains("Card jam"); i++)
+        {
+            await main.InvokeAsync(() => printers.PrinterScanComplete!(printers.AllPrinters));
+            await Task.Delay(500);
+        }
+        Assert.Contains("Card jam", main.Find(".header-print-status").TextContent);
+        return main;
+    }
+
+    [Theory]
+    [InlineData("retry-current-print-job")]
+    [InlineData("cancel-current-print-job")]
+    public async Task RetryAndCancelOfTheShownErrorDeleteItsNotificationAndClose_BeforeAnotherScan(string action)
+    {
+        await using var app = new ElmeVio.Tests.Shell.ShellApp();
+        var log = new StringWriter();
+        await using var emulator = new EmulatedPrinter("127.0.0.88", errorCode: EmulatedPrinter.DefaultErrorCode, log: TextWriter.Synchronized(log));
+        var main = await ShowThePrintersError(app, emulator);
+
+        var button = action.StartsWith("retry") ? Localizations.Retry : Localizations.Cancel;
+        await main.FindAll("button.cancel-retry").First(b => b.TextContent == button).ClickAsync(new());
+
+        main.WaitForAssertion(() => Assert.Contains("d-none", main.Find(".notification-background").ClassName), TimeSpan.FromSeconds(10));
+        Assert.Empty(await app.Service<INotificationService<NotificationBase>>().GetAllNotifications());
+        Assert.Contains("127.0.0.88: error-clear " + action, log.ToString());
+    }
+
+    [Fact]
+    public async Task OkayClosesTheShownError_AndAScanWithNoPrintersEmptiesTheSummary()
+    {
+        await using var app = new ElmeVio.Tests.Shell.ShellApp();
+        await using var emulator = new EmulatedPrinter("127.0.0.89", errorCode: EmulatedPrinter.DefaultErrorCode);
+        var main = await ShowThePrintersError(app, emulator);
+
+        await main.FindAll("button.cancel-retry").First(b => b.TextContent == Localizations.Okay).ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Contains("d-none", main.Find(".notification-background").ClassName), TimeSpan.FromSeconds(10));
+        Assert.Contains(Localizations.Error + " - ", main.Find(".header-print-status").TextContent);
+        Assert.Single(await app.Service<INotificationService<NotificationBase>>().GetAllNotifications());
+
+        await main.InvokeAsync(() => app.Service<PrinterService>().PrinterScanComplete!([]));
+        main.WaitForAssertion(() => Assert.Equal("", main.Find(".header-print-status p").TextContent), TimeSpan.FromSeconds(10));
     }
 }
 

@@ -1,7 +1,11 @@
 using System.Reflection;
 using IElement = AngleSharp.Dom.IElement;
 using Bunit;
+using BlazorBootstrap;
 using ElmeVio.Components;
+using ElmeVio.Components.HubToasts;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 using ElmeVio.Notifications;
 using ElmeVio.Printer;
 using ElmeVio.Resources;
@@ -131,6 +135,52 @@ public sealed class NotificationPanelTests
         for (var i = 0; i < 50 && (await Stored(app)).Count > 0; i++)
             await Task.Delay(100);
         Assert.Empty(await Stored(app));
+    }
+
+    [Fact]
+    public async Task ARetryOfAPrinterThatIsGone_LeavesTheErrorForTheNextScanToListAgain()
+    {
+        await using var app = new ShellApp();
+        var emulator = new EmulatedPrinter("127.0.0.75", errorCode: EmulatedPrinter.DefaultErrorCode);
+        var main = app.Context.Render<Main>();
+        var printers = app.Service<PrinterService>();
+        await printers.WaitForPollingToFinish();
+        emulator.Start();
+        await printers.AddSetUpPrinter(emulator.Address);
+        await app.Service<INotificationService<NotificationBase>>().NewNotificationToAdd(Error("Error on the desk printer", emulator.SerialNumber));
+        await main.Find(".notification-bell-content").ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Single(main.FindAll(".notification-list-panel")));
+        // The printer is switched off before the user retries.
+        await emulator.DisposeAsync();
+
+        await Button(Panel(main, "Error on the desk printer"), Localizations.Retry).ClickAsync(new());
+        main.WaitForAssertion(() => Assert.Empty(main.FindAll(".notification-list-panel")));
+
+        await Task.Delay(500);
+        await main.InvokeAsync(() => printers.PrinterScanComplete!(printers.AllPrinters));
+        main.WaitForAssertion(() => Assert.Single(main.FindAll(".notification-list-panel")), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task ClosingAToastKeepsTheOthersTheirOwnState_AndDoesNotRunItsClickFunction()
+    {
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddBlazorBootstrap();
+        var stack = context.Render<HubToastStack>();
+        var toasts = context.Services.GetRequiredService<ToastService>();
+        var clicks = 0;
+        await stack.InvokeAsync(() => toasts.Notify(new HubToastMessage { Title = "Update available", ClickFunction = () => Task.FromResult(clicks++) }));
+        await stack.InvokeAsync(() => toasts.Notify(new HubToastMessage { Title = "Firmware update available" }));
+        // The pointer rests on the second toast, which stops its countdown.
+        await stack.FindAll(".hubtoast")[1].TriggerEventAsync("onmouseenter", new MouseEventArgs());
+
+        await stack.FindAll(".toast-close-btn")[0].ClickAsync(new());
+
+        var left = Assert.Single(stack.FindAll(".hubtoast"));
+        Assert.Equal("Firmware update available", left.QuerySelector(".toast-title")!.TextContent);
+        Assert.NotNull(left.QuerySelector(".hubtoast-progressbar-placeholder"));
+        Assert.Equal(0, clicks);
     }
 
     [Fact]

@@ -64,6 +64,8 @@ public sealed class ShellApp : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Context.DisposeAsync();
+        // The app's printer polling ends with it, so that no later test shares the machine with its scans.
+        await Service<Printer.PrinterService>().WaitForPollingToFinish();
         // The components of this app, gone with its renderer, no longer hear settings changes (CardEditor leaves its
         // handler there until the user navigates away).
         typeof(SettingsManager).GetField(nameof(SettingsManager.OnSettingsUpdated), BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);

@@ -99,6 +99,20 @@ public class SpreadsheetTests : IDisposable
     }
 
     [Fact]
+    public void MergeKeepsColumnsThatShareATitleApart_AndANewColumnBesideAnExistingOneOfItsTitle()
+    {
+        var existing = Model(new() { ["A"] = "Name", ["B"] = "Phone" }, ["Ann", "111"]);
+        string csv = WriteFile("more.csv", "Name,Phone,Phone\nBob,222,333\n");
+        var mapping = new Dictionary<string, string> { ["Name"] = SpreadsheetImporter.NewColumn };
+
+        var merged = Keep(SpreadsheetImporter.MergeWithExisting(csv, existing, false, true, false, mapping, new SyncProgress(_ => { }), () => false));
+
+        var model = merged.GetDataModel();
+        Assert.Equal(new Dictionary<string, string> { ["A"] = "Name", ["B"] = "Phone", ["C"] = "Name", ["D"] = "Phone" }, model.Titles);
+        Assert.Equal(new[] { new[] { "Ann", "111", "", "" }, new[] { "", "222", "Bob", "333" } }, model.Data.Select(r => r.Values.ToArray()));
+    }
+
+    [Fact]
     public void McssFileSavesAndReopensWithItsImages()
     {
         string path = Path.Combine(_folder, "people" + Spreadsheet.FileExtension);
@@ -165,6 +179,10 @@ public class SpreadsheetTests : IDisposable
 
         manager.WaitForElement("ul[aria-labelledby='dropdown-Name']");
         Assert.Empty(manager.FindAll("ul[aria-labelledby='dropdown-Photo']"));
+        // Manual text is taken in the upper case it is stored in.
+        manager.Find("#manual-text-input").Input("ab12");
+        manager.Find("#manual-text-input").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
+        Assert.Single(manager.FindAll("#dropdown-manual-AB12"));
         TrackButton(manager, "Name", Localizations.EncodingTrack1).Click();
         TrackButton(manager, "ID", Localizations.EncodingTrack2).Click();
         manager.Find("button.validate-button").Click();

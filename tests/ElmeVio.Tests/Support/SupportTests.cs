@@ -116,7 +116,10 @@ public sealed class SupportTests : IAsyncLifetime
         await page.FindAll("button").First(b => b.TextContent == Localizations.ResourceSearchGuide_PrinterTrouble).ClickAsync(new());
         page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".resource-search-top-choices .resource-search-result-tile")), TimeSpan.FromSeconds(20));
         page.Find("input.resource-search-textbox").Input("card");
+        // Pressed twice: the second search starts while the first still waits for the CRM.
+        var first = page.FindAll("button").First(b => b.TextContent == Localizations.ResourceSearchGuide_Search).ClickAsync(new());
         await page.FindAll("button").First(b => b.TextContent == Localizations.ResourceSearchGuide_Search).ClickAsync(new());
+        await first;
 
         page.WaitForAssertion(() => Assert.Equal(10, page.FindAll("a.resource-search-result-tile").Count), TimeSpan.FromSeconds(20));
         // Names that hold the searched word come first.
@@ -151,6 +154,15 @@ public sealed class SupportTests : IAsyncLifetime
         page.WaitForAssertion(() => Assert.Equal(Localizations.Troubleshooting_SupportErrorCodeBaseURL,
             _context.JSInterop.Invocations["generateOfflineBarcode"].Single().Arguments.Single()), TimeSpan.FromSeconds(10));
         Assert.NotNull(page.Find("img#offline-qr"));
+    }
+
+    [Fact]
+    public void TroubleshootingGuide_ForAPrinterNoLongerKnown_SaysNoSolutionWasFound()
+    {
+        var gone = new PrinterInfo { Model = new PrinterModel { Serial = "GONE" }, Id = Guid.NewGuid() };
+        var page = OpenPage<TroubleshootGuide>(new CrmService(), gone);
+
+        page.WaitForAssertion(() => Assert.Contains(Localizations.Troubleshooting_NotFoundHeader, page.Markup), TimeSpan.FromSeconds(10));
     }
 
     [Fact]
