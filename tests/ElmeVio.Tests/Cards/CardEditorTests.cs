@@ -4,6 +4,7 @@ using System.Text.Json;
 using Bunit;
 using ElmeVio.APIServices;
 using ElmeVio.Components;
+using ElmeVio.Components.Dialogs;
 using ElmeVio.Data;
 using ElmeVio.Data.Cards;
 using ElmeVio.Data.Settings;
@@ -181,7 +182,7 @@ public sealed class CardEditorTests : IDisposable
     }
 
     [Fact]
-    public void OpenedDesignTakesTheChangedStructureOfItsSpreadsheet()
+    public void RelinkAfterTheSpreadsheetChangedSendsItsNewStructure()
     {
         string sheet = Path.Combine(_profile.OtherFolder, "staff" + Spreadsheet.FileExtension);
         var model = new SpreadsheetDataModel { Titles = { ["A"] = "Name", ["B"] = "Photo" }, Columns = { ["A"] = "text", ["B"] = SpreadsheetImporter.ImageColumnType } };
@@ -192,16 +193,17 @@ public sealed class CardEditorTests : IDisposable
         string opened = $$$$"""{"about":{"format":1,"preview":"","type":{"name":"CR80"}},"front":{"objects":[]},"back":null,"spreadsheet":{"path":{{{{JsonSerializer.Serialize(sheet)}}}},"columns":{"A":"text","B":"text"},"titles":{"A":"Name","B":"Photo"}}}""";
         File.WriteAllText(path, opened);
         _converter.Setup<string>("convertCardDesign", _ => true).SetResult(opened);
+        _editor.Setup<List<CardElement>>("getCardElements", _ => true).SetResult([]);
         _cards.Open(path);
         var manager = _context.Render<DialogManager>();
-        var page = RenderEditor();
+        RenderEditor();
 
-        manager.WaitForAssertion(() => manager.FindAll("button").Single(b => b.TextContent == Localizations.No).Click(), TimeSpan.FromSeconds(10));
-        page.FindAll("button").First(b => b.TextContent.Trim() == Localizations.Save).Click();
+        manager.WaitForAssertion(() => manager.FindAll("button").Single(b => b.TextContent == Localizations.Yes).Click(), TimeSpan.FromSeconds(10));
+        manager.WaitForAssertion(() => manager.FindAll("button").Single(b => b.TextContent == Localizations.Continue).Click(), TimeSpan.FromSeconds(10));
 
-        page.WaitForAssertion(() => Assert.Contains("NEW", File.ReadAllText(path)));
-        using var saved = JsonDocument.Parse(File.ReadAllText(path));
-        Assert.Equal(SpreadsheetImporter.ImageColumnType, saved.RootElement.GetProperty("spreadsheet").GetProperty("columns").GetProperty("B").GetString());
+        manager.WaitForAssertion(() => Assert.Contains(_editor.Invocations, i => i.Identifier == "relinkSpreadsheetColumns"), TimeSpan.FromSeconds(10));
+        using var layout = JsonDocument.Parse(StringArg(_editor.Invocations["relinkSpreadsheetColumns"].Single(), 1));
+        Assert.Equal(SpreadsheetImporter.ImageColumnType, layout.RootElement.GetProperty("columns").GetProperty("B").GetString());
     }
 
     [Fact]

@@ -194,6 +194,7 @@ public sealed class PrinterJobsTests : PrinterPageTests
         page.WaitForAssertion(() => page.Find("input.text-input"), TimeSpan.FromSeconds(15));
         NavigateWithQuery("IpAddress=127.0.0.90&Step=Confirmation");
         page.WaitForAssertion(() => Button(page, Localizations.PrintTestCard));
+        await Task.Delay(500);
         await emulator.DisposeAsync();
 
         // The print waits for the user to acknowledge the message.

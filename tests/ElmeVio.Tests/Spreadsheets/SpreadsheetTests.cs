@@ -179,10 +179,6 @@ public class SpreadsheetTests : IDisposable
 
         manager.WaitForElement("ul[aria-labelledby='dropdown-Name']");
         Assert.Empty(manager.FindAll("ul[aria-labelledby='dropdown-Photo']"));
-        // Manual text is taken in the upper case it is stored in.
-        manager.Find("#manual-text-input").Input("ab12");
-        manager.Find("#manual-text-input").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
-        Assert.Single(manager.FindAll("#dropdown-manual-AB12"));
         TrackButton(manager, "Name", Localizations.EncodingTrack1).Click();
         TrackButton(manager, "ID", Localizations.EncodingTrack2).Click();
         manager.Find("button.validate-button").Click();

@@ -99,6 +99,10 @@ public sealed class SupportTests : IAsyncLifetime
         {
             Environment.SetEnvironmentVariable("ELMEVIO_CRM_URL", WebApisFixture.Url + "/rest/v11/");
         }
+        // Keyword searches answered a moment later, as over a slower network.
+        var slowCrm = DispatchProxy.Create<ICrmService, SlowSearches>();
+        ((SlowSearches)(object)slowCrm).Crm = crm;
+        crm = slowCrm;
         var browser = new RecordingBrowser();
         typeof(Browser).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [browser]);
 
@@ -194,6 +198,24 @@ public sealed class SupportTests : IAsyncLifetime
 
     private static object? Invoke(object target, string method, params object[] args) =>
         target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, args);
+
+    /// <summary>The CRM client, each keyword search answered 300 ms later.</summary>
+    public class SlowSearches : DispatchProxy
+    {
+        public ICrmService Crm = null!;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            var result = method!.Invoke(Crm, args);
+            return method.Name.StartsWith("KeywordSearchRequest") ? Later((Task<ISearchResponse?>)result!) : result;
+        }
+
+        private static async Task<ISearchResponse?> Later(Task<ISearchResponse?> search)
+        {
+            await Task.Delay(300);
+            return await search;
+        }
+    }
 
     private sealed class RecordingBrowser : IBrowser
     {

@@ -156,8 +156,6 @@ namespace ElmeVio.Components.Dialogs {
             if (string.IsNullOrWhiteSpace(manualTextInput)) {
                 return;
             }
-            // Checked in the upper-case form in which it is stored.
-            manualTextInput = manualTextInput.ToUpperInvariant();
 
             // Manual text is kept if it passes the check for at least one track. Each check gets
             // the allowed characters and a length limit of 76, 37 and 104 as given. Track-specific
