@@ -155,18 +155,18 @@ namespace ElmeVio.Components.HubToasts
 
         }
 
-        private async Task ExecuteMessageFunction()
+        private void ExecuteMessageFunction()
         {
             // Hiding is started before the click function runs and is not awaited, so the toast
             // closes even if that function throws.
-            _ = InvokeAsync(HideAsync);
+            InvokeAsync(HideAsync);
 
             if (ToastMessage is HubToastMessage HubMessage)
             {
                 if (HubMessage.ClickFunction != null)
                 {
-                    // Awaited, so an error of the function reaches the renderer.
-                    await HubMessage.ClickFunction();
+                    // The function's task is not awaited, so its errors are not observed here.
+                    HubMessage.ClickFunction();
                 }
             }
         }
