@@ -131,35 +131,26 @@ public class PrinterRepository
             // running at the same time cannot reload the file between this change and its write.
             lock (printerLock)
             {
-                // SavePrinter replaces by serial alone, unlike DeletePrinter, so a saved printer whose
-                // device name changed overwrites the old entry.
+                // SavePrinter replaces by serial alone, unlike DeletePrinter, so a saved printer
+                // whose device name changed overwrites the old entry.
                 RefreshFromFile();
 
                 var dbPrinterWithSerialNumber = GetPrinterBySerial(incomingPrinter.Serial);
 
                 if (dbPrinterWithSerialNumber != null)
                 {
-                    lock (printerLock)
-                    {
-                        // Remove then Add moves the replaced printer to the end of the list, so file
-                        // order follows save order.
-                        printerModels.Remove(dbPrinterWithSerialNumber);
-                        printerModels.Add(incomingPrinter);
-                    }
+                    // Remove then Add moves the replaced printer to the end of the list, so file
+                    // order follows save order.
+                    printerModels.Remove(dbPrinterWithSerialNumber);
+                    printerModels.Add(incomingPrinter);
                 }
                 else
                 {
-                    lock (printerLock)
-                    {
-                        printerModels.Add(incomingPrinter);
-                    }
+                    printerModels.Add(incomingPrinter);
                 }
 
-                lock (printerLock)
-                {
-                    var updatedJson = JsonSerializer.Serialize(printerModels, jsonSerializerOptions);
-                    File.WriteAllText(PrintersFilePath, updatedJson);
-                }
+                var updatedJson = JsonSerializer.Serialize(printerModels, jsonSerializerOptions);
+                File.WriteAllText(PrintersFilePath, updatedJson);
             }
         }
         catch (Exception ex)
