@@ -122,15 +122,15 @@ internal static class MagEncoder
     /// </summary>
     private static int ComputeParity(byte value)
     {
-        var num = 0;
+        var setBits = 0;
 
         while (value != 0)
         {
-            num += value & 1;
+            setBits += value & 1;
             value = (byte)(value >> 1);
         }
 
-        return num % 2 == 0 ? 1 : 0;
+        return setBits % 2 == 0 ? 1 : 0;
     }
 
     private static void WriteBits(List<byte> result, ref int bitPtr, byte bits, int bitsPerChar)
