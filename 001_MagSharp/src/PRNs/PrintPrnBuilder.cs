@@ -99,13 +99,12 @@ public static class PrintPrnBuilder
         w.WriteEndElement();
     }
 
-    private static void WriteSide(XmlWriter w, CardSize size, int sideIndex, Side? cardSide)
+    private static void WriteSide(XmlWriter w, CardSize size, int sideIndex, Side? side)
     {
-        if (cardSide == null)
+        if (side == null)
         {
             return;
         }
-        var side = cardSide;
         // Each panel listed here gets its own panel-options element, in this order. Any other
         // panel value throws before any side XML is written.
         char[] panels = side.Panels switch

@@ -448,14 +448,13 @@ public static class PrnBuilder
         // bytes. The CRC is recalculated over the full payload below.
         Buffer.BlockCopy(prnBytes, 0, result, 0, result.Length);
 
-        byte[] final = result;
         foreach (var apdu in apduCommands)
         {
             // Concat copies the buffer on every APDU, so the cost grows with the count times the
             // total size.
-            final = final.Concat(apdu).ToArray();
+            result = result.Concat(apdu).ToArray();
         }
         
-        return CalculateCRC32.AppendChecksum(final);
+        return CalculateCRC32.AppendChecksum(result);
     }
 }
