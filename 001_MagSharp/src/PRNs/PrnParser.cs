@@ -105,11 +105,11 @@ public static class PrnParser
         var doc = new XmlDocument();
         doc.LoadXml(RemoveNullByteAndChecksum(xmlString));
 
-        foreach (var n in doc.SelectNodes("//binary-size")!)
+        foreach (XmlNode n in doc.SelectNodes("//binary-size")!)
         {
             // Non-numeric sizes are skipped, so the list can be shorter than the number of
             // binary-size nodes.
-            if (int.TryParse(((XmlNode)n).InnerText, out int val))
+            if (int.TryParse(n.InnerText, out int val))
             {
                 sizes.Add(val);
             }
