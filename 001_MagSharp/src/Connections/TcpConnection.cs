@@ -92,14 +92,14 @@ public class TcpConnection : IConnection
     /// </summary>
     public async Task SendPrintPrn(byte[] prn)
     {
-        await SendPrnOverPort(prn, TcpConnection.PrintJobPort);
+        await SendPrnOverPort(prn, PrintJobPort);
     }
 
     /// <summary>
     /// Opens a new connection for each call and closes it after the write, without waiting for a
     /// reply.
     /// </summary>
-    private async Task SendPrnOverPort(byte[] prn, int port = TcpConnection.DefaultPort)
+    private async Task SendPrnOverPort(byte[] prn, int port = DefaultPort)
     {
         try
         {

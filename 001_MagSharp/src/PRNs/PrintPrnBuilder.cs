@@ -23,7 +23,7 @@ public static class PrintPrnBuilder
         }
 
         // Pre-encode mag so we can determine that binary payload size (card + mag + 2 sides)
-        Encoding.EncodedMagCard? encodedMagCard = card.MagEncoding == null
+        EncodedMagCard? encodedMagCard = card.MagEncoding == null
             ? null
             : MagEncoder.EncodeCard(card.MagEncoding);
 
