@@ -1,4 +1,4 @@
-using C = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace ElmeVio.APIServices
 {
@@ -15,55 +15,55 @@ namespace ElmeVio.APIServices
         /// Dates arrive as strings and are kept as strings, so no date parsing happens here and any
         /// format the service sends passes through unchanged.
         /// </summary>
-        [C("warranty_start")]
+        [JsonPropertyName("warranty_start")]
         public string WarrantyStart { get; set; }
-        [C("warranty_end")]
+        [JsonPropertyName("warranty_end")]
         public string WarrantyEnd { get; set; }
-        [C("warranty_status")]
+        [JsonPropertyName("warranty_status")]
         public string WarrantyStatus { get; set; }
-        [C("class_id")]
+        [JsonPropertyName("class_id")]
         public string ClassId { get; set; }
-        [C("_class")]
+        [JsonPropertyName("_class")]
         public string Class { get; set; }
         /// <summary>
         /// Numeric JSON fields map to int; a quoted number or a fractional value in the response
         /// fails deserialization of the whole record.
         /// </summary>
-        [C("registrations")]
+        [JsonPropertyName("registrations")]
         public int Registrations { get; set; }
-        [C("id")]
+        [JsonPropertyName("id")]
         public string Id { get; set; }
-        [C("serial")]
+        [JsonPropertyName("serial")]
         public string Serial { get; set; }
-        [C("status")]
+        [JsonPropertyName("status")]
         public string Status { get; set; }
-        [C("shipped_date")]
+        [JsonPropertyName("shipped_date")]
         public string ShippedDate { get; set; }
-        [C("product_desc")]
+        [JsonPropertyName("product_desc")]
         public string ProductDesc { get; set; }
-        [C("class_code")]
+        [JsonPropertyName("class_code")]
         public string ClassCode { get; set; }
-        [C("product_id")]
+        [JsonPropertyName("product_id")]
         public string ProductId { get; set; }
-        [C("product_code")]
+        [JsonPropertyName("product_code")]
         public string ProductCode { get; set; }
-        [C("dealer_sap")]
+        [JsonPropertyName("dealer_sap")]
         public string DealerSap { get; set; }
-        [C("dealer_id")]
+        [JsonPropertyName("dealer_id")]
         public string DealerId { get; set; }
-        [C("sub_dealer_id")]
+        [JsonPropertyName("sub_dealer_id")]
         public string SubDealerId { get; set; }
-        [C("hostname")]
+        [JsonPropertyName("hostname")]
         public string Hostname { get; set; }
-        [C("holokote")]
+        [JsonPropertyName("holokote")]
         public int Holokote { get; set; }
         /// <summary>
         /// Property names are matched as written, so "Duo" and "Smart" keep their capitalised JSON
         /// keys while the rest are lower-case; with default options the case must match exactly.
         /// </summary>
-        [C("Duo")]
+        [JsonPropertyName("Duo")]
         public int Duo { get; set; }
-        [C("Smart")]
+        [JsonPropertyName("Smart")]
         public int Smart { get; set; }
 
     }

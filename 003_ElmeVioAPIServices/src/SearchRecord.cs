@@ -1,13 +1,13 @@
 using System.Text.RegularExpressions;
-using C = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace ElmeVio.APIServices
 {
     public class SearchRecord : ISearchRecord
     {
-        [C("id")]
+        [JsonPropertyName("id")]
         public string RecordID { get; set; } = string.Empty;
-        [C("name")]
+        [JsonPropertyName("name")]
         public string RawRecordName { get; set; } = string.Empty;
         /// <summary>
         /// Computed on every read from RawRecordName and not serialized back under "name", so
@@ -20,7 +20,7 @@ namespace ElmeVio.APIServices
                 return CleanRecordName();
             }
         }
-        [C("_module")]
+        [JsonPropertyName("_module")]
         public string ModuleAsString { get; set; } = string.Empty;
         public SearchRecordModuleType Module
         {
@@ -29,11 +29,11 @@ namespace ElmeVio.APIServices
                 return StringToModuleEnum();
             }
         }
-        [C("permalink_c")]
+        [JsonPropertyName("permalink_c")]
         public string Permalink { get; set; } = string.Empty;
-        [C("major")]
+        [JsonPropertyName("major")]
         public int MajorErrorCode { get; set; }
-        [C("minor")]
+        [JsonPropertyName("minor")]
         public int MinorErrorCode { get; set; }
         /// <summary>
         /// Only these two module strings are recognised, matched case-sensitively; any other or

@@ -1,4 +1,4 @@
-using C = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace ElmeVio.APIServices
 {
@@ -10,9 +10,9 @@ namespace ElmeVio.APIServices
             // non-null collection.
             Records = new SearchRecord[0];
         }
-        [C("next_offset")]
+        [JsonPropertyName("next_offset")]
         public int NextOffset { get; set; }
-        [C("records")]
+        [JsonPropertyName("records")]
         public SearchRecord[] Records { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-using C = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace ElmeVio.APIServices
 {
@@ -18,21 +18,21 @@ namespace ElmeVio.APIServices
             ImageGUID = string.Empty;
         }
 
-        [C("id")]
+        [JsonPropertyName("id")]
         public string Id { get; set; }
 
-        [C("name")]
+        [JsonPropertyName("name")]
         public string Name { get; set; }
-        [C("productcode")]
+        [JsonPropertyName("productcode")]
         public string ProductCode { get; set; } 
-        [C("film_type_c")]
+        [JsonPropertyName("film_type_c")]
         public string FilmType { get; set; }
-        [C("part_type_c")]
+        [JsonPropertyName("part_type_c")]
         public string PartType { get; set; }
         /// <summary>
         /// Holds the image identifier as text, not the image itself.
         /// </summary>
-        [C("product_image_c")]
+        [JsonPropertyName("product_image_c")]
         public string ImageGUID { get; set; }
 
     }

@@ -1,4 +1,4 @@
-using C = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace ElmeVio.APIServices
 {
@@ -16,36 +16,36 @@ namespace ElmeVio.APIServices
             Dpi600Printing = false;
         }
 
-        [C("id")]
+        [JsonPropertyName("id")]
         public string PrinterID { get; set; }
 
         /// <summary>
         /// These arrays stay null when their keys are absent from the JSON; the null! only silences
         /// the compiler, so callers must check before iterating.
         /// </summary>
-        [C("connectivity_c")]
+        [JsonPropertyName("connectivity_c")]
         public string[] Connections{ get; set; } = null!;
 
-        [C("name")]
+        [JsonPropertyName("name")]
         public string PrinterName { get; set; }
 
-        [C("printer_title_c")]
+        [JsonPropertyName("printer_title_c")]
         public string PrinterTitle { get; set; }
 
-        [C("duplex_printing_c")]
+        [JsonPropertyName("duplex_printing_c")]
         public string DuplexPrinting { get; set; }
 
-        [C("standard_feature_icons_c")]
+        [JsonPropertyName("standard_feature_icons_c")]
         public string[] StandardFeatures { get; set; } = null!;
 
-        [C("optional_feature_icons_c")]
+        [JsonPropertyName("optional_feature_icons_c")]
         public string[] OptionalFeatures { get; set; } = null!;
 
         /// <summary>
         /// Defaults to false when the key is missing; a string value such as "1" fails
         /// deserialization because the property is bool.
         /// </summary>
-        [C("dpi_printing_c")]
+        [JsonPropertyName("dpi_printing_c")]
         public bool Dpi600Printing { get; set; }
 
     }

@@ -1,4 +1,4 @@
-using C = System.Text.Json.Serialization.JsonPropertyNameAttribute;
+using System.Text.Json.Serialization;
 
 namespace ElmeVio.APIServices
 {
@@ -13,19 +13,19 @@ namespace ElmeVio.APIServices
         /// Every member is required, so deserialization throws unless all five keys are present in
         /// the reply.
         /// </summary>
-        [C("token_type")]
+        [JsonPropertyName("token_type")]
         public required string TokenType { get; init; }
         /// <summary>
         /// Expiry values are plain integer counts as sent by the service; no absolute expiry time
         /// is stored here.
         /// </summary>
-        [C("expires_in")]
+        [JsonPropertyName("expires_in")]
         public required int ExpiresIn { get; init; }
-        [C("access_token")]
+        [JsonPropertyName("access_token")]
         public required string AccessToken { get; init; }
-        [C("refresh_token")]
+        [JsonPropertyName("refresh_token")]
         public required string RefreshToken { get; init; }
-        [C("refresh_expires_in")]
+        [JsonPropertyName("refresh_expires_in")]
         public required int RefreshExpiresIn { get; init; }
     }
 }
