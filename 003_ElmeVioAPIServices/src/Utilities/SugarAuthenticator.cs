@@ -65,14 +65,14 @@ namespace ElmeVio.APIServices.Utilities
                     // The token endpoint is called with POST even though the request was built as
                     // GET; parameters go in the form body and the client credentials in basic
                     // auth.
-                    SugarTokenResponse? r = await client.PostAsync<SugarTokenResponse?>(request);
+                    SugarTokenResponse? tokenResponse = await client.PostAsync<SugarTokenResponse?>(request);
 
 
-                    if (r != null)
+                    if (tokenResponse != null)
                     {
-                        _tokenResponse = r;
+                        _tokenResponse = tokenResponse;
                         // Sets the Authorization header token used by the base authenticator.
-                        Token = r?.AccessToken ?? string.Empty;
+                        Token = tokenResponse?.AccessToken ?? string.Empty;
 
                         // 60 second head-room to auto-refresh if possible.
                         _accessExpiry = DateTime.UtcNow.AddSeconds(_tokenResponse.ExpiresIn - 60);
