@@ -21,7 +21,7 @@ namespace ElmeVio.APIServices
             try
             {
                 var tableClient = await GetTableStorageClient();
-                return await tableClient.GetEntityAsync<AppInfoEntity>("apps", "elmevio");
+                return await tableClient.GetEntityAsync<AppInfoEntity>(AppInfoEntity.PartitionName, AppInfoEntity.HubAppName);
             }
             catch (Exception ex)
             {
