@@ -188,9 +188,7 @@ namespace ElmeVio.APIServices
                   var cleanupInitialAction = Regex.Replace(originalEventName.Trim(), NON_ALPHANUMERIC_OR_UNDERSCORE, "_");
                   var cleanupSecondaryAction = Regex.Replace(cleanupInitialAction, TOO_MANY_UNDERSCORES, "_").Trim('_');
                   const int eventLabelMaxLength = 40;
-                  cleanupSecondaryAction = cleanupSecondaryAction.Length > eventLabelMaxLength ? cleanupSecondaryAction.Substring(0, eventLabelMaxLength) : cleanupSecondaryAction;
-
-                  return cleanupSecondaryAction;
+                  return cleanupSecondaryAction.Length > eventLabelMaxLength ? cleanupSecondaryAction.Substring(0, eventLabelMaxLength) : cleanupSecondaryAction;
             }
 
             private Dictionary<string, object> UserPropsFormatter(object valueContent)
@@ -244,8 +242,7 @@ namespace ElmeVio.APIServices
             {
                   // The length check is fixed at 100 whatever maxLength is passed, so only the
                   // default value of 100 behaves consistently.
-                  var truncatedParameter = parameterName.Length <= 100 ? parameterName : parameterName.Substring(0, maxLength);
-                  return truncatedParameter;
+                  return parameterName.Length <= 100 ? parameterName : parameterName.Substring(0, maxLength);
             }
 
             /// <summary>
