@@ -42,9 +42,9 @@ namespace ElmeVio.APIServices
         /// <summary>
         /// Gets the base printer model and consumables data from a POST method operation call
         /// </summary>
-        /// <param name="serialNumber"></param>
+        /// <param name="printerId"></param>
         /// <returns></returns>
-        Task<Tuple<ISugarPrinterModelRecord, ISugarConsumableRecord[]>> PrinterRecordRequest(string serialNumber);
+        Task<Tuple<ISugarPrinterModelRecord, ISugarConsumableRecord[]>> PrinterRecordRequest(string printerId);
 
         /// <summary>
         /// Gets the solution IDs that are related to a printer class.
