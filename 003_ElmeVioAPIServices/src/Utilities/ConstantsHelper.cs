@@ -42,9 +42,9 @@ namespace ElmeVio.APIServices.Utilities
 
                 // Entry "s" holds the salt for every other entry and is itself decrypted with a
                 // fixed salt, so it must be read before any other lookup.
-                if(values.TryGetValue("s", out string? s) && !string.IsNullOrWhiteSpace(s))
+                if(values.TryGetValue("s", out string? encryptedSalt) && !string.IsNullOrWhiteSpace(encryptedSalt))
                 {
-                    _s = Decrypt(s, "        ");
+                    _salt = Decrypt(encryptedSalt, "        ");
                 }
                 _values = values;
             }
@@ -53,7 +53,7 @@ namespace ElmeVio.APIServices.Utilities
             // fails decryption throws.
             if (_values.TryGetValue(key, out string? value) && !string.IsNullOrWhiteSpace(value))
             {
-                return Decrypt(value, _s);
+                return Decrypt(value, _salt);
             }
 
             // not found
@@ -102,7 +102,7 @@ namespace ElmeVio.APIServices.Utilities
         #region Private Variables
 
         private static Dictionary<string, string> _values = new Dictionary<string, string>();
-        private static string _s = string.Empty;
+        private static string _salt = string.Empty;
 
         #endregion
     }
