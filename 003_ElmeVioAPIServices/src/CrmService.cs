@@ -112,7 +112,7 @@ namespace ElmeVio.APIServices
         public async Task<List<IPrinterSerialRecord>> SerialCheckRequest(string[] theSerialNumbers)
         {
             List<IPrinterSerialRecord> printerRecords = [];
-            PrinterResponseList? returnValue = new PrinterResponseList();
+            PrinterResponseList? responseList = new PrinterResponseList();
 
             // Create body for multi-check request.
             var body = "{\"Serial_Numbers\":[";
@@ -144,9 +144,9 @@ namespace ElmeVio.APIServices
 
             if (response != null && response.IsSuccessful)
             {
-                returnValue = response.Data;
-                if (returnValue?.records != null)
-                    printerRecords.AddRange(returnValue.records);
+                responseList = response.Data;
+                if (responseList?.records != null)
+                    printerRecords.AddRange(responseList.records);
             }
             // If we failed, response will be unsuccessful and null.
             return printerRecords;
@@ -247,10 +247,10 @@ namespace ElmeVio.APIServices
                 // both parts come from the empty fallback.
                 if (response?.Data?.ConsumableRecords != null && response.IsSuccessful)
                 {
-                    SugarPrinterModelRecord returnValue = response.Data.PrinterModelRecord;
+                    SugarPrinterModelRecord modelRecord = response.Data.PrinterModelRecord;
                     SugarConsumableRecord[]? records = response.Data.ConsumableRecords;
 
-                    return new Tuple<ISugarPrinterModelRecord, ISugarConsumableRecord[]>(returnValue, records);
+                    return new Tuple<ISugarPrinterModelRecord, ISugarConsumableRecord[]>(modelRecord, records);
                 }
             }
 
