@@ -238,7 +238,7 @@ namespace ElmeVio
 
             builder.Services.AddMauiBlazorWebView();
 
-            Microsoft.Extensions.DependencyInjection.Config.AddBlazorBootstrap(builder.Services);
+            builder.Services.AddBlazorBootstrap();
 
             return builder.Build();
         }
