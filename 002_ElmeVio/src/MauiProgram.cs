@@ -454,8 +454,7 @@ namespace ElmeVio
 
         private static string BuildDatabasePath()
         {
-            string dbPath = Path.Combine(BuildAppDataPath(), "ElmeVio.db");
-            return dbPath;
+            return Path.Combine(BuildAppDataPath(), "ElmeVio.db");
         }
 
         private static string BuildAppDataPath()

@@ -257,8 +257,7 @@ namespace ElmeVio
 
             // This is standard Base64, so the output may contain '+', '/' and '='. These need
             // escaping if the value is placed in a query string.
-            string returnValue = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
         /// <summary>
         /// Decodes an input string from Base64 to UTF8
@@ -270,8 +269,7 @@ namespace ElmeVio
             // Invalid Base64 throws FormatException.
             byte[] toDecodeAsBytes = System.Convert.FromBase64String(toDecode);
 
-            string returnValue = System.Text.Encoding.UTF8.GetString(toDecodeAsBytes);
-            return returnValue;
+            return System.Text.Encoding.UTF8.GetString(toDecodeAsBytes);
         }
         /// <summary>
         /// Serializes generic object to JSON, and from JSON to UTF8 Encoding for URL

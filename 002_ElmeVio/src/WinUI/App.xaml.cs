@@ -39,7 +39,7 @@ public partial class App : MauiWinUIApplication
 				.FirstOrDefault(a => a.ToLower().Contains(".card")) ?? string.Empty;
 			if (!string.IsNullOrWhiteSpace(cardFileActivation))
 			{
-				var instance = AppInstance.FindOrRegisterForKey(cardFileActivation);
+				AppInstance.FindOrRegisterForKey(cardFileActivation);
 			}
 
 			var instanceCurrent = AppInstance.GetCurrent();

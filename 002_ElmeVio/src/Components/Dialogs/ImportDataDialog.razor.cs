@@ -109,8 +109,7 @@ public class ImportDataDialog : ComponentBase
 
             // Merge mode is only set when ExistingSpreadsheet is non-null, which is why the
             // null-forgiving operator is used here.
-            var columns = ExistingSpreadsheet!.GetAllColumnTitles().Values.ToArray();
-            existingColumns = columns;
+            existingColumns = ExistingSpreadsheet!.GetAllColumnTitles().Values.ToArray();
 
             // Each incoming header is pre-mapped to the first existing title that matches ignoring
             // case, otherwise to a new column. For example, "NAME" maps to an existing "Name".

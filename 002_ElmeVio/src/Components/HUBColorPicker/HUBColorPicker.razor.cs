@@ -646,8 +646,7 @@ namespace ElmeVio.Components.HUBColorPicker
                 // Gradient pickers show C, M and Y on a 0-99 scale, so full ink (255) reads 99
                 // instead of 100.
                 double magicValue = _gradientPicker ? 99.0 : 100.0;
-                double value =  Math.Round(Value.C / 255 * magicValue, 0);
-                return (int)value;
+                return (int)Math.Round(Value.C / 255 * magicValue, 0);
             }
 
             set
