@@ -218,7 +218,7 @@ namespace ElmeVio
             // Router with the main layout, followed by the shared confirmation modal.
             builder.OpenComponent<Router>(0);
             builder.AddComponentParameter(1, nameof(Router.AppAssembly), typeof(Main).Assembly);
-            builder.AddComponentParameter(2, nameof(Router.AdditionalAssemblies), (IEnumerable<System.Reflection.Assembly>)_loadedAssemblies);
+            builder.AddComponentParameter(2, nameof(Router.AdditionalAssemblies), _loadedAssemblies);
             builder.AddAttribute(3, nameof(Router.Found), (RenderFragment<RouteData>)(routeData => found =>
             {
                 found.OpenComponent<RouteView>(4);

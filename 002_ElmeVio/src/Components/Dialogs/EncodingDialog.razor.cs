@@ -688,7 +688,7 @@ namespace ElmeVio.Components.Dialogs {
             if (HasTrackData()) {
                 // Closing with track data always runs the full validation, including its
                 // one-second pause.
-                await (ValidateTracks());
+                await ValidateTracks();
 
                 // If validation failed and there are errors, show confirmation
                 if (!isValidationSuccess && validationErrors.Any()) {

@@ -445,7 +445,7 @@ namespace ElmeVio.Components.HUBColorPicker
             // so a=200 and b=50. Y = 55/255*150 ≈ 32.4, b rises to about 63.8, and X =
             // (255-63.8)/255*230 ≈ 172.5. UpdateColorBaseOnSelection turns that point back into
             // (200,100,50).
-            var remainingPossibleColor = ((double)(b)) * (1 / percentageOfColor);     // % of remaining value that can be white
+            var remainingPossibleColor = b * (1 / percentageOfColor);     // % of remaining value that can be white
 
             var whiteValue = (255 - remainingPossibleColor) / 255;
 
@@ -964,7 +964,7 @@ namespace ElmeVio.Components.HUBColorPicker
                     builder.AddAttribute(6, "value", BindConverter.FormatValue(HexValueString));
                     // Bound on change, so hex text is parsed only once the field is committed, not
                     // on each keystroke.
-                    builder.AddAttribute(7, "onchange", EventCallback.Factory.CreateBinder(this, (Action<string>)(value => HexValueString = value), HexValueString));
+                    builder.AddAttribute(7, "onchange", EventCallback.Factory.CreateBinder(this, value => HexValueString = value, HexValueString));
                     builder.SetUpdatesAttributeName("value");
                     builder.CloseElement();
                     builder.AddMarkupContent(8, "<label class=\"color-picker-field-label\">#HEX</label>");
