@@ -190,9 +190,9 @@ namespace ElmeVio
                     day = int.Parse(dateParts[0]);
                 }
 
-                var theDateFormat = new DateOnly(year, month, day);
+                var date = new DateOnly(year, month, day);
                 // The month name uses the current culture.
-                return theDateFormat.ToString("d MMM yyyy");
+                return date.ToString("d MMM yyyy");
             }
             // Any input without exactly three dash-separated parts gives an empty string.
             return "";

@@ -457,18 +457,18 @@ namespace ElmeVio.Components;
 
     private string GetNotificationLinkText(INotification notification, bool isAlternative = false)
     {
-        if (notification is UpdateNotification notifiker)
+        if (notification is UpdateNotification updateNotification)
         {
-            if (!isAlternative && !string.IsNullOrWhiteSpace(notifiker.Action))
+            if (!isAlternative && !string.IsNullOrWhiteSpace(updateNotification.Action))
             {
                 // The action string is pipe-separated: part 0 is the button label, part 1 a type
                 // name and part 2 a method name. For example, "Install|Ns.Updater|Run" shows
                 // "Install".
-                return notifiker.Action.Split('|', StringSplitOptions.RemoveEmptyEntries)[0];
+                return updateNotification.Action.Split('|', StringSplitOptions.RemoveEmptyEntries)[0];
             }
-            else if (isAlternative && !string.IsNullOrWhiteSpace(notifiker.Alternative))
+            else if (isAlternative && !string.IsNullOrWhiteSpace(updateNotification.Alternative))
             {
-                return notifiker.Alternative.Split('|', StringSplitOptions.RemoveEmptyEntries)[0];
+                return updateNotification.Alternative.Split('|', StringSplitOptions.RemoveEmptyEntries)[0];
             }
         }
 
@@ -477,15 +477,15 @@ namespace ElmeVio.Components;
 
     private async Task ExecuteNotificationAction(INotification notification, bool isAlternative = false)
     {
-        if (notification is UpdateNotification notifiker)
+        if (notification is UpdateNotification updateNotification)
         {
             try
             {
                 string[] actionParts = new string[0];
-                if (!isAlternative && !string.IsNullOrWhiteSpace(notifiker.Action))
-                    actionParts = notifiker.Action.Split('|', StringSplitOptions.RemoveEmptyEntries);
-                else if (isAlternative && !string.IsNullOrWhiteSpace(notifiker.Alternative))
-                    actionParts = notifiker.Alternative.Split('|', StringSplitOptions.RemoveEmptyEntries);
+                if (!isAlternative && !string.IsNullOrWhiteSpace(updateNotification.Action))
+                    actionParts = updateNotification.Action.Split('|', StringSplitOptions.RemoveEmptyEntries);
+                else if (isAlternative && !string.IsNullOrWhiteSpace(updateNotification.Alternative))
+                    actionParts = updateNotification.Alternative.Split('|', StringSplitOptions.RemoveEmptyEntries);
 
                 // Fewer than three parts means there is nothing to invoke. The notification is
                 // still deleted below.

@@ -47,8 +47,8 @@ public class RecentCardFile : ComponentBase
         // nothing is lost besides seconds.
         string days = adjustedTimeSinceAccess.ToString(@"d\:hh\:mm");
 
-        var days1 = String.Format("Diff: " + days);
-        AnalyticsService?.TrackEvent("CardDesigner_Recent_File", days1);
+        var diffText = String.Format("Diff: " + days);
+        AnalyticsService?.TrackEvent("CardDesigner_Recent_File", diffText);
 
         // The card must be opened before navigating, since the designer page is reached without
         // any card in its address.

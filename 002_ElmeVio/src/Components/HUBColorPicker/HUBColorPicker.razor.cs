@@ -645,17 +645,17 @@ namespace ElmeVio.Components.HUBColorPicker
             {
                 // Gradient pickers show C, M and Y on a 0-99 scale, so full ink (255) reads 99
                 // instead of 100.
-                double magicValue = _gradientPicker ? 99.0 : 100.0;
-                return (int)Math.Round(Value.C / 255 * magicValue, 0);
+                double cmyScale = _gradientPicker ? 99.0 : 100.0;
+                return (int)Math.Round(Value.C / 255 * cmyScale, 0);
             }
 
             set
             {
-                double magicValue = _gradientPicker ? 99.0 : 100.0;
+                double cmyScale = _gradientPicker ? 99.0 : 100.0;
                 // Input is clamped to 0-100 and scaled back to 0-255 with the same divisor.
                 // Example: 50 gives Math.Round(127.5) = 128 under the default to-even rounding, or
                 // 129 (from 128.8) in a gradient picker.
-                Value = Value.SetC((int)Math.Round(value.EnsureRange(0, 100) / magicValue * 255, 0));
+                Value = Value.SetC((int)Math.Round(value.EnsureRange(0, 100) / cmyScale * 255, 0));
                 this.TriggerColorCommit();
             }
         }
@@ -664,14 +664,14 @@ namespace ElmeVio.Components.HUBColorPicker
         {
             get
             {
-                double magicValue = _gradientPicker ? 99.0 : 100.0;
-                return (int)Math.Round(Value.M / 255 * magicValue, 0);
+                double cmyScale = _gradientPicker ? 99.0 : 100.0;
+                return (int)Math.Round(Value.M / 255 * cmyScale, 0);
             }
 
             set
             {
-                double magicValue = _gradientPicker ? 99.0 : 100.0;
-                Value = Value.SetM((int)Math.Round(value.EnsureRange(0, 100) / magicValue * 255, 0));
+                double cmyScale = _gradientPicker ? 99.0 : 100.0;
+                Value = Value.SetM((int)Math.Round(value.EnsureRange(0, 100) / cmyScale * 255, 0));
                 this.TriggerColorCommit();
             }
         }
@@ -680,14 +680,14 @@ namespace ElmeVio.Components.HUBColorPicker
         {
             get
             {
-                double magicValue = _gradientPicker ? 99.0 : 100;
-                return (int)Math.Round(Value.Y / 255 * magicValue, 0);
+                double cmyScale = _gradientPicker ? 99.0 : 100;
+                return (int)Math.Round(Value.Y / 255 * cmyScale, 0);
             }
 
             set
             {
-                double magicValue = _gradientPicker ? 99.0 : 100;
-                Value = Value.SetY((int)Math.Round(value.EnsureRange(0, 100) / magicValue * 255, 0));
+                double cmyScale = _gradientPicker ? 99.0 : 100;
+                Value = Value.SetY((int)Math.Round(value.EnsureRange(0, 100) / cmyScale * 255, 0));
                 this.TriggerColorCommit();
             }
         }
