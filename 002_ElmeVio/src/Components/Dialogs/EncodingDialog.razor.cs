@@ -4,6 +4,7 @@ using ElmeVio.Logging;
 using ElmeVio.APIServices;
 using ElmeVio.Pages.Cards;
 using ElmeVio.Resources;
+using MagSharp.Encoding;
 using Microsoft.AspNetCore.Components;
 
 namespace ElmeVio.Components.Dialogs {
@@ -160,9 +161,9 @@ namespace ElmeVio.Components.Dialogs {
             // Manual text is kept if it passes the check for at least one track. Each check gets
             // the allowed characters and a length limit of 76, 37 and 104 as given. Track-specific
             // checks happen later in ValidateTracks.
-            bool isValidForTrack1 = MagSharp.Encoding.MagTrackValidator.ValidateUserInputData(manualTextInput, "ABCDEFGHIJKLMNOPQRSTUVWXYZ1234567890", 76).IsValid;
-            bool isValidForTrack2 = MagSharp.Encoding.MagTrackValidator.ValidateUserInputData(manualTextInput, "1234567890", 37).IsValid;
-            bool isValidForTrack3 = MagSharp.Encoding.MagTrackValidator.ValidateUserInputData(manualTextInput, "1234567890", 104).IsValid;
+            bool isValidForTrack1 = MagTrackValidator.ValidateUserInputData(manualTextInput, MagTrackValidator.Track1UserInputValidChars, MagTrackValidator.Track1MaxChars).IsValid;
+            bool isValidForTrack2 = MagTrackValidator.ValidateUserInputData(manualTextInput, MagTrackValidator.Track2UserInputValidChars, MagTrackValidator.Track2MaxChars).IsValid;
+            bool isValidForTrack3 = MagTrackValidator.ValidateUserInputData(manualTextInput, MagTrackValidator.Track3UserInputValidChars, MagTrackValidator.Track3MaxChars).IsValid;
 
             // Rejected input is cleared without any message to the user.
             if (!isValidForTrack1 && !isValidForTrack2 && !isValidForTrack3) {
