@@ -1,8 +1,5 @@
-#pragma warning disable 1591
-
 namespace ElmeVio.Pages.Spreadsheets
 {
-    #line default
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -30,11 +27,8 @@ namespace ElmeVio.Pages.Spreadsheets
     using System.Text.Json;
     using System.Drawing;
     
-    #line default
-    #line hidden
-    #nullable restore
-    [Microsoft.AspNetCore.Components.RouteAttribute("/spreadsheets/editor")]
-    public class SpreadsheetEditor : Microsoft.AspNetCore.Components.ComponentBase, System.IDisposable
+    [Route("/spreadsheets/editor")]
+    public class SpreadsheetEditor : ComponentBase, IDisposable
     {
         private RecentSpreadsheetEntry? entry;
         private Spreadsheet spreadsheet;
@@ -55,115 +49,112 @@ namespace ElmeVio.Pages.Spreadsheets
         [Inject]
         public AnalyticsService AnalyticsService { get; set; }
 
-        #pragma warning disable 1998
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "spreadsheet-editor");
-            __builder.AddAttribute(2, "b-1g4u7vfk1x");
-            __builder.OpenElement(3, "div");
-            __builder.AddAttribute(4, "class", "panel editor-ribbon");
-            __builder.AddAttribute(5, "b-1g4u7vfk1x");
-            __builder.OpenElement(6, "div");
-            __builder.AddAttribute(7, "class", "ribbon-section");
-            __builder.AddAttribute(8, "b-1g4u7vfk1x");
-            __builder.OpenComponent<BlazorBootstrap.Icon>(9);
-            __builder.AddComponentParameter(10, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBootstrap.IconName>((BlazorBootstrap.IconName)(1036)));
-            __builder.AddComponentParameter(11, "Class", (object)("ribbon-icon highlight-on-hover"));
-            __builder.AddComponentParameter(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SaveOrSaveAs));
-            __builder.AddComponentParameter(13, "title", (object)(ElmeVio.Resources.Localizations.Save));
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(14, "\r\n            ");
-            __builder.OpenComponent<BlazorBootstrap.Icon>(15);
-            __builder.AddComponentParameter(16, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBootstrap.IconName>((BlazorBootstrap.IconName)(1037)));
-            __builder.AddComponentParameter(17, "Class", (object)("ribbon-icon highlight-on-hover"));
-            __builder.AddComponentParameter(18, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SaveAs));
-            __builder.AddComponentParameter(19, "title", (object)(ElmeVio.Resources.Localizations.SaveAs));
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(20, "\r\n            ");
-            __builder.OpenComponent<BlazorBootstrap.Icon>(21);
-            __builder.AddComponentParameter(22, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBootstrap.IconName>((BlazorBootstrap.IconName)(1045)));
-            __builder.AddComponentParameter(23, "Class", (object)("ribbon-icon highlight-on-hover"));
-            __builder.AddComponentParameter(24, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Open));
-            __builder.AddComponentParameter(25, "title", (object)(ElmeVio.Resources.Localizations.Open));
-            __builder.CloseComponent();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(26, "\r\n\r\n        ");
-            __builder.OpenElement(27, "div");
-            __builder.AddAttribute(28, "class", "ribbon-section");
-            __builder.AddAttribute(29, "b-1g4u7vfk1x");
-            __builder.OpenComponent<BlazorBootstrap.Icon>(30);
-            __builder.AddComponentParameter(31, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBootstrap.IconName>((BlazorBootstrap.IconName)(29)));
-            __builder.AddComponentParameter(32, "Class", (object)("ribbon-icon highlight-on-hover"));
-            __builder.AddComponentParameter(33, "id", (object)("undo-button"));
-            __builder.AddComponentParameter(34, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CallJsFunction("undo")));
-            __builder.AddComponentParameter(35, "title", (object)(ElmeVio.Resources.Localizations.Undo));
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(36, "\r\n            ");
-            __builder.OpenComponent<BlazorBootstrap.Icon>(37);
-            __builder.AddComponentParameter(38, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBootstrap.IconName>((BlazorBootstrap.IconName)(30)));
-            __builder.AddComponentParameter(39, "Class", (object)("ribbon-icon highlight-on-hover"));
-            __builder.AddComponentParameter(40, "id", (object)("redo-button"));
-            __builder.AddComponentParameter(41, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CallJsFunction("redo")));
-            __builder.AddComponentParameter(42, "title", (object)(ElmeVio.Resources.Localizations.Redo));
-            __builder.CloseComponent();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(43, "\r\n\r\n        ");
-            __builder.OpenElement(44, "div");
-            __builder.AddAttribute(45, "class", "ribbon-section");
-            __builder.AddAttribute(46, "b-1g4u7vfk1x");
-            __builder.OpenComponent<BlazorBootstrap.Icon>(47);
-            __builder.AddComponentParameter(48, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBootstrap.IconName>((BlazorBootstrap.IconName)(1196)));
-            __builder.AddComponentParameter(49, "Class", (object)("ribbon-icon highlight-on-hover"));
-            __builder.AddComponentParameter(50, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ImportImage));
-            __builder.AddComponentParameter(51, "title", (object)(ElmeVio.Resources.Localizations.AddImage));
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(52, "\r\n            ");
-            __builder.OpenComponent<BlazorBootstrap.Icon>(53);
-            __builder.AddComponentParameter(54, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBootstrap.IconName>((BlazorBootstrap.IconName)(1964)));
-            __builder.AddComponentParameter(55, "Class", (object)("ribbon-icon highlight-on-hover"));
-            __builder.AddComponentParameter(56, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ImportData));
-            __builder.AddComponentParameter(57, "title", (object)(ElmeVio.Resources.Localizations.ImportFile));
-            __builder.CloseComponent();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(58, "\r\n\r\n        ");
-            __builder.OpenElement(59, "div");
-            __builder.AddAttribute(60, "class", "ribbon-section");
-            __builder.AddAttribute(61, "b-1g4u7vfk1x");
-            __builder.OpenComponent<BlazorBootstrap.Icon>(62);
-            __builder.AddComponentParameter(63, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BlazorBootstrap.IconName>((BlazorBootstrap.IconName)(1607)));
-            __builder.AddComponentParameter(64, "Class", (object)("ribbon-icon"));
-            __builder.AddComponentParameter(65, "Style", (object)("cursor: none"));
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(66, "\r\n            ");
-            __builder.OpenElement(67, "input");
-            __builder.AddAttribute(68, "id", "table-search-bar");
-            __builder.AddAttribute(69, "type", "text");
-            __builder.AddAttribute(70, "class", "rounded-input");
-            __builder.AddAttribute(71, "style", "align-self: center");
-            __builder.AddAttribute(72, "onkeyup", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, () => CallJsFunction("searchTable")));
-            __builder.AddAttribute(73, "placeholder", (object)(ElmeVio.Resources.Localizations.Search));
-            __builder.AddAttribute(74, "b-1g4u7vfk1x");
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(75, "\r\n\r\n    <div id=\"table-container\" b-1g4u7vfk1x></div>\r\n\r\n    ");
-            __builder.OpenElement(76, "div");
-            __builder.AddAttribute(77, "class", "panel bottom-panel");
-            __builder.AddAttribute(78, "b-1g4u7vfk1x");
-            __builder.OpenElement(79, "button");
-            __builder.AddAttribute(80, "class", "action-btn print-btn");
-            __builder.AddAttribute(81, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddDataToCard));
-            __builder.AddAttribute(82, "b-1g4u7vfk1x");
-            __builder.AddContent(83, ElmeVio.Resources.Localizations.AddDataToCard);
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "spreadsheet-editor");
+            builder.AddAttribute(2, "b-1g4u7vfk1x");
+            builder.OpenElement(3, "div");
+            builder.AddAttribute(4, "class", "panel editor-ribbon");
+            builder.AddAttribute(5, "b-1g4u7vfk1x");
+            builder.OpenElement(6, "div");
+            builder.AddAttribute(7, "class", "ribbon-section");
+            builder.AddAttribute(8, "b-1g4u7vfk1x");
+            builder.OpenComponent<BlazorBootstrap.Icon>(9);
+            builder.AddComponentParameter(10, "Name", (IconName)1036);
+            builder.AddComponentParameter(11, "Class", "ribbon-icon highlight-on-hover");
+            builder.AddComponentParameter(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveOrSaveAs));
+            builder.AddComponentParameter(13, "title", Localizations.Save);
+            builder.CloseComponent();
+            builder.AddMarkupContent(14, "\r\n            ");
+            builder.OpenComponent<BlazorBootstrap.Icon>(15);
+            builder.AddComponentParameter(16, "Name", (IconName)1037);
+            builder.AddComponentParameter(17, "Class", "ribbon-icon highlight-on-hover");
+            builder.AddComponentParameter(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAs));
+            builder.AddComponentParameter(19, "title", Localizations.SaveAs);
+            builder.CloseComponent();
+            builder.AddMarkupContent(20, "\r\n            ");
+            builder.OpenComponent<BlazorBootstrap.Icon>(21);
+            builder.AddComponentParameter(22, "Name", (IconName)1045);
+            builder.AddComponentParameter(23, "Class", "ribbon-icon highlight-on-hover");
+            builder.AddComponentParameter(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Open));
+            builder.AddComponentParameter(25, "title", Localizations.Open);
+            builder.CloseComponent();
+            builder.CloseElement();
+            builder.AddMarkupContent(26, "\r\n\r\n        ");
+            builder.OpenElement(27, "div");
+            builder.AddAttribute(28, "class", "ribbon-section");
+            builder.AddAttribute(29, "b-1g4u7vfk1x");
+            builder.OpenComponent<BlazorBootstrap.Icon>(30);
+            builder.AddComponentParameter(31, "Name", (IconName)29);
+            builder.AddComponentParameter(32, "Class", "ribbon-icon highlight-on-hover");
+            builder.AddComponentParameter(33, "id", "undo-button");
+            builder.AddComponentParameter(34, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallJsFunction("undo")));
+            builder.AddComponentParameter(35, "title", Localizations.Undo);
+            builder.CloseComponent();
+            builder.AddMarkupContent(36, "\r\n            ");
+            builder.OpenComponent<BlazorBootstrap.Icon>(37);
+            builder.AddComponentParameter(38, "Name", (IconName)30);
+            builder.AddComponentParameter(39, "Class", "ribbon-icon highlight-on-hover");
+            builder.AddComponentParameter(40, "id", "redo-button");
+            builder.AddComponentParameter(41, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallJsFunction("redo")));
+            builder.AddComponentParameter(42, "title", Localizations.Redo);
+            builder.CloseComponent();
+            builder.CloseElement();
+            builder.AddMarkupContent(43, "\r\n\r\n        ");
+            builder.OpenElement(44, "div");
+            builder.AddAttribute(45, "class", "ribbon-section");
+            builder.AddAttribute(46, "b-1g4u7vfk1x");
+            builder.OpenComponent<BlazorBootstrap.Icon>(47);
+            builder.AddComponentParameter(48, "Name", (IconName)1196);
+            builder.AddComponentParameter(49, "Class", "ribbon-icon highlight-on-hover");
+            builder.AddComponentParameter(50, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ImportImage));
+            builder.AddComponentParameter(51, "title", Localizations.AddImage);
+            builder.CloseComponent();
+            builder.AddMarkupContent(52, "\r\n            ");
+            builder.OpenComponent<BlazorBootstrap.Icon>(53);
+            builder.AddComponentParameter(54, "Name", (IconName)1964);
+            builder.AddComponentParameter(55, "Class", "ribbon-icon highlight-on-hover");
+            builder.AddComponentParameter(56, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ImportData));
+            builder.AddComponentParameter(57, "title", Localizations.ImportFile);
+            builder.CloseComponent();
+            builder.CloseElement();
+            builder.AddMarkupContent(58, "\r\n\r\n        ");
+            builder.OpenElement(59, "div");
+            builder.AddAttribute(60, "class", "ribbon-section");
+            builder.AddAttribute(61, "b-1g4u7vfk1x");
+            builder.OpenComponent<BlazorBootstrap.Icon>(62);
+            builder.AddComponentParameter(63, "Name", (IconName)1607);
+            builder.AddComponentParameter(64, "Class", "ribbon-icon");
+            builder.AddComponentParameter(65, "Style", "cursor: none");
+            builder.CloseComponent();
+            builder.AddMarkupContent(66, "\r\n            ");
+            builder.OpenElement(67, "input");
+            builder.AddAttribute(68, "id", "table-search-bar");
+            builder.AddAttribute(69, "type", "text");
+            builder.AddAttribute(70, "class", "rounded-input");
+            builder.AddAttribute(71, "style", "align-self: center");
+            builder.AddAttribute(72, "onkeyup", EventCallback.Factory.Create<KeyboardEventArgs>(this, () => CallJsFunction("searchTable")));
+            builder.AddAttribute(73, "placeholder", Localizations.Search);
+            builder.AddAttribute(74, "b-1g4u7vfk1x");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(75, "\r\n\r\n    <div id=\"table-container\" b-1g4u7vfk1x></div>\r\n\r\n    ");
+            builder.OpenElement(76, "div");
+            builder.AddAttribute(77, "class", "panel bottom-panel");
+            builder.AddAttribute(78, "b-1g4u7vfk1x");
+            builder.OpenElement(79, "button");
+            builder.AddAttribute(80, "class", "action-btn print-btn");
+            builder.AddAttribute(81, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AddDataToCard));
+            builder.AddAttribute(82, "b-1g4u7vfk1x");
+            builder.AddContent(83, Localizations.AddDataToCard);
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
-        #pragma warning restore 1998
 
-        #pragma warning disable 1998
-        protected override async System.Threading.Tasks.Task OnAfterRenderAsync(bool firstRender)
+        protected override async Task OnAfterRenderAsync(bool firstRender)
         {
             if (!firstRender)
             {
@@ -537,10 +528,8 @@ namespace ElmeVio.Pages.Spreadsheets
             AnalyticsService?.TrackEvent("Spreadsheet_Column_Count", columnCount.ToString());
             AnalyticsService?.TrackEvent("Spreadsheet_Column_Type", string.Empty, columnTypes);
         }
-        #pragma warning restore 1998
 
         [SupplyParameterFromQuery]
         public string SpreadsheetPath { get; set; } = string.Empty;
     }
 }
-#pragma warning restore 1591
