@@ -15,9 +15,8 @@ public enum IconColor { Danger, Warning, Light, Dark }
 
 /// <summary>
 /// Bootstrap Icons names: ArrowRepeat is "bi-arrow-repeat", Folder2Open "bi-folder2-open", Wi_fi "bi-wifi".
-/// SpreadsheetDashboard and SpreadsheetEditor.razor.cs reach ten icons by number only; each of those
-/// numbers is given to the icon that its caller's title asks for (and that the card dashboard uses by name
-/// for the same action). The icons used by name only follow them, so no two share a number.
+/// The first ten keep fixed numbers, each noted with the action that SpreadsheetDashboard or
+/// SpreadsheetEditor shows it for; the others follow them, so no two share a number.
 /// </summary>
 public enum IconName
 {

@@ -12,10 +12,10 @@ namespace ElmeVio.Pages.Spreadsheets;
 public class SpreadsheetDashboard : ComponentBase, IDisposable
 {
     private const string CssScope = "b-fhh5aay5mj";
-    private const BlazorBootstrap.IconName NewSpreadsheetIcon = (BlazorBootstrap.IconName)900;
-    private const BlazorBootstrap.IconName RecentSpreadsheetsIcon = (BlazorBootstrap.IconName)547;
-    private const BlazorBootstrap.IconName ImportFileIcon = (BlazorBootstrap.IconName)1964;
-    private const BlazorBootstrap.IconName OpenSpreadsheetIcon = (BlazorBootstrap.IconName)1045;
+    private const BlazorBootstrap.IconName NewSpreadsheetIcon = BlazorBootstrap.IconName.FileEarmarkPlus;
+    private const BlazorBootstrap.IconName RecentSpreadsheetsIcon = BlazorBootstrap.IconName.ClockHistory;
+    private const BlazorBootstrap.IconName ImportFileIcon = BlazorBootstrap.IconName.Upload;
+    private const BlazorBootstrap.IconName OpenSpreadsheetIcon = BlazorBootstrap.IconName.Folder2Open;
 
     [Inject] public SpreadsheetService SpreadsheetService { get; set; }
     [Inject] public NavigationManager Navigation { get; set; }
