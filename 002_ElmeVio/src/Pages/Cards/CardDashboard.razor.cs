@@ -200,11 +200,11 @@ namespace ElmeVio.Pages.Cards
                 var diff = initialTime - lastModified;
                 // The age is cut down to whole minutes before formatting. For example, 1 day 2 h 3
                 // min 45 s gives "1:02:03".
-                var diff2 = new TimeSpan(diff.Days, diff.Hours, diff.Minutes, 0);
-                var diff3 = diff2.ToString(@"d\:hh\:mm");
+                var normalisedDiff = new TimeSpan(diff.Days, diff.Hours, diff.Minutes, 0);
+                var diffString = normalisedDiff.ToString(@"d\:hh\:mm");
 
-                string diffp1p2 = string.Format($"Diff: {diff3}");
-                AnalyticsService?.TrackEvent("CardDesigner_Browse_File", diffp1p2);
+                string eventContent = string.Format($"Diff: {diffString}");
+                AnalyticsService?.TrackEvent("CardDesigner_Browse_File", eventContent);
 
                 NavManager.NavigateTo("/carddesign/designer");
             }

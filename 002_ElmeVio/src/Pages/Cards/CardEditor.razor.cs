@@ -151,7 +151,7 @@ namespace ElmeVio.Pages.Cards
             {
                 // Keep track of current state when moving to print page
                 string json = await editorModule!.InvokeAsync<string>("save");
-                json = AddSpreadseetAndEncodingToJson(json);
+                json = AddSpreadsheetAndEncodingToJson(json);
                 this.CardService.CurrentOpenCard.json = json;
                 this.CardService.IsSavedCardOpen = true;
             }
@@ -302,7 +302,7 @@ namespace ElmeVio.Pages.Cards
         public async Task SaveAs()
         {
             string json = await editorModule!.InvokeAsync<string>("save");
-            json = AddSpreadseetAndEncodingToJson(json);
+            json = AddSpreadsheetAndEncodingToJson(json);
             if (CardService.SaveAs(json))
             {
                 await TrackCardContentAnalytics(json);
@@ -314,7 +314,7 @@ namespace ElmeVio.Pages.Cards
         public async Task<bool> SaveOrSaveAs()
         {
             string json = await editorModule!.InvokeAsync<string>("save");
-            json = AddSpreadseetAndEncodingToJson(json);
+            json = AddSpreadsheetAndEncodingToJson(json);
             bool saved = CardService.SaveOrSaveAs(json);
             if (saved)
             {
@@ -415,7 +415,7 @@ namespace ElmeVio.Pages.Cards
         /// merged into the saved JSON here; if the JSON cannot be parsed, the editor output is
         /// returned unchanged and these sections are lost from the save.
         /// </summary>
-        private string AddSpreadseetAndEncodingToJson(string cardJson)
+        private string AddSpreadsheetAndEncodingToJson(string cardJson)
         {
             try
             {
@@ -455,7 +455,7 @@ namespace ElmeVio.Pages.Cards
         public async void GoToPrint()
         {
             string json = await editorModule!.InvokeAsync<string>("save");
-            json = AddSpreadseetAndEncodingToJson(json);
+            json = AddSpreadsheetAndEncodingToJson(json);
             this.CardService.CurrentOpenCard.json = json;
             this.CardService.IsSavedCardOpen = true;
             NavManager.NavigateTo("/carddesign/print");

@@ -868,7 +868,7 @@ namespace ElmeVio.Pages.Printers
             ethernetSettingsValid = NetUseDHCP || (ethernetIPValid && ethernetSubnetValid && ethernetGatewayValid);
         }
 
-        private void ModifedWifiSettings()
+        private void ModifiedWifiSettings()
         {
             wifiSettingsModified = true;
             ValidateWifiSettings();
@@ -1027,9 +1027,9 @@ namespace ElmeVio.Pages.Printers
             // Shots remaining is the close equivalent to number of cards printed
             // You should subtract more to account for changing panels
             int cards = (int)((float)TotalShots / 1.1f);
-            int done = Math.Max(ShotsRemaining - (cards / 10), 0);
+            int remaining = Math.Max(ShotsRemaining - (cards / 10), 0);
 
-            return string.Format(ShotsRemainingOnFilm, done, cards);
+            return string.Format(ShotsRemainingOnFilm, remaining, cards);
         }
 
         private void ModifiedPowerSettings()

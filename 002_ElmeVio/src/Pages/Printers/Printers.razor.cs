@@ -31,7 +31,7 @@ public partial class Printers : ComponentBase, IDisposable
 		PrinterService.PrinterScanComplete -= OnPrinterScanComplete;
 	}
 
-	void OnPrinterScanComplete(List<PrinterInfo> pritners)
+	void OnPrinterScanComplete(List<PrinterInfo> printers)
 	{
 		// The scan event can fire off the renderer's thread, so the re-render is marshalled
 		// through InvokeAsync rather than calling StateHasChanged directly.

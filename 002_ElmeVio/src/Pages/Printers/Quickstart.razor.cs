@@ -217,13 +217,13 @@ public partial class Quickstart : ComponentBase, IDisposable
     {
         QuickStartState newState;
 
-        var debugMarker = nextPage.Substring(nextPage.LastIndexOf('=') + 1);
+        var nextStep = nextPage.Substring(nextPage.LastIndexOf('=') + 1);
 
-        Step = debugMarker;
+        Step = nextStep;
         
         // The same state mapping as OnBackPressed; a change to one switch needs the same change in
         // the other.
-        switch (debugMarker){
+        switch (nextStep){
             case nameof(QuickStartState.UpdateFirmware):
                 if (!_determiningFirmware && !_firmwareUpdateRequired)
                 {
@@ -404,7 +404,7 @@ public partial class Quickstart : ComponentBase, IDisposable
     {
         // The check compares exact, case-sensitive names and runs after every keystroke through
         // @bind:after; SetPrinterName refuses a name it flags.
-        if (PrinterService.AllPrinters.Any(printerInfos => printerInfos.Model.Name == _printerName))
+        if (PrinterService.AllPrinters.Any(printerInfo => printerInfo.Model.Name == _printerName))
         {
             _duplicatePrinterNameDetected = true;
         }

@@ -463,8 +463,8 @@ namespace ElmeVio.Pages.Support
         private int CalculateRelevance(string result, string search)
         {
             int similarWords = 0;
-            var _words = result.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            foreach (var w in _words)
+            var resultWords = result.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            foreach (var w in resultWords)
             {
                 if (search.Contains(w, StringComparison.OrdinalIgnoreCase))
                     similarWords++;
