@@ -45,16 +45,16 @@ namespace ElmeVio.Notifications
         {
             // Id is left out of the copy, so the target keeps its own identity and only its
             // content changes. Any field added to this class must be added here and in Clone.
-            if (target is PromptNotification update)
+            if (target is PromptNotification prompt)
             {
-                update.CreationDateTime = CreationDateTime;
-                update.DeletionDateTime = DeletionDateTime;
-                update.NotificationTitle = NotificationTitle;
-                update.NotificationMessage = NotificationMessage;
-                update.PrinterSerialNumber = PrinterSerialNumber;
-                update.AccountEmail = AccountEmail;
-                update.IsTiedToAccount = IsTiedToAccount;
-                update.IsDismissed = IsDismissed;
+                prompt.CreationDateTime = CreationDateTime;
+                prompt.DeletionDateTime = DeletionDateTime;
+                prompt.NotificationTitle = NotificationTitle;
+                prompt.NotificationMessage = NotificationMessage;
+                prompt.PrinterSerialNumber = PrinterSerialNumber;
+                prompt.AccountEmail = AccountEmail;
+                prompt.IsTiedToAccount = IsTiedToAccount;
+                prompt.IsDismissed = IsDismissed;
             }
             else
             {

@@ -103,22 +103,22 @@ namespace ElmeVio.Data.Encoding
 
             foreach (var trackPair in encodingData.Tracks)
             {
-                var tn = trackPair.Key.EndsWith("1") ? EncodingConstants.TrackNumber.Track1 :
+                var trackNumber = trackPair.Key.EndsWith("1") ? EncodingConstants.TrackNumber.Track1 :
                          trackPair.Key.EndsWith("2") ? EncodingConstants.TrackNumber.Track2 :
                          trackPair.Key.EndsWith("3") ? EncodingConstants.TrackNumber.Track3 :
                          default(EncodingConstants.TrackNumber);
 
                 // Tracks with no entry in TrackConfig are skipped so that ValidateTrack never
                 // looks up a missing key.
-                if (!TrackConfig.ContainsKey(tn)) continue;
+                if (!TrackConfig.ContainsKey(trackNumber)) continue;
                 var context = new TrackValidationContext
                 {
                     Template = trackPair.Value.Template,
                     Titles = trackPair.Value.Titles,
                     ManualTextEntries = encodingData.ManualTextEntries,
                     Spreadsheet = spreadsheetData,
-                    TrackNumber = tn,
-                    ValidSeparators = validSeparators.ContainsKey(tn) ? new HashSet<string>(validSeparators[tn]) : new HashSet<string>()
+                    TrackNumber = trackNumber,
+                    ValidSeparators = validSeparators.ContainsKey(trackNumber) ? new HashSet<string>(validSeparators[trackNumber]) : new HashSet<string>()
                 };
                 errors.AddRange(ValidateTrack(context));
             }
