@@ -103,38 +103,32 @@ public class NotificationRepo : RepositoryBase, INotificationRepo<NotificationBa
     public async Task<IEnumerable<INotification>> EnumerateAllNotificationsAsync()
     {
         using RalroViaDataContext db = new (DbPath);
-        var notifications = await db.Notifications
+        return await db.Notifications
             .OrderByDescending(j => j.CreationDateTime)
             .ToArrayAsync();
-
-        return notifications;
     }
 
     public async Task<IEnumerable<INotification>> GetAllAccountRelatedNotifications(string accountEmail)
     {
         using RalroViaDataContext db = new (DbPath);
         
-        var notifications = await db
+        return await db
             .Notifications
             .Where(n => n.AccountEmail == accountEmail)
             .OrderByDescending(j => j.CreationDateTime)
             .ToArrayAsync()
             .ConfigureAwait(false);
-        
-        return notifications;
     }
 
     public async Task<IEnumerable<INotification>> GetAllPrinterRelatedNotifications(string printerSerialNumber)
     {
         using RalroViaDataContext db = new (DbPath);
-        var notifications = await db
+        return await db
             .Notifications
             .Where(n => n.PrinterSerialNumber == printerSerialNumber)
             .OrderByDescending(j => j.CreationDateTime)
             .ToArrayAsync()
             .ConfigureAwait(false);
-        
-        return notifications;
     }
 
     /// <summary>

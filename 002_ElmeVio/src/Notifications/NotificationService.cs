@@ -116,8 +116,7 @@ namespace ElmeVio.Notifications
             }
             // OfType matches subclasses as well, so asking for NotificationBase returns every
             // stored notification.
-            var notificationsOfType = notifications.OfType<T>();
-            return notificationsOfType;
+            return notifications.OfType<T>();
         }
 
 

@@ -178,8 +178,7 @@ namespace ElmeVio.Data.Spreadsheets
                 }
                 using (StreamReader reader = new StreamReader(package.GetPart(partUri).GetStream()))
                 {
-                    string json = reader.ReadToEnd();
-                    return json;
+                    return reader.ReadToEnd();
                 }
             }
         }

@@ -203,7 +203,7 @@ namespace ElmeVio.Pages.Cards
                 var normalisedDiff = new TimeSpan(diff.Days, diff.Hours, diff.Minutes, 0);
                 var diffString = normalisedDiff.ToString(@"d\:hh\:mm");
 
-                string eventContent = string.Format($"Diff: {diffString}");
+                string eventContent = $"Diff: {diffString}";
                 AnalyticsService?.TrackEvent("CardDesigner_Browse_File", eventContent);
 
                 NavManager.NavigateTo("/carddesign/designer");

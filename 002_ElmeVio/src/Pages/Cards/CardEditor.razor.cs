@@ -405,9 +405,7 @@ namespace ElmeVio.Pages.Cards
             string cardSizeJson = JsonSerializer.Serialize(cardSizeMap);
 
             await using var module = await JS.InvokeAsync<IJSObjectReference>("import", "./js/modules/converter.js");
-            string cardJson = await module.InvokeAsync<string>("convertCardDesign", cardDesignJson, cardSizeJson);
-
-            return cardJson;
+            return await module.InvokeAsync<string>("convertCardDesign", cardDesignJson, cardSizeJson);
         }
 
         /// <summary>

@@ -161,9 +161,7 @@ public partial class AddWiFiPrinter : ComponentBase, IDisposable
 
 		// Printers that failed the check come back as null and are dropped; the order of the input
 		// list is kept.
-		var wifiCapablePrinters = (await Task.WhenAll(wifiCheckTasks)).Where(p => p != null).Select(p => p!).ToList();
-
-		return wifiCapablePrinters;
+		return (await Task.WhenAll(wifiCheckTasks)).Where(p => p != null).Select(p => p!).ToList();
 	}
 
 	private async Task<PrinterInfo?> IsPrinterWiFiCapable(PrinterInfo printer)
