@@ -72,7 +72,7 @@ public class PrinterRepository
                 return [];
 
             // A JSON null literal deserializes to null and also yields an empty list.
-            var printers = JsonSerializer.Deserialize<List<PrinterModel>>(fileContents)?.Cast<PrinterModel>().ToList();
+            var printers = JsonSerializer.Deserialize<List<PrinterModel>>(fileContents);
             return printers ?? [];
         }
         catch (Exception ex)

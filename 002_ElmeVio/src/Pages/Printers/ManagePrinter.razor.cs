@@ -1000,7 +1000,7 @@ namespace ElmeVio.Pages.Printers
             
             // Rounding toward zero means the display never overstates the amount left. For
             // example, 199 of 200 shows "99%", not "100%".
-            return Math.Round(((double)remaining / (double)total) * 100f, 0, MidpointRounding.ToZero) + "%";
+            return Math.Round(((double)remaining / total) * 100f, 0, MidpointRounding.ToZero) + "%";
         }
 
         private void GoToTroubleshooting()
@@ -1026,7 +1026,7 @@ namespace ElmeVio.Pages.Printers
         {
             // Shots remaining is the close equivalent to number of cards printed
             // You should subtract more to account for changing panels
-            int cards = (int)((float)TotalShots / 1.1f);
+            int cards = (int)(TotalShots / 1.1f);
             int remaining = Math.Max(ShotsRemaining - (cards / 10), 0);
 
             return string.Format(ShotsRemainingOnFilm, remaining, cards);
