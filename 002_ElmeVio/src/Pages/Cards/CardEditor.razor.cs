@@ -396,10 +396,10 @@ namespace ElmeVio.Pages.Cards
             // design to the current format.
             var cardSizeMap = new Dictionary<string, object>()
             {
-                { "CR80", new { width = 1013, height = 642 } },
-                { "CR79", new { width = 991, height = 615 } },
-                { "Xtended", new { width = 1288, height = 642 } },
-                { "Xtended (140mm)", new { width = 1654, height = 642 } },
+                { "CR80", new { width = MagSharp.Constants.CardDimension.Cr80Width, height = MagSharp.Constants.CardDimension.Cr80Height } },
+                { "CR79", new { width = MagSharp.Constants.CardDimension.Cr79Width, height = MagSharp.Constants.CardDimension.Cr79Height } },
+                { "Xtended", new { width = MagSharp.Constants.CardDimension.XtendedWidth, height = MagSharp.Constants.CardDimension.XtendedHeight } },
+                { "Xtended (140mm)", new { width = MagSharp.Constants.CardDimension.Xtended140Width, height = MagSharp.Constants.CardDimension.Xtended140Height } },
             };
 
             string cardSizeJson = JsonSerializer.Serialize(cardSizeMap);
