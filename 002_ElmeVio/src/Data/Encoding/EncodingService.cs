@@ -25,9 +25,9 @@ namespace ElmeVio.Data.Encoding
         /// </summary>
         private static readonly Dictionary<EncodingConstants.TrackNumber, (string Characters, int MaxCharacters)> TrackConfig = new()
         {
-            { EncodingConstants.TrackNumber.Track1, ("ABCDEFGHIJKLMNOPQRSTUVWXYZ1234567890", 76) },
-            { EncodingConstants.TrackNumber.Track2, ("1234567890", 37) },
-            { EncodingConstants.TrackNumber.Track3, ("1234567890", 104) }
+            { EncodingConstants.TrackNumber.Track1, (MagTrackValidator.Track1UserInputValidChars, MagTrackValidator.Track1MaxChars) },
+            { EncodingConstants.TrackNumber.Track2, (MagTrackValidator.Track2UserInputValidChars, MagTrackValidator.Track2MaxChars) },
+            { EncodingConstants.TrackNumber.Track3, (MagTrackValidator.Track3UserInputValidChars, MagTrackValidator.Track3MaxChars) }
         };
 
         public class TrackValidationContext
