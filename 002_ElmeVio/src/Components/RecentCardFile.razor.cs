@@ -47,7 +47,7 @@ public class RecentCardFile : ComponentBase
         // nothing is lost besides seconds.
         string days = adjustedTimeSinceAccess.ToString(@"d\:hh\:mm");
 
-        var diffText = String.Format("Diff: " + days);
+        var diffText = $"Diff: {days}";
         AnalyticsService?.TrackEvent("CardDesigner_Recent_File", diffText);
 
         // The card must be opened before navigating, since the designer page is reached without

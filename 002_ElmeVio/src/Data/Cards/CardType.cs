@@ -62,9 +62,9 @@ public class CardType
     /// Pixel dimensions are scaled by 0.1 and formatted invariantly so a comma never appears as the
     /// decimal separator in CSS.
     /// </summary>
-    public string widthPX => string.Format((widthPixels * 0.1f).ToString(CultureInfo.InvariantCulture) + "px");
+    public string widthPX => (widthPixels * 0.1f).ToString(CultureInfo.InvariantCulture) + "px";
 
-    public string heightPX => string.Format((heightPixels * 0.1f).ToString(CultureInfo.InvariantCulture) + "px");
+    public string heightPX => (heightPixels * 0.1f).ToString(CultureInfo.InvariantCulture) + "px";
 
     public int widthPixels => MagSharp.Constants.CardDimension.GetCardDimensions(CardSize).Item1;
 
