@@ -143,7 +143,7 @@ public static class PrnParser
         var doc = new XmlDocument();
         doc.LoadXml(RemoveNullByteAndChecksum(xmlString));
 
-        var nd = doc.SelectSingleNode($"//id");
+        var nd = doc.SelectSingleNode("//id");
         if (nd != null)
         {
             // A malformed id throws FormatException instead of returning Guid.Empty.
