@@ -159,7 +159,7 @@ public class SettingsMenu : ComponentBase
         }
         catch (Exception ex)
         {
-            this.log.Error($"Exception occurred while exporting log files", ex);
+            this.log.Error("Exception occurred while exporting log files", ex);
         }
         finally
         {

@@ -142,7 +142,7 @@ public class NotificationRepo : RepositoryBase, INotificationRepo<NotificationBa
 
         if (dbNotification == null)
         {
-            this.GetLogger<NotificationRepo>().Error($"Error updating notification: notification not found.");
+            this.GetLogger<NotificationRepo>().Error("Error updating notification: notification not found.");
             return false;
         }
         
