@@ -41,7 +41,7 @@ namespace ElmeVio
         public static List<Func<Task<ConfirmationResult>>> UpdateFunctions { get; set; } = [];
         public static bool RunUpdatesOnClose { get; set; } = false;
         public static bool WebView2Available { get; set; } = true;
-        public static string EnvironmentBuild { get; set; } = "Debug";
+        public static string EnvironmentBuild { get; set; } = Constants.DEBUG;
         public static bool FirstLaunch { get; set; } = false;
         public static bool AllowTestAutomation { get; private set; } = false;
 
@@ -70,7 +70,7 @@ namespace ElmeVio
             commandLineArgs = Environment.GetCommandLineArgs();
 
             _logger.Info("Setting up Environment Variable for WebView2");
-            var webView2Directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElmeVio");
+            var webView2Directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.RENREREL_HUB_NAME);
             // Must be set before any WebView2 is created, since the control reads this folder only
             // at creation time.
             Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", webView2Directory);
@@ -259,7 +259,7 @@ namespace ElmeVio
 
         public static void SetGtagBuild()
         {
-            EnvironmentBuild = "Release";
+            EnvironmentBuild = Constants.RELEASE;
         }
 
         public static void HandleAppAction()
@@ -401,7 +401,7 @@ namespace ElmeVio
         /// </summary>
         private static void SetupLogging()
         {
-            var localLogsFolder = Path.Combine(AppDataPath, "Logs");
+            var localLogsFolder = Path.Combine(AppDataPath, Constants.LOGS);
             Directory.CreateDirectory(localLogsFolder);
             // The logsFolder and debugTag properties must be set before XmlConfigurator.Configure
             // so the log4net configuration can resolve them in file paths and layouts.
@@ -454,7 +454,7 @@ namespace ElmeVio
 
         private static string BuildDatabasePath()
         {
-            return Path.Combine(BuildAppDataPath(), "ElmeVio.db");
+            return Path.Combine(BuildAppDataPath(), Constants.ELMEVIO_DB);
         }
 
         private static string BuildAppDataPath()
@@ -464,7 +464,7 @@ namespace ElmeVio
             if(string.IsNullOrWhiteSpace(AppDataPath))
             {
                 var commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                AppDataPath = Path.Combine(commonAppDataPath, "Ralrovia Ltd", "ElmeVio");
+                AppDataPath = Path.Combine(commonAppDataPath, Constants.RALROVIA_LTD, Constants.RENREREL_HUB_NAME);
             }
 
             if (!Directory.Exists(AppDataPath))

@@ -59,7 +59,7 @@ namespace ElmeVio.Components
             // cannot raise a second unhandled error from the panel.
             try
             {
-                string logsDir = Path.Combine(MauiProgram.AppDataPath, "Logs");
+                string logsDir = Path.Combine(MauiProgram.AppDataPath, Data.Constants.LOGS);
                 using Process process = new()
                 {
                     StartInfo =
