@@ -703,7 +703,7 @@ namespace ElmeVio.Components
                 // entry with a null serial would match.
                 var currentErrorHeaderDisplayedPrinter = sortedList.FirstOrDefault(kvp =>
                     kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter?.Model.Serial);
-                var currentHeaderDisplayedPrinter = _printerNotificationDictionary.FirstOrDefault(kvp =>
+                var previousHeaderDisplayedPrinter = _printerNotificationDictionary.FirstOrDefault(kvp =>
                     kvp.Key.Model.Serial == _errorHeaderDisplayedPrinter?.Model.Serial);
                 
                 // The summary follows the first sorted printer. A printer that is not set up
@@ -772,12 +772,12 @@ namespace ElmeVio.Components
                         // This only deletes when the printer is still in the new scan but its
                         // notification is gone, and the old list still held that notification. It
                         // keeps the offcanvas notification list in step with the header.
-                        if(currentHeaderDisplayedPrinter.Value != null && currentErrorHeaderDisplayedPrinter.Key != null &&
-                           currentErrorHeaderDisplayedPrinter.Key.Model.Serial == currentHeaderDisplayedPrinter.Value.PrinterSerialNumber)
+                        if(previousHeaderDisplayedPrinter.Value != null && currentErrorHeaderDisplayedPrinter.Key != null &&
+                           currentErrorHeaderDisplayedPrinter.Key.Model.Serial == previousHeaderDisplayedPrinter.Value.PrinterSerialNumber)
                         {
                             if (MainLayout.Instance != null)
                             {
-                                await MainLayout.Instance.DeleteIndividualNotification(currentHeaderDisplayedPrinter.Value);
+                                await MainLayout.Instance.DeleteIndividualNotification(previousHeaderDisplayedPrinter.Value);
                             }
                             IsAnyHeaderContentExpanded = false;
                         }
@@ -799,10 +799,10 @@ namespace ElmeVio.Components
                         _isHeaderErrorExpanded = true;
                         await HandleLayoutState();
                     }
-                    else if(currentErrorHeaderDisplayedPrinter.Key != null && currentHeaderDisplayedPrinter.Value != null && currentErrorHeaderDisplayedPrinter.Value == null &&
-                            currentErrorHeaderDisplayedPrinter.Key.Model.Serial == currentHeaderDisplayedPrinter.Value.PrinterSerialNumber)
+                    else if(currentErrorHeaderDisplayedPrinter.Key != null && previousHeaderDisplayedPrinter.Value != null && currentErrorHeaderDisplayedPrinter.Value == null &&
+                            currentErrorHeaderDisplayedPrinter.Key.Model.Serial == previousHeaderDisplayedPrinter.Value.PrinterSerialNumber)
                     {
-                            await MainLayout.Instance.DeleteIndividualNotification(currentHeaderDisplayedPrinter.Value);
+                            await MainLayout.Instance.DeleteIndividualNotification(previousHeaderDisplayedPrinter.Value);
                             _isHeaderErrorExpanded = false;
                             await HandleLayoutState();
                     }
