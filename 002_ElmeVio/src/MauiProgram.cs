@@ -575,11 +575,11 @@ namespace ElmeVio
                 // string comparison would get wrong.
                 if (currentFWVersion < latestFWVersion)
                 {
-                    var unCached = await AddUpdateNotification(currentFWVersion, latestFWVersion, printerInfo);
+                    var updateNotification = await AddUpdateNotification(currentFWVersion, latestFWVersion, printerInfo);
 
                     // Each run with an outdated printer adds a new notification with a fresh Guid,
                     // so repeated daily checks can add more than one for the same printer.
-                    UpdateDetected?.Invoke(CreateToastMessage(unCached), unCached);
+                    UpdateDetected?.Invoke(CreateToastMessage(updateNotification), updateNotification);
                 }
             }
             catch (Exception ex)
