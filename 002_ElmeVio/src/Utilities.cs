@@ -161,14 +161,14 @@ namespace ElmeVio
             return sensorValue == false ? Localizations.SensorUnblocked : Localizations.SensorBlocked;
         }
 
-        public static string ConvertToDateString(string theValue)
+        public static string ConvertToDateString(string dateText)
         {
-            if (string.IsNullOrWhiteSpace(theValue))
+            if (string.IsNullOrWhiteSpace(dateText))
             {
                 return string.Empty;
             }
 
-            var dateParts = theValue.Split("-");
+            var dateParts = dateText.Split("-");
 
             if (dateParts.Length == 3)
             {
