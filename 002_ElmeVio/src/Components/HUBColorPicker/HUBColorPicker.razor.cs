@@ -136,14 +136,14 @@ namespace ElmeVio.Components.HUBColorPicker
         /// <summary>
         /// Let the design page set the color by inputting a RGB string. This does not trigger OnColorCommit / OnSelectColorChange
         /// </summary>
-        /// <param name="rbgColor"></param>
-        public void SetColorFromDesign(string rbgColor)
+        /// <param name="rgbColor"></param>
+        public void SetColorFromDesign(string rgbColor)
         {
             try
             {
                 // Gradient pickers always reapply the given color, even when the hex text already
                 // matches.
-                if (this.HexValueString == rbgColor && !AdjustmentForGradients())
+                if (this.HexValueString == rgbColor && !AdjustmentForGradients())
                 {
                     return;
                 }
@@ -152,11 +152,11 @@ namespace ElmeVio.Components.HUBColorPicker
                     // Gradient pickers never take exact "#000000" from the design page; it becomes
                     // 1,1,1, in line with the minimum of 1 these pickers put on their RGB and HSL
                     // inputs.
-                    if (AdjustmentForGradients() && rbgColor == "#000000")
+                    if (AdjustmentForGradients() && rgbColor == "#000000")
                     {
-                        rbgColor = "#010101";
+                        rgbColor = "#010101";
                     }
-                    var colorFromString = new ColorPickerColor(rbgColor);
+                    var colorFromString = new ColorPickerColor(rgbColor);
                     // _value is written directly, not through Value, so neither callback fires. It
                     // is only touched after parsing succeeds, so an unparseable string leaves the
                     // picker as it was.
