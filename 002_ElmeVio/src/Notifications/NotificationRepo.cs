@@ -150,12 +150,12 @@ public class NotificationRepo : RepositoryBase, INotificationRepo<NotificationBa
         {
             notification.CopyTo(dbNotification);
             await db.SaveChangesAsync().ConfigureAwait(false);
-            this.GetLogger<NotificationRepo>().Info($"Successfully updated notification.");
+            this.GetLogger<NotificationRepo>().Info("Successfully updated notification.");
             return true;    
         }
         catch (Exception e)
         {
-            this.GetLogger<NotificationRepo>().Error($"Error updating notification.", e);
+            this.GetLogger<NotificationRepo>().Error("Error updating notification.", e);
         }
         return false;
     }

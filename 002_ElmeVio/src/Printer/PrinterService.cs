@@ -157,7 +157,7 @@ public class PrinterService
 
     private async Task RefreshAllPrinters()
     {
-        logger.Info($"Scanning for all printers...");
+        logger.Info("Scanning for all printers...");
         
         var allPrinters = new List<PrinterInfo>();
         

@@ -138,7 +138,7 @@ namespace ElmeVio.Pages.Cards
             CardFileManager.Close();
             // NavigateTo does not stop this method, so the analytics below still run after
             // navigation is requested.
-            NavManager.NavigateTo($"/carddesign/designer");
+            NavManager.NavigateTo("/carddesign/designer");
 
             if (AnalyticsService is not null)
             {
@@ -153,7 +153,7 @@ namespace ElmeVio.Pages.Cards
                     properties += $" {CardType.heightMM}";
                 }
 
-                AnalyticsService?.TrackEvent($"New_Design_Card", $"{properties}");
+                AnalyticsService?.TrackEvent("New_Design_Card", $"{properties}");
 
                 // The result has the form "DUPLEX YES, CUTOUT NO, HPATCH NO, STRIPE ISO, CHIP
                 // NONE". ISO is reported ahead of JIS, and 6-pin ahead of 8-pin.
@@ -182,7 +182,7 @@ namespace ElmeVio.Pages.Cards
                     sb.Append("8PIN");
                 else
                     sb.Append("NONE");
-                AnalyticsService?.TrackEvent($"New_Design_Features", $"{sb}");
+                AnalyticsService?.TrackEvent("New_Design_Features", $"{sb}");
             }
         }
 
@@ -370,7 +370,7 @@ namespace ElmeVio.Pages.Cards
 
             CardFileManager.OpenSampleCard(newFileUse);
 
-            NavManager.NavigateTo($"/carddesign/designer");
+            NavManager.NavigateTo("/carddesign/designer");
         }
 
         private string GetCardTypeCSS(CardType type)
@@ -379,7 +379,7 @@ namespace ElmeVio.Pages.Cards
             // becomes 151px.
             string width = $"width: {Math.Floor(type.widthPixels * 0.15)}px;";
             string height = $"height: {Math.Floor(type.heightPixels * 0.15)}px;";
-            string color = $"background-color: white;";
+            string color = "background-color: white;";
 
             return width + height + color;
         }

@@ -246,7 +246,7 @@ namespace ElmeVio.Pages.Cards
             }
 
 
-            logger.Info($"Card designer finished loading");
+            logger.Info("Card designer finished loading");
             loading = false;
             // Renders the editor markup that appears once loading is false, before zoom and
             // localised strings are set up against it.
@@ -444,7 +444,7 @@ namespace ElmeVio.Pages.Cards
             }
             catch (Exception ex)
             {
-                logger.Error($"Error merging encoding data into JSON", ex);
+                logger.Error("Error merging encoding data into JSON", ex);
                 return cardJson; // Return original if there's an error
             }
         }
@@ -478,7 +478,7 @@ namespace ElmeVio.Pages.Cards
             }
             catch (Exception ex)
             {
-                logger.Error($"Error tracking card content analytics", ex);
+                logger.Error("Error tracking card content analytics", ex);
             }
         }
 
@@ -528,7 +528,7 @@ namespace ElmeVio.Pages.Cards
             // Draws a small preview at 3% of the card's pixel size; 1013 x 642 gives 30 x 19 px.
             string widthCss = $"width: {Math.Floor(type.widthPixels * 0.03f)}px;";
             string heightCss = $"height: {Math.Floor(type.heightPixels * 0.03f)}px;";
-            string colourCss = $"background-color: white;";
+            string colourCss = "background-color: white;";
 
             return widthCss + heightCss + colourCss;
         }

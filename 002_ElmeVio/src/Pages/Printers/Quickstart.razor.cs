@@ -196,7 +196,7 @@ public partial class Quickstart : ComponentBase, IDisposable
     
         state = newState;
 
-        logger.Info($"Navigating back to " + previousPage);
+        logger.Info("Navigating back to " + previousPage);
         
         PageHistoryState.JustPressedNavButtonTrue();
         
@@ -250,7 +250,7 @@ public partial class Quickstart : ComponentBase, IDisposable
     
         state = newState;
 
-        logger.Info($"Navigating back to " + nextPage);
+        logger.Info("Navigating back to " + nextPage);
         
         PageHistoryState.JustPressedNavButtonTrue();
         
@@ -328,7 +328,7 @@ public partial class Quickstart : ComponentBase, IDisposable
             // missing data.
             if (string.IsNullOrEmpty(_currentFirmwareVersion) || string.IsNullOrEmpty(_latestFirmwareVersion))
             {
-                logger.Error($"Unable to determine firmware versions");
+                logger.Error("Unable to determine firmware versions");
                 _firmwareUpdateRequired = false;
             }
             else
