@@ -153,7 +153,7 @@ namespace ElmeVio.Pages.Cards
                     properties += $" {CardType.heightMM}";
                 }
 
-                AnalyticsService?.TrackEvent("New_Design_Card", $"{properties}");
+                AnalyticsService?.TrackEvent("New_Design_Card", properties);
 
                 // The result has the form "DUPLEX YES, CUTOUT NO, HPATCH NO, STRIPE ISO, CHIP
                 // NONE". ISO is reported ahead of JIS, and 6-pin ahead of 8-pin.
@@ -182,7 +182,7 @@ namespace ElmeVio.Pages.Cards
                     sb.Append("8PIN");
                 else
                     sb.Append("NONE");
-                AnalyticsService?.TrackEvent("New_Design_Features", $"{sb}");
+                AnalyticsService?.TrackEvent("New_Design_Features", sb.ToString());
             }
         }
 
