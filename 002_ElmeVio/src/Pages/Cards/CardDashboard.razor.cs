@@ -191,13 +191,13 @@ namespace ElmeVio.Pages.Cards
             DateTime initialTime = DateTime.Now;
 
             // When result is false, nothing is tracked and no navigation happens.
-            var (result, lastModified) = CardFileManager.OpenFromFile();
+            var (result, lastAccess) = CardFileManager.OpenFromFile();
 
             if (result)
             {
-                // This is the time between the file's last write and the moment the user started
+                // This is the time between the file's last access and the moment the user started
                 // browsing.
-                var diff = initialTime - lastModified;
+                var diff = initialTime - lastAccess;
                 // The age is cut down to whole minutes before formatting. For example, 1 day 2 h 3
                 // min 45 s gives "1:02:03".
                 var normalisedDiff = new TimeSpan(diff.Days, diff.Hours, diff.Minutes, 0);
