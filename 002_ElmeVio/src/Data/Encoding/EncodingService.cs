@@ -423,9 +423,9 @@ namespace ElmeVio.Data.Encoding
             if (string.IsNullOrWhiteSpace(track1) && string.IsNullOrWhiteSpace(track2) && string.IsNullOrWhiteSpace(track3))
                 return null;
 
-            var formattedTrack1 = FormatTrack(track1, '%', toUppercase: true);
-            var formattedTrack2 = FormatTrack(track2, ';', toUppercase: false);
-            var formattedTrack3 = FormatTrack(track3, ';', toUppercase: false);
+            var formattedTrack1 = FormatTrack(track1, MagTrackValidator.Track1StartChar, toUppercase: true);
+            var formattedTrack2 = FormatTrack(track2, MagTrackValidator.Track2StartChar, toUppercase: false);
+            var formattedTrack3 = FormatTrack(track3, MagTrackValidator.Track3StartChar, toUppercase: false);
 
             return new MagEncodingOptions
             {
@@ -460,9 +460,9 @@ namespace ElmeVio.Data.Encoding
             if (string.IsNullOrWhiteSpace(track1) && string.IsNullOrWhiteSpace(track2) && string.IsNullOrWhiteSpace(track3))
                 return null;
 
-            var formattedTrack1 = FormatTrack(track1, '%', toUppercase: true);
-            var formattedTrack2 = FormatTrack(track2, ';', toUppercase: false);
-            var formattedTrack3 = FormatTrack(track3, ';', toUppercase: false);
+            var formattedTrack1 = FormatTrack(track1, MagTrackValidator.Track1StartChar, toUppercase: true);
+            var formattedTrack2 = FormatTrack(track2, MagTrackValidator.Track2StartChar, toUppercase: false);
+            var formattedTrack3 = FormatTrack(track3, MagTrackValidator.Track3StartChar, toUppercase: false);
 
             return new MagEncodingOptions
             {
@@ -560,8 +560,8 @@ namespace ElmeVio.Data.Encoding
             if (!formatted.StartsWith(startChar))
                 formatted = startChar + formatted;
 
-            if (!formatted.EndsWith('?'))
-                formatted += "?";
+            if (!formatted.EndsWith(MagTrackValidator.TrackEndChar))
+                formatted += MagTrackValidator.TrackEndChar;
 
             return formatted;
         }
