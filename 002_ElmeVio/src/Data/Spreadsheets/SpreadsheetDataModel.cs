@@ -42,7 +42,7 @@ namespace ElmeVio.Data.Spreadsheets
             }
             else
             {
-                return "text";
+                return SpreadsheetImporter.TextColumnType;
             }
         }
 
