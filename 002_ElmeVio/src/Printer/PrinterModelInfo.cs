@@ -113,7 +113,7 @@ public record PrinterModelInfo
         // A manufacturer and model pair that matches no entry in PrinterModelList.AllModels falls
         // back to the shared Unknown instance, so callers never receive null from this method.
         if (!Exists(manufacturer, modelName))
-            return PrinterModelInfo.Unknown;
+            return Unknown;
 
 
         // Exists has already confirmed a match, so FirstOrDefault returns a real entry here; with

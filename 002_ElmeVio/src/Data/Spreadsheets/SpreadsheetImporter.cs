@@ -503,7 +503,7 @@ public static class SpreadsheetImporter
                         row[key] = fileName;
 
                         if (dataModel.Columns.ContainsKey(key))
-                            dataModel.Columns[key] = SpreadsheetImporter.ImageColumnType;
+                            dataModel.Columns[key] = ImageColumnType;
                     }
                     catch
                     {
